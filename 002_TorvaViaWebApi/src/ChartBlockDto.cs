@@ -1,0 +1,8 @@
+using System;
+
+namespace TorvaVia.WebApi;
+
+/// <summary>
+/// Positional record, so equality compares From, To and Type by value.
+/// </summary>
+public record ChartBlockDto(DateTimeOffset From, DateTimeOffset To, string Type);

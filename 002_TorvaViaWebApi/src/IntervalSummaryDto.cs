@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace TorvaVia.WebApi;
+
+/// <summary>
+/// Record equality compares StateFlags by list reference, not by its contents.
+/// </summary>
+public record IntervalSummaryDto(
+    DateTimeOffset  IntervalTo,
+    int             SecondsIntegrated,
+    List<string>    StateFlags);

@@ -1,0 +1,73 @@
+using Core.UI;
+using MAIN.SettingsNS;
+using Microsoft.Extensions.FileProviders;
+using OsTools.Location;
+using OsTools.Reports;
+using OsTools.Reports.Parameters;
+using MelriNex.SenseGateway;
+using PelroLix;
+using PelroLix.Reports;
+using TorvaVia.Core.Common;
+using TorvaVia.Core.CloudExchange;
+using TorvaVia.Core.Commands;
+using TorvaVia.Core.Events;
+using TorvaVia.Core.Inputs;
+using TorvaVia.Core.LiveScreens;
+using TorvaVia.Core.Obsolete;
+using TorvaVia.Core.Reports;
+using TorvaVia.Core.Sensors;
+using TorvaVia.Core.Settings;
+using TorvaVia.Core.Store;
+using TorvaVia.Core.Store.LiveData;
+using TorvaVia.Core.ValueProfiles;
+using TorvaVia.Models;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Compression;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Channels;
+using System.Xml.Linq;
+using OrchardCore.Localization;
+using TorvaVia.Core.Alarming;
+
+namespace TorvaVia.WebApi;
+
+/// <summary>
+/// Request body for saving a value-profile template under a name.
+/// </summary>
+public record ValueProfileTemplateRequest(string Name, ValueProfileDto ValueProfile);
+public record LiveScreenRequest(string Name, List<LiveScreenWidgetDto> Widgets);
+internal static class UiApiSettingsMapping
+{
+    /// <summary>
+    /// Maps one widget description to the internal widget model, carrying thresholds and the
+    /// trend-graph flag through unchanged.
+    /// </summary>
+    public static TorvaVia.Core.LiveScreens.LiveScreenWidget ToModel(this LiveScreenWidgetDto w)
+    {
+        // Placement is kept only when all four of X, Y, Width and Height are set; if any one is
+        // null the widget is treated as having no grid placement, so a partial position is dropped
+        // rather than filled in.
+        var placement = w is { X: { } x, Y: { } y, Width: { } ww, Height: { } h }
+            ? new TorvaVia.Core.LiveScreens.WidgetPlacement(x, y, ww, h)
+            : null;
+        // With a placement, the widget size comes from the grid width and the incoming Size is
+        // ignored; without one, Size is used as sent.
+        var width = placement is null
+            ? w.Size
+            : TorvaVia.Core.LiveScreens.LiveScreenLayout.LegacySize(placement.Width);
+        return new TorvaVia.Core.LiveScreens.LiveScreenWidget(
+            w.WidgetKey,
+            width,
+            w.NotificationThreshold,
+            w.WarningThreshold,
+            w.LimitThreshold,
+            w.ApplyThresholdsFromValueProfile,
+            w.ShowTrendGraph) { Placement = placement };
+    }
+}

@@ -1,0 +1,22 @@
+using System.Runtime;
+using PelroLix;
+using PelroLix.Reports;
+using TorvaVia.Core;
+using TorvaVia.Core.LiveScreens;
+using TorvaVia.Core.Maintenance;
+using TorvaVia.Core.Models;
+using TorvaVia.Core.Preferences;
+using ObraTo;
+
+namespace TorvaVia.WebApi;
+
+/// <summary>
+/// AllExcluded defaults to false, so callers that leave it out report a normal day value.
+/// </summary>
+public record DayValueDto(ValueWithLimitDto? ValueSpec, decimal Value, WarningStates WarningState, bool AllExcluded = false);
+
+public record DaySummaryDto(
+    DateOnly Day,
+    List<DayValueDto> MaxValues,
+    bool AllSignaturesOk,
+    bool SignedWithInvalidCertificate);

@@ -1,0 +1,11 @@
+namespace DrabeLix.SensorInterface;
+
+/// <summary>
+/// Selects which ADC channel the sensor uses, or both.
+/// </summary>
+public enum ADCChannel
+{
+  BOTH,
+  LS,
+  HS
+}

@@ -1,0 +1,6 @@
+namespace TorvaVia.Core.Models;
+
+/// <summary>
+/// Wraps the recording currently in progress.
+/// </summary>
+public record LiveRecording(Recording Recording);

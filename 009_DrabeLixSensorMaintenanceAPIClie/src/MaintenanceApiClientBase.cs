@@ -1,0 +1,53 @@
+namespace DrabeLix.SensorMaintenanceAPI.Client;
+
+using System.Net.Http.Json;
+using DrabeLix.Devices.Models;
+
+public abstract class MaintenanceApiClientBase
+{
+    /// <summary>
+    /// Subclasses supply the client, which needs a base address because both calls use relative
+    /// paths.
+    /// </summary>
+    protected abstract HttpClient GetClient();
+
+    public async Task<List<CertificateInfo>> GetMyLevelCalibrationCertificates()
+    {
+        // A JSON null body throws rather than returning an empty list.
+        var z = await GetClient().GetFromJsonAsync<List<CertificateInfo>>("api/devices/my-certificates") ?? throw new InvalidOperationException("Invalid response.");
+        // Only certificates with LevelCalibrationPermission are returned, so the result can be
+        // empty.
+        return z.Where(r => r.LevelCalibrationPermission).ToList();
+    }
+
+    public async Task<SignLevelCalibrationResponseWithSensorCert> SignRegisterLevelCalibration(
+          string sensorSn
+        , string sensorMcuId
+        , LevelCalibrationData calibration
+        , Guid calibratorId
+        , int certificateNumber
+        , string calibratorDevice
+        )
+    {
+        // The record takes calibratorDevice before certificateNumber, unlike this method's
+        // parameter order.
+        var r = new SignLevelCalibrationRequest(sensorSn, sensorMcuId, calibration, calibratorId, calibratorDevice, certificateNumber);
+        var response = await this.GetClient().PostAsJsonAsync("api/devices/sign-register-level-calibration", r);
+
+        if (response is null)
+        {
+            throw new InvalidOperationException("Invalid response.");
+        }
+
+        var z = await response.Content.ReadFromJsonAsync<SignLevelCalibrationResponseWithSensorCert>();
+        // A non-success status throws here even if the body parsed.
+        response.EnsureSuccessStatusCode();
+
+        if (z is null)
+        {
+            throw new InvalidOperationException("Unable to parse response.");
+        }
+
+        return z;
+    }
+}

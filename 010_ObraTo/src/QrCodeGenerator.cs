@@ -1,0 +1,23 @@
+using QRCoder;
+
+namespace ObraTo;
+
+public static class QrCodeGenerator
+{
+    public static string GetUrlQrCodeBase64(string url)
+    {
+        var payloadGenerator = new PayloadGenerator.Url(url);
+        var payload = payloadGenerator.ToString();
+
+        var qrGenerator = new QRCodeGenerator();
+        // Level Q can recover about 25% of damaged codewords, at the cost of a larger code.
+        var qrCodeData = qrGenerator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
+        var pngQrCode = new PngByteQRCode(qrCodeData);
+
+        // Each module is 20 pixels wide; the result is plain base64 PNG bytes without a data-URI
+        // prefix.
+        var pngBytesWithTransparency = pngQrCode.GetGraphic(20, true);
+        var base64String = Convert.ToBase64String(pngBytesWithTransparency);
+        return base64String;
+    }
+}
