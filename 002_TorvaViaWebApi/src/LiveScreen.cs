@@ -1,12 +1,5 @@
 using PelroLix;
-using PelroLix.Devices;
 using PelroLix.Reports;
-using TorvaVia.Core.Devices;
-using TorvaVia.Core.Locations;
-using TorvaVia.Core.Sensors;
-using TorvaVia.Core.Stores;
-using TorvaVia.LiveScreen;
-using TorvaVia.Logger.Services;
 using DrabeLix;
 using DrabeLix.Devices.Models;
 

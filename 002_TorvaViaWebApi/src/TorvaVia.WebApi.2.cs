@@ -1,26 +1,10 @@
-using Core.UI;
-using MAIN.SettingsNS;
 using Microsoft.Extensions.FileProviders;
-using OsTools.Location;
-using OsTools.Reports;
-using OsTools.Reports.Parameters;
 using MelriNex.SenseGateway;
 using PelroLix;
 using PelroLix.Reports;
-using TorvaVia.Core.Common;
-using TorvaVia.Core.CloudExchange;
-using TorvaVia.Core.Commands;
-using TorvaVia.Core.Events;
-using TorvaVia.Core.Inputs;
 using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Obsolete;
-using TorvaVia.Core.Reports;
-using TorvaVia.Core.Sensors;
-using TorvaVia.Core.Settings;
 using TorvaVia.Core.Store;
-using TorvaVia.Core.Store.LiveData;
 using TorvaVia.Core.ValueProfiles;
-using TorvaVia.Models;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -33,7 +17,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Channels;
 using System.Xml.Linq;
 using OrchardCore.Localization;
-using TorvaVia.Core.Alarming;
 
 namespace TorvaVia.WebApi;
 

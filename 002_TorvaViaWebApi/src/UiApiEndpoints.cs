@@ -6,7 +6,6 @@ using TorvaVia.API;
 using TorvaVia.Core;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Maintenance;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
 using ObraTo;

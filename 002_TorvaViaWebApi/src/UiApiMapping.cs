@@ -3,7 +3,6 @@ using PelroLix;
 using PelroLix.Reports;
 using TorvaVia.Core;
 using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Maintenance;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
 using ObraTo;

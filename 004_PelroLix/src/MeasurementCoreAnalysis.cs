@@ -108,7 +108,7 @@ public static class MeasurementCoreAnalysis
 
             // Only Leq and MaxF with A, C or Z weighting are supported; any other combination
             // throws inside the parallel loop and surfaces as an AggregateException.
-            var selector = (valueType, weight) switch
+            Func<ICoreInterval, double> selector = (valueType, weight) switch
             {
                 ("Leq", "A") => (ICoreInterval s) => (double) s.LeqA,
                 ("Leq", "C") => (ICoreInterval s) => (double) s.LeqC,

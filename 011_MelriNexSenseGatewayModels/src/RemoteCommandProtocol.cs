@@ -1,5 +1,4 @@
 using PelroLix;
-using PelroLix.Models;
 
 namespace MelriNex.SenseGateway.Models;
 

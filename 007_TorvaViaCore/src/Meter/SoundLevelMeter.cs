@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using MelriNex.SenseGateway.Models;
 using PelroLix;
 using PelroLix.Verification;
-using TorvaVia.Core.IncrementalSync;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;

@@ -2,14 +2,9 @@ using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using MelriNex.SenseGateway.Client;
 using MelriNex.SenseGateway.Models;
-using TorvaVia.Cloud.Worker;
-using TorvaVia.Core.Client;
-using TorvaVia.Core.Client.SenseGatewayApi;
-using TorvaVia.Core.Helpers;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
-using TorvaVia.Core.Serialization;
 using DrabeLix.LevelerInterface;
 using DrabeLix.SensorInterface;
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using PelroLix;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
-using TorvaVia.Core.Recordings;
 using TorvaVia.Core.Store.Events;
 
 namespace TorvaVia.Core.Store.Measurements;
