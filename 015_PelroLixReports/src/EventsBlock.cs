@@ -191,23 +191,23 @@ public class EventsBlock : IComponent
     {
         switch (eventData.EventType)
         {
-            case EventType.ClosedMeasurement:
+            case EventType.MeasurementClosed:
                 return _loc["Closed measurement"];
-            case EventType.ReopenedMeasurement:
+            case EventType.MeasurementReopened:
                 return _loc["Reopened measurement"];
-            case EventType.StartedRecording:
+            case EventType.RecordingStarted:
                 return _loc["Started recording"];
-            case EventType.StoppedRecording:
+            case EventType.RecordingStopped:
                 return _loc["Stopped recording"];
-            case EventType.ChangedOffsets:
+            case EventType.OffsetsChanged:
                 return _loc["Changed offsets"];
-            case EventType.ChangedValueProfile:
+            case EventType.ValueProfileChanged:
                 return _loc["Changed value profile"];
-            case EventType.AddedNotes:
+            case EventType.UserEvent:
                 return _loc["Added notes"];
-            case EventType.ChangedLevelerSettings:
+            case EventType.LevelerSettingsChanged:
                 return _loc["Changed leveler settings"];
-            case EventType.ChangedLevelerBypass:
+            case EventType.LevelerBypassChanged:
             {
                 // This cast relies on ChangedLevelerBypass events always being
                 // LevelerBypassChangedEvent instances. Any other type with this EventType throws
@@ -215,11 +215,11 @@ public class EventsBlock : IComponent
                 var bypassEvent = (LevelerBypassChangedEvent)eventData;
                 return bypassEvent.Bypass ? _loc["Leveler bypassed"] : _loc["Leveler bypass disabled"];
             }
-            case EventType.CreatedMeasurement:
+            case EventType.MeasurementCreated:
                 return _loc["Created measurement"];
-            case EventType.ActivatedMeasurement:
+            case EventType.MeasurementActivated:
                 return _loc["Activated measurement"];
-            case EventType.ChangedExcludedTimeRanges:
+            case EventType.ExcludedRangesChanged:
                 return _loc["Changed excluded time ranges"];
             default:
                 return "Unknown event type";
@@ -244,9 +244,9 @@ public class EventsBlock : IComponent
     {
         return reason switch
         {
-            RecordingStartedReason.MicrophoneReconnected => _loc["Microphone reconnected"],
-            RecordingStartedReason.Manual => _loc["Manually started"],
-            RecordingStartedReason.Autonomous => _loc["Automatically started as autonomous measurement"],
+            RecordingStartedReason.SensorReconnected => _loc["Microphone reconnected"],
+            RecordingStartedReason.UserInitiated => _loc["Manually started"],
+            RecordingStartedReason.AutonomousModeStarted => _loc["Automatically started as autonomous measurement"],
             _ => "Unknown recording started reason",
         };
     }
@@ -255,9 +255,9 @@ public class EventsBlock : IComponent
     {
         return reason switch
         {
-            RecordingStoppedReason.MicrophoneDisconnected => _loc["Microphone disconnected"],
-            RecordingStoppedReason.IdleMode => _loc["Device went into sleep mode"],
-            RecordingStoppedReason.Manual => _loc["Manually stopped"],
+            RecordingStoppedReason.SensorDisconnected => _loc["Microphone disconnected"],
+            RecordingStoppedReason.SleepDetected => _loc["Device went into sleep mode"],
+            RecordingStoppedReason.UserInitiated => _loc["Manually stopped"],
             _ => "Unknown recording stopped reason",
         };
     }
@@ -324,9 +324,9 @@ public class EventsBlock : IComponent
             return mode switch
             {
                 LevelerModes.Off => _loc["Off"],
-                LevelerModes.PlainLeveler => _loc["Plain leveler"],
-                LevelerModes.LevelerWithPanic => _loc["Leveler with panic"],
-                LevelerModes.LevelerWithPanicAndAudienceCompensation => _loc["Leveler with panic and audience compensation"],
+                LevelerModes.PlainPidLeveler => _loc["Plain leveler"],
+                LevelerModes.WithPanic => _loc["Leveler with panic"],
+                LevelerModes.WithPanicAndAudienceCompensation => _loc["Leveler with panic and audience compensation"],
                 _ => ""
             };
         }

@@ -56,9 +56,14 @@ internal static class MeasurementCharts {
                 double[] bottom = yPositions.Select(y => double.IsNaN(y) ? double.NaN : areaBottom).ToArray();
                 // The area bottom copies the NaN of gap points so FillY leaves the same gaps as
                 // the line; otherwise the fill would bridge missing data.
-                ScottPlot.Plottables.FillY fillY = plot.Add.FillY(xPositions, yPositions, bottom);
-                fillY.FillColor = color.WithAlpha(180);
-                fillY.LineWidth = 0;
+                ScottPlot.Plottables.FillY fillY = null!;
+                // ScottPlot's FillY draws nothing once its data hold a NaN, so one area is added
+                // per stretch between the gap markers; the last one carries the legend entry.
+                foreach ((double[] runX, double[] runY, double[] runBottom) in NaNFreeRuns(xPositions, yPositions, bottom)) {
+                    fillY = plot.Add.FillY(runX, runY, runBottom);
+                    fillY.FillColor = color.WithAlpha(180);
+                    fillY.LineWidth = 0;
+                }
                 fillY.LegendText = displayName + " " + valueSpecName;
 
                 // Die Linie der gefüllten Reihe wird zusätzlich voll deckend gezeichnet.
@@ -211,6 +216,18 @@ internal static class MeasurementCharts {
             yPositions.Add((double)d.Value);
         }
         return ([.. xPositions], [.. yPositions]);
+    }
+
+    /// <summary>
+    /// Splits the arrays at the NaN gap markers into runs that hold no NaN.
+    /// </summary>
+    private static IEnumerable<(double[] X, double[] Y, double[] Bottom)> NaNFreeRuns(double[] x, double[] y, double[] bottom) {
+        int start = 0;
+        for (int i = 0; i <= y.Length; i++) {
+            if (i < y.Length && !double.IsNaN(y[i])) continue;
+            if (i > start) yield return (x[start..i], y[start..i], bottom[start..i]);
+            start = i + 1;
+        }
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ namespace PelroLix.Reports
 
                     });
                 },
-                logo: _data.OrganizationLogo);
+                customLogo: _data.OrganizationLogo);
 
 
 
@@ -95,7 +95,7 @@ namespace PelroLix.Reports
 
                         });
                     },
-                    logo: _data.OrganizationLogo);
+                    customLogo: _data.OrganizationLogo);
             }
 
             // The events page appears only when there are events or excluded ranges on this day,
@@ -121,7 +121,7 @@ namespace PelroLix.Reports
                             col.Item().Component(new EventsBlock(_loc, _data.Events));
                         });
                     },
-                    logo: _data.OrganizationLogo);
+                    customLogo: _data.OrganizationLogo);
             }
         }
 

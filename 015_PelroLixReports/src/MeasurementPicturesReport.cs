@@ -91,7 +91,7 @@ namespace PelroLix.Reports
                         }
                     });
                 },
-                logo: _data.OrganizationLogo);
+                customLogo: _data.OrganizationLogo);
         }
 
         private void ComposeMetadata(IContainer container)

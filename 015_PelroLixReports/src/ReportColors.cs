@@ -1,4 +1,3 @@
-using PelroLix.Enums;
 using ScottPlot;
 namespace PelroLix.Reports;
 

@@ -64,9 +64,9 @@ public class ValueDeviationsBlock(
                 var alarmTime = byState[WarningStates.Warning].TotalTime;
                 col.Item().Text($"> {_valValues.ValueSpec.UpperWarning} {unit}: {_loc["total time"]} {alarmTime:hh\\:mm}").FontColor(ReportColors.StateWarning);
             }
-            if (byState.ContainsKey(WarningStates.Error))
+            if (byState.ContainsKey(WarningStates.Limit))
             {
-                var errors = byState[WarningStates.Error];
+                var errors = byState[WarningStates.Limit];
                 col.Item().Text($"> {_valValues.ValueSpec.UpperLimit} {unit}: {_loc["{0} violations", errors.Count]}, {_loc["max {0} {1}", errors.MaxValue, unit]}, {_loc["total time: "]} {errors.TotalTime:hh\\:mm}").FontColor(ReportColors.StateError);
             }
             else if( _valValues.ValueSpec.UpperLimit.HasValue )
@@ -89,7 +89,7 @@ public class ValueDeviationsBlock(
                 });
                 // One chart cell per limit violation; with two relative columns the charts fill
                 // the table two per row.
-                foreach (var frame in todaysLimitStates.Where(l => l.State == WarningStates.Error))
+                foreach (var frame in todaysLimitStates.Where(l => l.State == WarningStates.Limit))
                 {
                     table.Cell()
                         .Padding(5)
