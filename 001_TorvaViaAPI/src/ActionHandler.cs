@@ -16,7 +16,7 @@ public class ActionHandler
     {
         // The scope is disposed when Handle returns, so only the meter commands issued here are
         // marked as coming from the controller.
-        using var origin = EventOriginScope.Begin(new EventOrigin(EventOriginKind.Controller));
+        using var origin = EventOriginScope.Begin(new EventOrigin(EventOriginKind.Api, null, null));
 
         CommandResult result;
         // Matching ignores case and surrounding whitespace, so " Start " selects start. A null

@@ -47,7 +47,7 @@ internal class ExternalLevelerHandler
                 _leveler.LineCorrelationA, _leveler.LineCorrelationC, _leveler.LineCorrelationZ);
         }
         
-        if (_slm.State == RecordingState.NotRecording)
+        if (_slm.State == RecordingState.Stopped)
             return new LevelerResponse(LevelerStateResponse.MeasurementStopped, 0, null, null,
                 _leveler.CompensatedRelevantFenledexA, _leveler.CompensatedRelevantFenledexC, _leveler.CompensatedRelevantFenledexZ,
                 _leveler.LineCorrelationA, _leveler.LineCorrelationC, _leveler.LineCorrelationZ);
@@ -59,7 +59,7 @@ internal class ExternalLevelerHandler
                 _leveler.CompensatedRelevantFenledexA, _leveler.CompensatedRelevantFenledexC, _leveler.CompensatedRelevantFenledexZ,
                 _leveler.LineCorrelationA, _leveler.LineCorrelationC, _leveler.LineCorrelationZ);
 
-        if (_leveler.State is LevelerState.NotRunning or LevelerState.Paused)
+        if (_leveler.State is LevelerState.LevelerDisabled or LevelerState.DisabledMissingConfiguration)
         {
             return new LevelerResponse(LevelerStateResponse.Disabled, _leveler.GainReduction,
                 _leveler.HeadroomBeforeGainReduction, _leveler.DominantWeighting,

@@ -27,7 +27,7 @@ namespace TorvaVia.API
         {
             // Marks every event raised while handling this request as coming from a client; the
             // scope ends when the method returns.
-            using var origin = EventOriginScope.Begin(new EventOrigin(EventOriginKind.Client, null, null));
+            using var origin = EventOriginScope.Begin(new EventOrigin(EventOriginKind.Api, null, null));
 
             try
             {

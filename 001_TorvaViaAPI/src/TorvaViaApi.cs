@@ -102,7 +102,7 @@ namespace TorvaVia.API
             route.MapGet("/state",
                 (StateDataProvider provider) =>
                 {
-                    return _mode == ApiModes.Off ? Results.Forbid() : Results.Ok(provider.GetCurrentState());
+                    return _mode == ApiModes.Off ? Results.StatusCode((int)HttpStatusCode.Forbidden) : Results.Ok(provider.GetCurrentState());
                 }).Produces<ApiState>()
             .Produces((int)HttpStatusCode.Forbidden);
 
@@ -110,9 +110,9 @@ namespace TorvaVia.API
                 async (ActionHandler.ActionRequest request, ActionHandler handler) =>
                 {
                     if (_mode == ApiModes.Off ||
-                        _mode == ApiModes.ReadOnly)
+                        _mode == ApiModes.ExternalLevelerOnly)
                     {
-                        return Results.Forbid();
+                        return Results.StatusCode((int)HttpStatusCode.Forbidden);
                     }
                     var result = await handler.Handle(request);
                     if (result.Success)
@@ -133,7 +133,7 @@ namespace TorvaVia.API
                 {
                     if (_mode == ApiModes.Off)
                     {
-                        return Results.Forbid();
+                        return Results.StatusCode((int)HttpStatusCode.Forbidden);
                     }
                     return Results.Ok(await provider.GetMeasurements());
                 }).Produces<IEnumerable<ApiMeasurement>>()
@@ -142,7 +142,7 @@ namespace TorvaVia.API
             route.MapGet("/live",
                 (LiveDataProvider liveDataProvider) =>
                 {
-                    return _mode == ApiModes.Off ? Results.Forbid() : Results.Ok(liveDataProvider.GetLiveValue());
+                    return _mode == ApiModes.Off ? Results.StatusCode((int)HttpStatusCode.Forbidden) : Results.Ok(liveDataProvider.GetLiveValue());
                 })
             .Produces<ApiLiveValues>()
             .Produces((int)HttpStatusCode.Forbidden);
@@ -152,11 +152,11 @@ namespace TorvaVia.API
                 {
                     if (_mode == ApiModes.Off)
                     {
-                        return Results.Forbid();
+                        return Results.StatusCode((int)HttpStatusCode.Forbidden);
                     }
-                    if (_mode == ApiModes.ReadOnly)
+                    if (_mode == ApiModes.ExternalLevelerOnly)
                     {
-                        return Results.Forbid();
+                        return Results.StatusCode((int)HttpStatusCode.Forbidden);
                     }
                     return await handler.Handle(request);
                 })
@@ -169,7 +169,7 @@ namespace TorvaVia.API
             route.MapPost("/leveler",
                 (ExternalLevelerHandler.LevelerRequest request, ExternalLevelerHandler handler) =>
                 {
-                    return _mode == ApiModes.Off ? Results.Forbid() : Results.Ok(handler.Handle(request));
+                    return _mode == ApiModes.Off ? Results.StatusCode((int)HttpStatusCode.Forbidden) : Results.Ok(handler.Handle(request));
                 })
             .Produces<ExternalLevelerHandler.LevelerResponse>()
             .Produces((int)HttpStatusCode.Forbidden);

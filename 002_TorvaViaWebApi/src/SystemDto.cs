@@ -5,9 +5,9 @@ namespace TorvaVia.WebApi;
 /// </summary>
 public record SystemDto(
     string Version,
-    string Platform,
-    string Locale,
-    bool OperatorPinSet,
+    string Mode,
+    string AppLocale,
+    bool PinSet,
     bool PrivacyPolicyAccepted,
     CapabilitiesDto Capabilities,
     bool Beta);
@@ -16,17 +16,17 @@ public record SystemDto(
 /// Which features this device and client support.
 /// </summary>
 public record CapabilitiesDto(
-    bool Leveler,
-    bool LevelerDevice,
-    bool Cloud,
-    bool Update,
-    bool Import,
+    bool Measurement,
+    bool Reports,
     bool Calibration,
-    bool LiveScreens,
-    bool ValueProfiles,
-    bool ExternalApi,
-    bool AutonomousMode,
-    bool Spectrum);
+    bool SensorFitCheck,
+    bool Firmware,
+    bool PinningSettings,
+    bool Forwarding,
+    bool Backup,
+    bool Maintenance,
+    bool Update,
+    bool Tray);
 
 /// <summary>
 /// Sent to open an operator session; the PIN is carried as a string.

@@ -52,7 +52,7 @@ internal class UiApiSession(IUserPreferencesStore userPreferencesStore)
         var pin = await GetPin();
         // Verification is against the current PIN, so changing the PIN invalidates every token
         // issued under the old one.
-        return pin is null || OperatorPinToken.Verify(GetToken(context.Request), pin);
+        return pin is null || GetToken(context.Request) is { } token && OperatorPinToken.Validate(token, pin, ObraTo.WallClock.Now) is not null;
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ internal static class UiApiCalibrationEndpoints
                 return Problem(StatusCodes.Status404NotFound, "no-sensor", "No sensor connected.");
             // Calibration is refused while a recording is running or paused, since only the
             // not-started state passes.
-            if (slm.State != RecordingState.NotStarted)
+            if (slm.State != RecordingState.Stopped)
                 return Problem(StatusCodes.Status409Conflict, "measurement-running", "Stop the measurement first.");
 
             var certificates = await maintenance.GetMyLevelCalibrationCertificates();

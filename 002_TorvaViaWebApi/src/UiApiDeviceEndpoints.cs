@@ -44,7 +44,7 @@ internal static class UiApiDeviceEndpoints
 				return NoSensor();
 			}
 
-			if (slm.State != TorvaVia.Core.Meter.RecordingState.Idle)
+			if (slm.State != TorvaVia.Core.Meter.RecordingState.Stopped)
 			{
 				return Problem(409, "measurement-running", "Stop the measurement first.");
 			}
@@ -62,7 +62,7 @@ internal static class UiApiDeviceEndpoints
 		// Starting the update is refused once a measurement is running.
 		api.MapPost("/update", (UiUpdateRunner runner, ISoundLevelMeter slm) =>
 		{
-			if (slm.State != TorvaVia.Core.Meter.RecordingState.Idle)
+			if (slm.State != TorvaVia.Core.Meter.RecordingState.Stopped)
 			{
 				return Problem(409, "measurement-running", "Stop the measurement before updating.");
 			}
@@ -363,7 +363,7 @@ internal static class UiApiDeviceEndpoints
 
 		// The key is generated and shown as proposed : it is written onto the leveler when the
 		// network settings are saved, and not when it appears here.
-		api.MapPost("/leveler-device/api-key", () => Json(new ApiKeyDto(ApiKeyGenerator.Create(32))));
+		api.MapPost("/leveler-device/api-key", () => Json(new ApiKeyDto(ObraTo.RandomStringGenerator.GetRandomAlphanumericString(32))));
 	}
 
 	// The panel is told which settings the leveler does not have, instead of it failing the whole page.

@@ -10,8 +10,8 @@ internal static class UiApiDeviceMapping
     /// </summary>
     public static string ToApiString(this WPFilterModes mode) => mode switch
     {
-        WPFilterModes.v1Oem => "v1Oem",
-        WPFilterModes.v2W1 => "v2W1",
+        WPFilterModes.ON_V1_OEM => "v1Oem",
+        WPFilterModes.ON_V2_W1 => "v2W1",
         _ => "off"
     };
 
@@ -21,9 +21,9 @@ internal static class UiApiDeviceMapping
     /// </summary>
     public static WPFilterModes? ParseWeatherProtectionMode(string mode) => mode switch
     {
-        "off" => WPFilterModes.off,
-        "v1Oem" => WPFilterModes.v1Oem,
-        "v2W1" => WPFilterModes.v2W1,
+        "off" => WPFilterModes.OFF,
+        "v1Oem" => WPFilterModes.ON_V1_OEM,
+        "v2W1" => WPFilterModes.ON_V2_W1,
         _ => null
     };
 

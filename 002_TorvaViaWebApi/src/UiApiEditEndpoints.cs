@@ -231,7 +231,7 @@ internal static class UiApiEditEndpoints
 			try
 			{
 				(Guid id, string name, int fileVersion, bool exists) =
-					await store.Peek(body, checkFilenameForPdf: true);
+					await store.Peek(body, leaveOpen: true);
 				return Json(new ImportPeekDto(id, name, fileVersion, exists));
 			}
 			catch (Exception ex)
@@ -248,7 +248,7 @@ internal static class UiApiEditEndpoints
 			Guid id;
 			try
 			{
-				(Guid file, _, _, bool exists) = await store.Peek(body, checkFilenameForPdf: true);
+				(Guid file, _, _, bool exists) = await store.Peek(body, leaveOpen: true);
 				if (exists && overwrite is not true)
 					return Problem(StatusCodes.Status409Conflict, "measurement-exists", "The measurement exists already.");
 				id = file;

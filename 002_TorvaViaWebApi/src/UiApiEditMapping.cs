@@ -35,9 +35,9 @@ internal static class UiApiEditMapping
     /// "abcd". Other types keep only the type.
     /// </summary>
     public static LevelerConnectionSettings ToModel(this LevelerConnectionDto c)
-        => c.Type == LevelerConnectionType.Network
+        => c.Type == LevelerConnectionType.L1Network
             ? new LevelerConnectionSettings(c.Type, c.Host?.Trim() ?? "", c.ApiKey?.Trim() ?? "",
-                c.Security, c.Security == LevelerNetworkSecurity.Tls
+                c.Security, c.Security == LevelerNetworkSecurity.HttpsPinned
                     ? c.CertificateSha256?.Replace(":", "").Trim().ToLowerInvariant() : null)
             : new LevelerConnectionSettings(c.Type);
 
@@ -51,7 +51,7 @@ internal static class UiApiEditMapping
     {
         var serial = l.Serial;
         // The advertised hostname gets ".local" appended, so "fenledex01" becomes "fenledex01.local".
-        var hostname = l.Hostname + ".local";
+        var hostname = l.Host + ".local";
         var addresses = l.Addresses.Select(a => a.ToString()).ToList();
         // The browser receives the enum name as text, not its number.
         var tlsSupport = l.Tls.ToString();
@@ -59,22 +59,22 @@ internal static class UiApiEditMapping
         LevelerNetworkSecurity storedSecurity;
         switch (l.Tls)
         {
-            case TlsMode.Disabled:
-                storedSecurity = LevelerNetworkSecurity.Plain;
+            case TlsMode.Off:
+                storedSecurity = LevelerNetworkSecurity.PlainHttp;
                 break;
 
-            case TlsMode.Required:
-                storedSecurity = LevelerNetworkSecurity.TlsRequired;
+            case TlsMode.Custom:
+                storedSecurity = LevelerNetworkSecurity.HttpsSystemTrust;
                 break;
 
             // Every TLS mode other than Disabled and Required, including values added to TlsMode
             // later, maps to Tls.
             default:
-                storedSecurity = LevelerNetworkSecurity.Tls;
+                storedSecurity = LevelerNetworkSecurity.HttpsPinned;
                 break;
         }
 
-        string? certificateSha256 = l.CertificateSha256;
+        string? certificateSha256 = l.Fingerprint;
 
         return new(serial, hostname, addresses, tlsSupport, storedSecurity, certificateSha256);
     }

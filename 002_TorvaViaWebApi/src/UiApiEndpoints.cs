@@ -99,7 +99,7 @@ public static class UiApiEndpoints
                 Name: measurement.Name,
                 DayBoundary: measurement.DayBoundary.ToString("HH:mm"),
                 ValueProfile: measurement.ValueProfile is { } valueProfile ? valueProfile.ToDto() : null,
-                LastUsedLiveScreenId: liveScreenId));
+                LiveScreenId: liveScreenId));
         }).WithMetadata(new OpenForLiveScreenAttribute());
 
         api.MapGet("/measurements/current/today", async (ISoundLevelMeter slm, IMeasurementAnalysis analysis) =>

@@ -168,7 +168,7 @@ internal static class UiApiMeasurementEndpoints
             var data = new MeasurementDayReportData(measurement, day, null, bundle.ValueSeries,
                 bundle.SensorIntervals.Cast<ICoreInterval>().ToList(),
                 await events.GetEvents(id, day, measurement.DayBoundary));
-            var report = new MeasurementDayReport(loc, ReportLogos.BraberixAndTorvaVia, ReportFooters.WebsiteAndCopyright, data, false);
+            var report = new MeasurementDayReport(loc, ReportLogos.TorvaVia, ReportFooters.CompanyFooter, data, false);
             // The report is written fully into memory and rewound before the response streams it.
             var stream = new MemoryStream();
             report.WriteReportToStream(stream);
@@ -224,7 +224,7 @@ internal static class UiApiMeasurementEndpoints
 
     private static IResult? Running(ISoundLevelMeter slm) => slm.State switch
     {
-        RecordingState.Start => Problem(409, "not-stopped", "Stop the measurement first."),
+        RecordingState.Measuring => Problem(409, "not-stopped", "Stop the measurement first."),
         RecordingState.Interrupted => Problem(409, "interrupted", "The measurement is interrupted."),
         _ => null
     };

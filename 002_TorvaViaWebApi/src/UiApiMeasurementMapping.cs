@@ -16,8 +16,8 @@ internal static class UiApiMeasurementMapping
     new(
       Day: d.Day,
       MaxValues: [.. d.MaxValues.Select(v => new DayValueDto(v.ValueSpecWithLimit.ToDto(), v.Value, v.WarningState, v.AllExcluded))],
-      SignatureVerificationInfo: d.SignatureVerificationInfo?.AllSignaturesOk ?? true,
-      CertificateExpired: d.SignatureVerificationInfo?.SignedWithInvalidCertificate ?? false
+      AllSignaturesOk: d.SignatureVerificationInfo?.AllSignaturesOk ?? true,
+      SignedWithInvalidCertificate: d.SignatureVerificationInfo?.SignedWithInvalidCertificate ?? false
   );
 
   public static MeasurementDto ToDto(this MeasurementMeta m)
@@ -25,7 +25,7 @@ internal static class UiApiMeasurementMapping
     return new MeasurementDto(
     Id: m.Id,
     Name: m.Name,
-    DayBoundaryHhmm: m.DayBoundary.ToString("HH:mm"),
+    DayBoundary: m.DayBoundary.ToString("HH:mm"),
     IsCompleted: m.IsCompleted,
     CompletionDate: m.CompletionDate,
     EnableCloudUplink: m.EnableCloudUplink,
@@ -70,10 +70,10 @@ internal static class UiApiMeasurementMapping
       Day: day,
       Series: bundle.ToDaySeriesDto(day).Series,
       Blocks: ChartBlocks(bundle),
-      LevelingStatistics: bundle.LevelingStatistics?.Select(ToDto).ToList(),
+      LevelingStats: bundle.LevelingStatistics?.Select(ToDto).ToList(),
       Intervals: [.. bundle.SensorIntervals.Select(i => new IntervalSummaryDto(
           i.IntervalTo, i.SecondsIntegrated, i.State.FlagNames()))],
-      VerificationBlocks: bundle.IntervalVerificationResult
+      Verification: bundle.IntervalVerificationResult
         .Select(b => new VerificationBlockDto(b.BlockFrom, b.BlockTo, b.IntervalsInBlock, b.SignatureOk, b.SignedWithExpiredCerificate))
         .ToList(),
       Recordings: bundle.Recordings.Select(r => new RecordingDto(r.Id, r.From, r.To, r.SensorSerialNumber)).ToList());
@@ -125,12 +125,12 @@ internal static class UiApiMeasurementMapping
   /// </summary>
   private static ChartBlockType BlockTypeFor(StateFlags flags)
   {
-    if (flags.HasFlag(StateFlags.InvalidSoftwareVersion) ||
-        flags.HasFlag(StateFlags.Corrupted) ||
-        flags.HasFlag(StateFlags.SevereClipping))
+    if (flags.HasFlag(StateFlags.VoltageTooLow) ||
+        flags.HasFlag(StateFlags.TemperatureTooHigh) ||
+        flags.HasFlag(StateFlags.Clip))
       return ChartBlockType.Warning;
 
-    if (flags.HasFlag(StateFlags.InputStageTooLow))
+    if (flags.HasFlag(StateFlags.Low))
       return ChartBlockType.Low;
 
     return ChartBlockType.Ok;
@@ -143,11 +143,11 @@ internal static class UiApiMeasurementMapping
   {
     RecordingStartedEvent ev => new EventDto(e.Timestamp, e.EventType, Reason: ev.Reason.ToString()),
     RecordingStoppedEvent ev => new EventDto(e.Timestamp, e.EventType, Reason: ev.Reason.ToString()),
-    OffsetChangedEvent ev => new EventDto(e.Timestamp, e.EventType, NewOffset: ev.New.ToDto(), OldOffset: ev.Old.ToDto()),
+    OffsetChangedEvent ev => new EventDto(e.Timestamp, e.EventType, NewOffsets: ev.New.ToDto(), OldOffsets: ev.Old.ToDto()),
     ValueProfileChangedEvent ev => new EventDto(e.Timestamp, e.EventType, NewValueProfile: UiApiMapping.ToDto(ev.New), OldValueProfile: UiApiMapping.ToDto(ev.Old)),
     LevelerSettingsChangedEvent ev => new EventDto(e.Timestamp, e.EventType, NewLevelerSettings: ev.New?.ToDto(), OldLevelerSettings: ev.Old?.ToDto(),
       LineOffsetCapturedAtDbA: ev.LineOffsetCapturedAtDbA, LineOffsetCapturedAtDbC: ev.LineOffsetCapturedAtDbC, LineOffsetCapturedAtDbZ: ev.LineOffsetCapturedAtDbZ),
-    UserEvent ev => new EventDto(e.Timestamp, e.EventType, UserText: ev.Text),
+    UserEvent ev => new EventDto(e.Timestamp, e.EventType, Text: ev.Text),
     LevelerBypassChangedEvent ev => new EventDto(e.Timestamp, e.EventType, Bypass: ev.Bypass),
     ExcludedRangesChangedEvent ev => new EventDto(e.Timestamp, e.EventType,
       OldExcludedRanges: [.. ev.Old.Select(x => new ExcludedRangeDto(x.Id, x.From, x.To, x.Comment))],
@@ -178,7 +178,7 @@ internal static class UiApiMeasurementMapping
     Name: s.Name,
     SerialNumber: s.SerialNumber,
     FirmwareVersion: s.FirmwareVersion,
-    SupportsWeatherProtectionFilterMode: s.WeatherProtectionFilterMode != 0,
+    WeatherProtectionFilterEnabled: s.WeatherProtectionFilterMode != 0,
     CalibrationValid: s.CalibrationValid,
     SensorCertExpiry: s.SensorCertExpiry,
     HardwareRevision: s.HardwareRevision,

@@ -86,7 +86,7 @@ internal static partial class UiApiSettingsEndpoints
 
             // Any mode other than None needs an existing measurement that isn't completed. A
             // missing id and a completed measurement both give the same error.
-            if (mode != UserPreferences.AutonomousModes.None)
+            if (mode != UserPreferences.AutonomousModes.Off)
             {
                 var measurement = measurementId is { } id
                     ? await UiApiMeasurementEndpoints.GetMeasurementOrNull(store, id)
@@ -110,7 +110,7 @@ internal static partial class UiApiSettingsEndpoints
             var preferences = await prefs.GetUserPreferences();
             // Every precondition is checked before anything on the meter changes. A failure here
             // returns 409 and leaves the meter alone.
-            if (preferences.AutonomousMode == UserPreferences.AutonomousModes.None
+            if (preferences.AutonomousMode == UserPreferences.AutonomousModes.Off
                 || preferences.AutonomousModeMeasurementId is not { } id
                 || slm.State != RecordingState.Stopped
                 || slm.ActiveSensor is null)
@@ -124,7 +124,7 @@ internal static partial class UiApiSettingsEndpoints
                 await hub.WithoutPreview(async () =>
                 {
                     await slm.SetCurrentMeasurement(id);
-                    await slm.StartMeasurementAsync(RecordingStartedReason.UserInput);
+                    await slm.StartMeasurementAsync(RecordingStartedReason.UserInitiated);
                 });
             }
             catch (SensorReadException)

@@ -31,7 +31,7 @@ namespace TorvaVia.WebApi
         }
 
         // True unless the uplink reports that this instance is not registered.
-        public bool Registered => _uplink.Status.ConnectionState != MelriNex.SenseGateway.Uplink.ConnectionState.NotRegistered;
+        public bool Registered => _uplink.Status.ConnectionState != TorvaVia.Core.Uplink.ConnectionState.Disabled;
 
         // The cloud connection state, as resolved by the uplink, for the management UI.
         public CloudStateDto State() =>

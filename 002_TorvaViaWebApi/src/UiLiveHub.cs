@@ -419,7 +419,7 @@ internal sealed class UiLiveHub : IDisposable
             wanted = _clients.Any(c => c.IsSubscribed(UiApiTopics.Preview));
         // The preview runs only while the meter is idle with a sensor attached; OnMeterChanged
         // re-evaluates this on every start, stop, measurement or sensor change.
-        wanted &= _slm.State == RecordingState.Idle && _slm.ActiveSensor != null;
+        wanted &= _slm.State == RecordingState.Stopped && _slm.ActiveSensor != null;
         lock (_previewLock)
         {
             var running = _previewCts is { IsCancellationRequested: false };

@@ -58,8 +58,8 @@ internal class UiUpdateRunner(IUpdater updater, IUpdateWorker updateWorker, UiLi
                 {
                     lock (_lock)
                     {
-                        _step = report.step;
-                        _progress = report.percentage;
+                        _step = report.Step;
+                        _progress = report.Percent;
                     }
 
                     // Publishes outside the lock; State takes the lock itself.

@@ -56,7 +56,7 @@ public class WindowsUpdater(
 
       // Download update
       logger.LogInformation("Updating app to latest version..");
-      reportProgress((null, UpdateStep.FetchingDetails));
+      reportProgress((null, UpdateStep.Fetch));
 
       // Check for updates
       var updateInfo = await updateManager.CheckForUpdatesAsync();
@@ -69,11 +69,11 @@ public class WindowsUpdater(
       // The callback reports download percentage through the same progress action.
       await updateManager.DownloadUpdatesAsync(updateInfo, progress =>
       {
-        reportProgress((progress, UpdateStep.Downloading));
+        reportProgress((progress, UpdateStep.Download));
       });
 
       logger.LogInformation("Downloaded update with version {Version} - save telemetry, update and restart", updateInfo.TargetFullRelease.Version);
-      reportProgress((null, UpdateStep.Restart));
+      reportProgress((null, UpdateStep.Install));
       await telemetry.SaveState();
       // Telemetry is saved first because ApplyUpdatesAndRestart ends this process to apply the
       // update.

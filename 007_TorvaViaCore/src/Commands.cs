@@ -72,7 +72,7 @@ internal class MeterCommands : IMeterCommands
     public async Task<CommandResult> Stop()
     {
         // Any state other than idle, including interrupted, can be stopped.
-        if (_slm.State == RecordingState.Idle)
+        if (_slm.State == RecordingState.Stopped)
         {
             return CommandResult.Error("already-stopped", "Was already stopped.");
         }
@@ -86,7 +86,7 @@ internal class MeterCommands : IMeterCommands
     {
         // Switching is only allowed while idle, so neither a running nor an interrupted
         // measurement can be replaced.
-        if (_slm.State != RecordingState.Idle)
+        if (_slm.State != RecordingState.Stopped)
         {
             return CommandResult.Error("not-stopped", "Measurement has to be stopped before.");
         }

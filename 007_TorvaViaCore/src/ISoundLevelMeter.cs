@@ -33,7 +33,7 @@ public interface ISoundLevelMeter : IDisposable
     event EventHandler<MeasurementMeta?>? OnMeasurementChanged;
     event EventHandler<ExtendedSensorInformation?> ActiveSensorChanged;
 
-    event EventHandler<Interval> IntervalRecorded;
+    event EventHandler<Models.Interval> IntervalRecorded;
     event EventHandler<Recording> RecordingUpdated;
     event EventHandler<LiveValue> LiveValueReady;
     /// <summary>

@@ -29,7 +29,7 @@ class MeasurementCommands(IMeasurementStore measurementStore,
   public async Task Create(MeasurementMeta measurement)
   {
     await measurementStore.CreateMeasurement(measurement);
-    await eventStore.AddEvent(measurement.Id, new Event(WallClock.Now, -1, EventType.A_measurement_has_been_created));
+    await eventStore.AddEvent(measurement.Id, new Event(WallClock.Now, -1, EventType.MeasurementCreated));
   }
 
   public async Task Update(Guid id, MeasurementUpdate update)
@@ -245,7 +245,7 @@ class MeasurementCommands(IMeasurementStore measurementStore,
     // Autonomous mode bound to this measurement is switched off so it never resumes recording into
     // a completed or deleted measurement.
     await SwitchOffAutonomousModeFor(id);
-    await eventStore.AddEvent(id, new Event(WallClock.Now, -1, EventType.A_measurement_has_been_marked_as_complete));
+    await eventStore.AddEvent(id, new Event(WallClock.Now, -1, EventType.MeasurementClosed));
     await SyncIfUplinked(measurement);
   }
 
@@ -256,7 +256,7 @@ class MeasurementCommands(IMeasurementStore measurementStore,
     await measurementStore.UpdateMeasurement(measurement);
     await eventStore.AddEvent(id, new Event(WallClock.Now,
                                             -1,
-                                            EventType.A_completed_measurement_has_been_reopened));
+                                            EventType.MeasurementReopened));
     await SyncIfUplinked(measurement);
   }
 
@@ -291,7 +291,7 @@ class MeasurementCommands(IMeasurementStore measurementStore,
     // Importing over the current measurement is refused while the recorder is running; a stopped
     // current measurement may be replaced.
     if (isCurrent
-        && soundLevelMeter.State != RecorderState.Stopped)
+        && soundLevelMeter.State != Meter.RecordingState.Stopped)
     {
       throw new InvalidOperationException("Unable to replace the running measurement.");
     }

@@ -5,7 +5,6 @@ using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Telemetry;
 using TorvaVia.Core.Update;
 using Velopack;
-using UpdateInfo = TorvaVia.Core.Update.UpdateInfo;
 namespace TorvaVia.App.MacOS;
 
 /// <summary>
@@ -75,7 +74,7 @@ public class MacOsUpdater : IUpdater
         }
     }
 
-    public async Task UpdateToLatest(Action<(int? progress, UpdateStep step)> reportProgress)
+    public async Task UpdateToLatest(Action<(int? Percent, UpdateStep Step)> reportProgress)
     {
         try
         {
@@ -84,7 +83,7 @@ public class MacOsUpdater : IUpdater
                 throw new NotSupportedException("Only available for installed app");
 
             _logger.LogInformation("Updating app to latest version..");
-            reportProgress((null, UpdateStep.CheckingForUpdate));
+            reportProgress((null, UpdateStep.Fetch));
 
             var updateInfo = await updateManager.CheckForUpdatesAsync();
             if (updateInfo == null)
@@ -95,9 +94,9 @@ public class MacOsUpdater : IUpdater
 
             // Progress arrives as a percentage from Velopack; checking and installing report null
             // because they have no measurable progress.
-            await updateManager.DownloadUpdatesAsync(updateInfo, progress => { reportProgress((progress, UpdateStep.DownloadingUpdate)); });
+            await updateManager.DownloadUpdatesAsync(updateInfo, progress => { reportProgress((progress, UpdateStep.Download)); });
             _logger.LogInformation("Downloaded update with version {Version} - save telemetry, update and restart", updateInfo.TargetFullRelease.Version);
-            reportProgress((null, UpdateStep.Installing));
+            reportProgress((null, UpdateStep.Install));
             // Telemetry is saved before applying because the restart ends this process.
             await _telemetry.SaveState();
 

@@ -1,6 +1,9 @@
 using ObraTo;
 using PelroLix;
 
+// Test classes share one data folder and one stand-in sensor and leveler: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TorvaVia.Tests;
 
 public class CoreRulesTests

@@ -16,6 +16,13 @@ public class LevelerApiException : Exception
     /// A 429 response is reported as a lockout.
     /// </summary>
     public bool IsLockedOut => StatusCode == HttpStatusCode.TooManyRequests;
+
+    public LevelerApiException(HttpStatusCode statusCode, string? errorCode = null)
+        : base($"Leveler API returned {(int)statusCode} {statusCode}" + (errorCode == null ? "" : $": {errorCode}"))
+    {
+        StatusCode = statusCode;
+        ErrorCode = errorCode;
+    }
 }
 
 /// <summary>

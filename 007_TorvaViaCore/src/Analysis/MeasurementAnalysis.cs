@@ -22,7 +22,7 @@ internal partial class MeasurementAnalysis(IMeasurementStore store, IMeasurement
     /// </summary>
     public async Task<List<MeasurementsListItem>> GetMeasurementsWithOverviews()
     {
-        using var _ = _log.Profile(LogLevel.Trace, "GetMeasurementsWithOverviews");
+        using var _ = Tracing.Profile(_log, LogLevel.Trace, "GetMeasurementsWithOverviews");
         var result = new List<MeasurementsListItem>();
 
         foreach (var meta in await _measurementStore.GetMeasurementsList())
@@ -53,7 +53,7 @@ internal partial class MeasurementAnalysis(IMeasurementStore store, IMeasurement
 
     public async Task RecalculateDayOverview(Guid measurementId, DateOnly day)
     {
-        using var _ = _log.Profile(LogLevel.Trace, "RecalculateDayOverview");
+        using var _ = Tracing.Profile(_log, LogLevel.Trace, "RecalculateDayOverview");
         var measurement = await _measurementStore.GetMeasurement(measurementId);
         if (measurement is null)
         {
@@ -73,7 +73,7 @@ internal partial class MeasurementAnalysis(IMeasurementStore store, IMeasurement
     /// </summary>
     public async Task RecalculateDayOverviews(Guid measurementId)
     {
-        using var _ = _log.Profile(LogLevel.Trace, "RecalculateDayOverviews");
+        using var _ = Tracing.Profile(_log, LogLevel.Trace, "RecalculateDayOverviews");
         var measurement = await _measurementStore.GetMeasurement(measurementId);
         if (measurement is null)
         {

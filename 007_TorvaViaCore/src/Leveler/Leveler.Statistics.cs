@@ -22,12 +22,12 @@ internal partial class Leveler
         {
             // general statistics
             LevelingCycles = _statisticsCycles,
-            Mode = _settings?.Mode ?? LevelerModes.Disabled,
+            Mode = _settings?.Mode ?? LevelerModes.Off,
             StatisticsTo = e.IntervalTo,
             
             // line level
             LineLevelLeq = _statisticsCycles > 0 && _lineLevelZLeqLinearSum.HasValue
-                ? (decimal?)Math.Round(10 * Math.Log10(_lineLevelZLeqLinearSum.Value / _statisticsCycles), 2)
+                ? (decimal)Math.Round(10 * Math.Log10(_lineLevelZLeqLinearSum.Value / _statisticsCycles), 2)
                 : -999.90M,
             LineLevelMin = _lineLevelZMin.HasValue ? Math.Round(_lineLevelZMin.Value, 2) : -999.90M,
             LineLevelMax = _lineLevelZMax.HasValue ? Math.Round(_lineLevelZMax.Value, 2) : -999.90M,

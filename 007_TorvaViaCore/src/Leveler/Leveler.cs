@@ -108,7 +108,7 @@ internal partial class Leveler : ILeveler, IDisposable
         
         // While the meter is in its default state, line levels are still published but no circuit
         // runs and no statistics are counted.
-        if (_slm.State == default(MeasurementState))
+        if (_slm.State == default(Meter.RecordingState))
         {
             // emit event
             Updated?.Invoke(this, EventArgs.Empty);
@@ -298,15 +298,15 @@ internal partial class Leveler : ILeveler, IDisposable
         
         // Disabled mode returns before the circuits are touched, so circuits from earlier settings
         // stay in place but Level returns early.
-        if (_settings.Mode == LevelerModes.Disabled)
+        if (_settings.Mode == LevelerModes.Off)
         {
             State = LevelerState.LevelerDisabled;
             return;
         }
         
-        var userOverride = _settings.Mode == LevelerModes.UserOverride;
+        var userOverride = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation;
         // UserOverride also implies advising on exceedance.
-        var adviseOnExceedance = _settings.Mode == LevelerModes.UserOverride ||_settings.Mode == LevelerModes.AdviseOnExceedance;
+        var adviseOnExceedance = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation ||_settings.Mode == LevelerModes.WithPanic;
         
             // In UserOverride mode a weighting needs both a limit and a line offset; otherwise a
             // limit alone is enough.

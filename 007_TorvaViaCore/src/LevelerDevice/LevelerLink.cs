@@ -240,7 +240,7 @@ namespace TorvaVia.Core.LevelerDevice
                         // refused only when something was actually commanded.
                         var refused = !command.IsEmpty && !result.Accepted;
                         SetStatus(new LevelerLinkStatus(settings.Type,
-                            refused ? LevelerLinkState.Controlled : LevelerLinkState.Connected,
+                            refused ? LevelerLinkState.ControlledElsewhere : LevelerLinkState.Active,
                             refused ? DescribeController(result.Controller, result.Holder) : channel.Description,
                             result.Controller, result.Holder, DateTimeOffset.Now));
                         if (failures > 0)
@@ -328,25 +328,25 @@ namespace TorvaVia.Core.LevelerDevice
                 controlling = false;
                 // Sent once on the transition to stopped: zero gain and the stopped relay state,
                 // followed by an explicit release.
-                return (new LevelerCommand(MicGain: 0f, RelayState: StateMeasurementStopped), true);
+                return (new LevelerCommand(GainReduction: 0f, TorvaViaState: StateMeasurementStopped), true);
             }
 
             // Any state other than Stopped (running or interrupted) takes control again.
             controlling = true;
             if (_slm.State == RecordingState.Interrupted)
-                return (new LevelerCommand(RelayState: StateMeasurementInterrupted), false);
+                return (new LevelerCommand(TorvaViaState: StateMeasurementInterrupted), false);
 
             if (_leveler.Bypass)
-                return (new LevelerCommand(Sound: true, RelayState: StateBypass), false);
+                return (new LevelerCommand(Bypass: true, TorvaViaState: StateBypass), false);
 
             // A missing gain reduction counts as 0 dB, which maps to StateNoReduction unless the
             // leveler is disabled.
             var gr = _leveler.GainReduction ?? 0m;
-            var disabled = _leveler.State is LevelerState.LevelerDisabled or LevelerState.DisabledMissingConfiguration;
+            var disabled = _leveler.State is Leveler.LevelerState.LevelerDisabled or Leveler.LevelerState.DisabledMissingConfiguration;
             // Priority order: disabled, then no reduction, then panic, then reduction. Panic is
             // reported only while some reduction is active.
             var relay = disabled ? StateDisabled : gr == 0m ? StateNoReduction : _leveler.Panic ? StatePanic : StateReduction;
-            return (new LevelerCommand(MicGain: (float)gr, Sound: false, RelayState: relay), false);
+            return (new LevelerCommand(GainReduction: (float)-gr, Bypass: false, TorvaViaState: relay), false);
         }
 
         private static LineLevel ToLineLevel(LevelReading r) => new((decimal)r.LineA, (decimal)r.LineC, (decimal)r.LineZ);
@@ -354,8 +354,8 @@ namespace TorvaVia.Core.LevelerDevice
         private static string DescribeController(LevelerControlSource controller, string? holder)
             => controller switch
             {
-                LevelerControlSource.This => "Controlled over USB",
-                LevelerControlSource.Remote => $"Controlled by {holder}",
+                LevelerControlSource.Usb => "Controlled over USB",
+                LevelerControlSource.Network => $"Controlled by {holder}",
                 _ => "Refused"
             };
 
@@ -427,7 +427,7 @@ namespace TorvaVia.Core.LevelerDevice
             // the same key goes into the returned settings.
             if (apiKey.Length == 0)
             {
-                apiKey = ApiKeyGenerator.Create(32);
+                apiKey = ObraTo.RandomStringGenerator.GetRandomAlphanumericString(32);
                 await connection.SetApiKey(apiKey);
                 _log.LogInformation("Set a new API key on the L1 for network leveling");
             }
@@ -438,7 +438,7 @@ namespace TorvaVia.Core.LevelerDevice
                 LevelerConnectionType.L1Network,
                 hostname.Effective + ".local",
                 apiKey,
-                tls.Active == TlsMode.Off ? LevelerNetworkSecurity.PlainText : LevelerNetworkSecurity.Pinned,
+                tls.Active == TlsMode.Off ? LevelerNetworkSecurity.PlainHttp : LevelerNetworkSecurity.HttpsPinned,
                 tls.Active == TlsMode.Off ? null : tls.CertificateSha256);
         }
 

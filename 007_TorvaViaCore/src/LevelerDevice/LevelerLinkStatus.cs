@@ -16,8 +16,7 @@ public record LevelerLinkStatus(
     /// <summary>Vrai pour les états qui relèvent le bandeau en alerte et l'indicateur CLI.</summary>
     public bool IsProblem => State is LevelerLinkState.NoDevice
         or LevelerLinkState.Unreachable
-        or LevelerLinkState.AuthFailed
-        or LevelerLinkState.EncryptionMismatch
-        or LevelerLinkState.ProtocolError
+        or LevelerLinkState.Unauthorized
+        or LevelerLinkState.CertificateMismatch
         or LevelerLinkState.Error;
 }

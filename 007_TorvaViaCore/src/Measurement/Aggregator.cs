@@ -152,7 +152,7 @@ namespace TorvaVia.Core.Measurement
             var currentToLocalTime = lastTick.TickTo;
             var runningTimeOffset = currentToLocalTime.Subtract(recordingFrom);
 
-            return new LiveValue(currentToSensorUtcTime, runningTimeOffset, lastTick.Leq1sA, lastTick.Leq1sC, lastTick.Leq1sZ, lastTick.MaxFA, lastTick.MaxFC, lastTick.MaxFZ, lastTick.State.HasFlag(StateFlags.Clipping), lastTick.State.HasFlag(StateFlags.Low), integrationValues, lastTick.Leq1sSpectrum, lastTick.MaxFSpectrum);
+            return new LiveValue(currentToSensorUtcTime, runningTimeOffset, lastTick.Leq1sA, lastTick.Leq1sC, lastTick.Leq1sZ, lastTick.MaxFA, lastTick.MaxFC, lastTick.MaxFZ, lastTick.State.HasFlag(StateFlags.Clip), lastTick.State.HasFlag(StateFlags.Low), integrationValues, lastTick.Leq1sSpectrum, lastTick.MaxFSpectrum);
         }
 
         private static LiveValueIntegration Integration(int seconds, double aggregatedSeconds, double sumA, double sumC, double sumZ, decimal maxFA, decimal maxFC, decimal maxFZ)

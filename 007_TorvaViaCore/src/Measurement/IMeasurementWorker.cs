@@ -10,7 +10,7 @@ namespace TorvaVia.Core.Measurement;
 /// before recording starts.
 /// </summary>
 internal interface IMeasurementWorker : IHostedService {
-    event EventHandler<Interval> IntervalRecorded;
+    event EventHandler<Models.Interval> IntervalRecorded;
     event EventHandler<Recording> RecordingUpdated;
     event EventHandler<SingleIntervalVerificationResult> IntervalSignatureCheckFailed;
     event EventHandler<LiveValue> LiveValueReady;

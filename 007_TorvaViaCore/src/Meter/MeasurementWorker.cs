@@ -130,7 +130,7 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
             var next = data.MoveNextAsync();
 
             // 4. Set measure values and sync clock
-            await connection.SetEnabledMeasureValues(EnabledMeasureValues.TicksOnly);
+            await connection.SetEnabledMeasureValues(EnabledMeasureValues.TI);
             await connection.SyncClock();
             _log.LogTrace("Set measure values and synced clock");
 
@@ -251,7 +251,7 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
             {
                 try
                 {
-                    await connection.SetEnabledMeasureValues(EnabledMeasureValues.None);
+                    await connection.SetEnabledMeasureValues(EnabledMeasureValues.NONE);
                     _log.LogDebug("Sensor connection still open: set enabled measure values back to none");
                 }
                 catch (InvalidOperationException)

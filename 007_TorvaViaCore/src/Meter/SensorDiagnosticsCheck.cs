@@ -2,14 +2,6 @@ using DrabeLix.SensorInterface;
 
 namespace TorvaVia.Core.Meter;
 
-enum SensorDiagnosticsFinding
-{
-    TicksLostInSensor,
-    BytesNotTransmitted,
-    AudioErrors,
-    TicksLostInTransfer
-}
-
 /// <summary>
 /// Compares each diagnostics report with the previous one and counts ticks received in between; the
 /// first report only sets the baseline.

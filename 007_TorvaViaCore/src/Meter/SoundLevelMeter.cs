@@ -9,6 +9,7 @@ using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
 using DrabeLix.LevelerInterface;
 using DrabeLix.SensorInterface;
+using ObraTo;
 
 namespace TorvaVia.Core.Meter;
 
@@ -48,8 +49,8 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
     public event EventHandler<MeasurementMeta?>? OnMeasurementChanged;
     public event EventHandler<ExtendedSensorInformation?>? ActiveSensorChanged;
     public event EventHandler<LiveValue>? LiveValueReady;
-    public event EventHandler<Interval>? IntervalRecorded;
-    public event EventHandler<Recording>? RecordingUpdated;
+    public event EventHandler<Models.Interval>? IntervalRecorded;
+    public event EventHandler<Models.Recording>? RecordingUpdated;
     public event EventHandler<SingleIntervalVerificationResult>? IntervalSignatureCheckFailed;
 
     public SoundLevelMeter(
@@ -101,11 +102,11 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
                     _log.LogWarning("Unable to start into autonomous mode: sensor disconnected");
                     // Marks the measurement as interrupted rather than stopped, so the connect
                     // handler resumes it once a sensor appears.
-                    await this.StopAsync(RecordingStoppedReason.SensorLost, RecordingState.Interrupted);
+                    await this.StopAsync(RecordingStoppedReason.SensorDisconnected, RecordingState.Interrupted);
                     return;
                 }
 
-                await this.StartAsync(RecordingStartedReason.Autonomous);
+                await this.StartAsync(RecordingStartedReason.AutonomousModeStarted);
             }
             catch (MeasurementCompletedException e)
             {
@@ -123,7 +124,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         }
     }
 
-    public Task StartMeasurementAsync() => StartAsync(RecordingStartedReason.User);
+    public Task StartMeasurementAsync() => StartAsync(RecordingStartedReason.UserInitiated);
     public Task StartMeasurementAsync(RecordingStartedReason reason) => StartAsync(reason);
 
     private async Task StartAsync(RecordingStartedReason recordingStartedReason)
@@ -173,7 +174,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
 
     public async Task StopMeasurementAsync()
     {
-        await StopAsync(RecordingStoppedReason.User);
+        await StopAsync(RecordingStoppedReason.UserInitiated);
     }
 
     private async Task StopAsync(
@@ -218,7 +219,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         try
         {
             using var sensor = _discovery.Connect(_activeDiscoveredSensor);
-            await sensor.SetEnabledMeasureValues(EnabledMeasureValues.Levels1Min | EnabledMeasureValues.LevelsSecond);
+            await sensor.SetEnabledMeasureValues(EnabledMeasureValues.TI);
             await foreach (var measureData in sensor.GetMeasureData(cancellationToken))
             {
                 if (measureData is Tick tick)
@@ -265,7 +266,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         if (writeEvent)
         {
             await _eventStore.AddEvent(loadedMeasurement.Id,
-                new Event(WallClock.Now, -1, EventType.MeasurementSelected));
+                new Event(WallClock.Now, -1, EventType.MeasurementActivated));
         }
 
         _log.LogInformation(
@@ -302,7 +303,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
             }
             else
             {
-                await sensor.SetWeatherProtectionCompensationFilterState(mode != WPFilterModes.Disabled);
+                await sensor.SetWeatherProtectionCompensationFilterState(mode != WPFilterModes.OFF);
             }
         });
 
@@ -359,7 +360,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
                 if (State == RecordingState.Measuring)
                 {
                     _log.LogWarning("Active Sensor disconnected while measurement running! Stopping measurement.");
-                    await StopAsync(RecordingStoppedReason.SensorLost, RecordingState.Interrupted);
+                    await StopAsync(RecordingStoppedReason.SensorDisconnected, RecordingState.Interrupted);
                 }
                 else
                 {
@@ -404,7 +405,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
                 {
                     try
                     {
-                        await StartAsync(RecordingStartedReason.Resumed);
+                        await StartAsync(RecordingStartedReason.SensorReconnected);
                     }
                     catch (SensorReadException)
                     {
@@ -531,28 +532,28 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         // On firmware without filter modes, an enabled filter is reported as Idaho.
         var wpMode = wpModesSupported
             ? await sensor.GetWeatherProtectionCompensationFilterMode()
-            : (await sensor.GetWeatherProtectionCompensationFilterState() ? WPFilterModes.Idaho : WPFilterModes.Disabled);
+            : (await sensor.GetWeatherProtectionCompensationFilterState() ? WPFilterModes.ON_V1_OEM : WPFilterModes.OFF);
 
         var qcCertName = qcCert?.GetNameInfo(X509NameType.SimpleName, false);
         var caliCertName = caliCert?.GetNameInfo(X509NameType.SimpleName, false);
 
         return new ExtendedSensorInformation(
             Name: discoveredSensor!.Name,
-            Id: sysInfo.SerialNumber,
-            HardwareVersion: sysInfo.HardwareRevision,
+            SerialNumber: sysInfo.SerialNumber,
+            HardwareRevision: sysInfo.HardwareRevision,
             FirmwareVersion: sysInfo.FirmwareVersion,
             McuUid: sysInfo.McuUid,
-            QCDate: sysInfo.QCDate,
-            QCCertName: qcCertName,
-            CalibratorType: calibration?.CapsuleType,
-            CalibratorId: calibration?.CapsuleSerialNumber,
-            CalibratorGain: calibration?.Gain,
+            QcDate: sysInfo.QCDate,
+            QcBy: qcCertName,
+            CapsuleType: calibration?.CapsuleType,
+            CapsuleSerialNumber: calibration?.CapsuleSerialNumber,
+            CalibratedGain: calibration?.Gain,
             CalibratedFor: calibration?.CalibratedFor,
             CalibrationDate: calibration?.CalibrationDate,
-            CalibratorCertName: caliCertName,
+            CalibratedBy: caliCertName,
             SensorCertExpiry: sensorCert == null ? null : DateOnly.FromDateTime(sensorCert!.NotAfter),
-            SupportsWpModes: wpModesSupported,
-            CurrentWpFilterMode: wpMode
+            SupportsWeatherProtectionFilterModes: wpModesSupported,
+            WeatherProtectionFilterMode: wpMode
         );
     }
 
@@ -569,7 +570,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
             }
 
             _log.LogWarning("Data delay detected, measurement interrupted until the sensor delivers again");
-            await StopAsync(RecordingStoppedReason.DataDelay, RecordingState.Interrupted);
+            await StopAsync(RecordingStoppedReason.SensorDisconnected, RecordingState.Interrupted);
             await StartResume();
         }
         catch (Exception e)
@@ -609,7 +610,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
                 if (dataReturned && !cancellationToken.IsCancellationRequested)
                 {
                     _log.LogInformation("Sensor delivers again, resuming measurement");
-                    await this.StartAsync(RecordingStartedReason.Resumed);
+                    await this.StartAsync(RecordingStartedReason.SensorReconnected);
                     return;
                 }
             }
@@ -658,7 +659,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
             // Only a running measurement gets a stop event with UnexpectedShutdown; otherwise just
             // the resume loop is ended.
             if (State == RecordingState.Measuring)
-                await StopAsync(RecordingStoppedReason.UnexpectedShutdown);
+                await StopAsync(RecordingStoppedReason.SoftwareShutDown);
             else
                 await CancelResume();
         }
@@ -674,7 +675,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         {
             // The synchronous path cannot await, so the stop runs in the background and failures
             // are only logged.
-            StopAsync(RecordingStoppedReason.UnexpectedShutdown).ContinueWith(t =>
+            StopAsync(RecordingStoppedReason.SoftwareShutDown).ContinueWith(t =>
             {
                 if (t.Exception != null)
                     _log.LogError(t.Exception, "Unable to stop recording!");

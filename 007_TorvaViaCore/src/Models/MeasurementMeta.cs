@@ -18,6 +18,8 @@ public class MeasurementMeta : ICoreMeasurement
 
 	public DateTimeOffset? CompletionDate { get; set; }
 
+	public bool IsCompleted => CompletionDate != null;
+
 	public Guid SelectedValueProfileTemplate { get; set; }
 
 	public ValueProfile? ValueProfile { get; set; }
@@ -35,7 +37,7 @@ public class MeasurementMeta : ICoreMeasurement
 	/// </summary>
 	public Offsets Offsets { get; set; } = new(0, 0, 0);
 
-	public LevelerSettings? LevelerSettings { get; set; } = new();
+	public LevelerSettings? LevelerSettings { get; set; } = new(null, null, null, null, null, null, LevelerModes.Off);
 	public LevelerConnectionSettings? LevelerConnection { get; set; } = LevelerConnectionSettings.Default;
 
 	public List<ExcludedRange> ExcludedRanges { get; set; } = [];

@@ -12,9 +12,9 @@ public static class GatewayModelConverterExtensions
 	public static UploadedInterval ToSenseGatewayModel(this DrabeLix.SensorInterface.Interval interval)
 	{
 		return new UploadedInterval(
-			Timestamp: interval.IntervalTo.RemoveNanoseconds(),
-			IntervalDurationSeconds: interval.SecondsIntegrated,
-			State: interval.State,
+			IntervalTo: interval.IntervalTo.RemoveNanoseconds(),
+			SecondsIntegrated: interval.SecondsIntegrated,
+			State: (StateFlags)interval.State,
 			LeqA: interval.LeqA,
 			LeqC: interval.LeqC,
 			LeqZ: interval.LeqZ,
@@ -25,7 +25,7 @@ public static class GatewayModelConverterExtensions
 			MaxFSpectrum: interval.MaxFSpectrum,
 			SignatureBlockNumber: interval.SignatureBlockNumber,
 			IntervalsInSignature: interval.IntervalsInSignature,
-			Signature: Convert.ToBase64String(interval.Signature)
+			SignatureBase64: Convert.ToBase64String(interval.Signature)
 		);
 	}
 
@@ -35,7 +35,7 @@ public static class GatewayModelConverterExtensions
 			Timestamp: e.Timestamp,
 			MeasurementEventId: e.MeasurementEventId,
 			EventType: (int)e.EventType,
-			Context: e
+			EventData: e
 		);
 	}
 }

@@ -13,6 +13,7 @@ using ObraTo;
 namespace TorvaVia.Core.Uplink;
 
 using Models = MelriNex.SenseGateway.Models;
+using RecordingState = TorvaVia.Core.Meter.RecordingState;
 
 /// <summary>
 /// Bridges remote commands from the cloud gateway to the local meter and measurement store. Each

@@ -163,7 +163,7 @@ internal class Uplink : IUplink
             StreamedLiveValueLevelerState? levelerState = null;
             // Leveler values are copied into the payload here, so the worker never touches the
             // leveler itself. A disabled leveler sends null.
-            if (_leveler.State != LevelerState.LevelerDisabled)
+            if (_leveler.State != Leveler.LevelerState.LevelerDisabled)
             {
                 levelerState = new StreamedLiveValueLevelerState
                 (
@@ -227,12 +227,12 @@ internal class Uplink : IUplink
             StreamedLiveState state = new
             (
                 _slm.ActiveSensor?.SerialNumber,
-                _slm.State,
+                (RecordingState)_slm.State,
                 _slm.CurrentMeasurement?.Id,
                 _slm.CurrentMeasurement?.Name,
                 _slm.CurrentMeasurement?.EnableCloudUplink,
                 _remoteControlEnabled,
-                uplinkProtocolVersion: LegacyDefs.UplinkProtocolVersion
+                RemoteControlProtocol: MelriNex.SenseGateway.Models.RemoteControl.Protocol
             );
             await _worker.StreamLiveState(state);
         }
@@ -246,7 +246,7 @@ internal class Uplink : IUplink
     /// Each recorded interval re-ensures the current measurement is queued. This relies on the
     /// worker ignoring ids already in the queue. Measurements without cloud uplink are skipped.
     /// </summary>
-    private async void ActivateUploadForMeasurement(object? sender, Interval e)
+    private async void ActivateUploadForMeasurement(object? sender, Models.Interval e)
     {
         if (_slm.CurrentMeasurement == null)
         {
@@ -261,7 +261,7 @@ internal class Uplink : IUplink
         await _worker.EnsureMeasurementInUploadQueue(_slm.CurrentMeasurement.Id);
     }
 
-    private async Task SyncRecording(Recording recording)
+    private async Task SyncRecording(Models.Recording recording)
     {
         try
         {

@@ -5,10 +5,10 @@ using MelriNex.SenseGateway.Client;
 using MelriNex.SenseGateway.Models;
 using PelroLix;
 using TorvaVia.Core.Models;
-using ObraTo;
 using ValueWithLimit = MelriNex.SenseGateway.Models.ValueWithLimit;
 using ValueProfile = MelriNex.SenseGateway.Models.ValueProfile;
 using Recording = TorvaVia.Core.Models.Recording;
+using Offsets = MelriNex.SenseGateway.Models.Offsets;
 namespace TorvaVia.Core.Uplink;
 
 internal class UplinkWorker : BackgroundService
@@ -663,7 +663,7 @@ internal class UplinkWorker : BackgroundService
         uploadProgress.MeasurementMetaSyncPending = false;
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
 
-        _status.UpdateStatusEntryMeta(uploadProgress.MeasurementId, metaSyncPending: false);
+        _status.UpdateStatusEntryMeta(uploadProgress.MeasurementId, measurementMetaSyncPending: false);
     }
 
     private async Task SyncRecordingMeta(UploadProgress uploadProgress, MeasurementMeta measurement, Guid recordingId)
@@ -682,7 +682,7 @@ internal class UplinkWorker : BackgroundService
         uploadProgress.RecordingsSyncPending.Remove(recordingId);
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
 
-        _status.UpdateStatusEntryMeta(uploadProgress.MeasurementId, recordingsSyncCount: uploadProgress.RecordingsSyncPending.Count);
+        _status.UpdateStatusEntryMeta(uploadProgress.MeasurementId, recordingMetaSyncsPending: uploadProgress.RecordingsSyncPending.Count);
     }
 
     private async Task CheckStreamLiveState()
@@ -746,7 +746,7 @@ internal class UplinkWorker : BackgroundService
         }
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
 
-        _status.UpdateStatusEntryMeta(measurementId, metaSyncPending: true);
+        _status.UpdateStatusEntryMeta(measurementId, measurementMetaSyncPending: true);
     }
 
     public async Task EnqueueRecordingForSync(Guid measurementId, Guid recordingId)
@@ -772,7 +772,7 @@ internal class UplinkWorker : BackgroundService
         }
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
 
-        _status.UpdateStatusEntryMeta(measurementId, recordingsSyncCount: uploadProgress.RecordingsSyncPending.Count);
+        _status.UpdateStatusEntryMeta(measurementId, recordingMetaSyncsPending: uploadProgress.RecordingsSyncPending.Count);
     }
 
     private static string GetCurrentIanaTimezone()
@@ -804,7 +804,7 @@ internal class UplinkWorker : BackgroundService
             Id: measurement.Id,
             Name: measurement.Name ?? string.Empty,
             DayBoundary: measurement.DayBoundary,
-            TimeZoneId: GetCurrentIanaTimezone(),
+            IanaTimezone: GetCurrentIanaTimezone(),
             Recordings: recordings.Select(r => new MelriNex.SenseGateway.Models.Recording(
                     r.Id,
                     r.From.RemoveNanoseconds(),

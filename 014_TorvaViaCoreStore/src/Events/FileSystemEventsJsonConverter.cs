@@ -23,17 +23,17 @@ internal class FileSystemEventsJsonConverter : JsonConverter
         // here, or reading it throws NotImplementedException.
         return eventType switch
         {
-            EventType.MeasurementSessionCreated => jsonObject.ToObject<FileSystemEvent>(),
-            EventType.RecordingSessionCreated => jsonObject.ToObject<FileSystemEvent>(),
-            EventType.RecordingSessionStarted => jsonObject.ToObject<FileSystemRecordingStartedEvent>(),
-            EventType.RecordingSessionStopped => jsonObject.ToObject<FileSystemRecordingStoppedEvent>(),
-            EventType.LineOffsetAdjusted => jsonObject.ToObject<FileSystemOffsetChangedEvent>(),
+            EventType.MeasurementCreated => jsonObject.ToObject<FileSystemEvent>(),
+            EventType.MeasurementActivated => jsonObject.ToObject<FileSystemEvent>(),
+            EventType.RecordingStarted => jsonObject.ToObject<FileSystemRecordingStartedEvent>(),
+            EventType.RecordingStopped => jsonObject.ToObject<FileSystemRecordingStoppedEvent>(),
+            EventType.OffsetsChanged => jsonObject.ToObject<FileSystemOffsetChangedEvent>(),
             EventType.ValueProfileChanged => jsonObject.ToObject<FileSystemValueProfileChangedEvent>(),
             EventType.UserEvent => jsonObject.ToObject<FileSystemUserEvent>(),
             EventType.LevelerSettingsChanged => jsonObject.ToObject<FileSystemLevelerSettingsChangedEvent>(),
             EventType.LevelerBypassChanged => jsonObject.ToObject<FileSystemLevelerBypassChangedEvent>(),
-            EventType.MeasurementSessionResumed => jsonObject.ToObject<FileSystemEvent>(),
-            EventType.MeasurementSessionClosed => jsonObject.ToObject<FileSystemEvent>(),
+            EventType.MeasurementReopened => jsonObject.ToObject<FileSystemEvent>(),
+            EventType.MeasurementClosed => jsonObject.ToObject<FileSystemEvent>(),
             EventType.ExcludedRangesChanged => jsonObject.ToObject<FileSystemExcludedRangesChangedEvent>(),
             _ => throw new NotImplementedException($"Unknown event type {eventType}")
         };

@@ -44,7 +44,7 @@ internal record class FileSystemOffsetChangedEvent(
     DateTimeOffset Timestamp,
     FileSystemOffsets Old,
     FileSystemOffsets New
-): FileSystemEvent(Timestamp, EventType.OffsetChanged)
+): FileSystemEvent(Timestamp, EventType.OffsetsChanged)
 {
     /// <summary>
     /// Each side converts separately, so Old and New keep their order in the domain event.
@@ -75,7 +75,7 @@ internal record class FileSystemValueProfileChangedEvent(
 internal record class FileSystemUserEvent(
     DateTimeOffset Timestamp,
     string Text
-): FileSystemEvent(Timestamp, EventType.User)
+): FileSystemEvent(Timestamp, EventType.UserEvent)
 {
     public UserEvent ToDomain(int measurementEventId) =>
         new(Timestamp, measurementEventId, Text);

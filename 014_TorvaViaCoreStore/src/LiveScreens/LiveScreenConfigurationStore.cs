@@ -45,7 +45,7 @@ internal class LiveScreenConfigurationStore : JsonFileStore<LiveScreenConfigurat
     {
         // Deleting an id that is not stored throws rather than silently succeeding, so callers
         // learn that the configuration was already gone.
-        await Delete(id, throwOnNotFound: true);
+        await Delete(id, throwIfNotFound: true);
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ internal record FileSystemValueWithLimitAndResult(
             ValueSpecWithLimit: ValueSpecWithLimit.ToDomain(),
             Value: Value,
             WarningState: WarningState,
-            IsClipped: false
+            AllExcluded: false
         );
 } 
 
@@ -52,6 +52,6 @@ internal record FileSystemValueWithLimitAndResultV1(
             ValueSpecWithLimit: ValueSpecWithLimit.ToDomain(),
             Value: MaxValue,
             WarningState: WarningState,
-            IsClipped: false
+            AllExcluded: false
         );
 } 

@@ -177,7 +177,7 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
     {
         _log.LogDebug("Begin GetMeasurementData {MeasurementId} - date: {date}", id, date);
         
-        using var _ = _log.Profile(LogLevel.Trace, nameof(GetMeasurementData));
+        using var _ = Tracing.Profile(_log, LogLevel.Trace, nameof(GetMeasurementData));
 
         var measurementDataFilePath = FileSystemPaths.GetMeasurementDataDirectoryPath(id);
         var fileName = BuildMeasurementDataFileName(date);
@@ -202,7 +202,7 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
     {
         _log.LogDebug("Begin GetLevelingStatistics {MeasurementId} - date: {date}", id, date);
         
-        using var _ = _log.Profile(LogLevel.Trace, nameof(GetLevelingStatistics));
+        using var _ = Tracing.Profile(_log, LogLevel.Trace, nameof(GetLevelingStatistics));
 
         var levelingStatisticsDataDirectoryPath = FileSystemPaths.GetLevelingStatisticsDataDirectoryPath(id);
         var fileName = BuildLevelingStatisticsDataFileName(date);

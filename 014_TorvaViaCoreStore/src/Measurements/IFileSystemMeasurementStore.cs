@@ -37,7 +37,7 @@ public interface IFileSystemMeasurementStore
     /// <summary>
     /// leaveOpen controls whether the caller's stream stays usable after peeking.
     /// </summary>
-    Task<(Guid, string, int, bool)> Peek(Stream measurement, bool leaveOpen);
+    Task<(Guid MeasurmentId, string? MeasurementName, int DayCount, bool IdInUse)> Peek(Stream measurement, bool leaveOpen);
     Task ImportMeasurement(Guid measurementId, Stream measurement);
-    Task<(Guid, string)> ImportMeasurement(string filePath);
+    Task<(Guid MeasurementId, string? Name)> ImportMeasurement(string filePath);
 }

@@ -119,20 +119,20 @@ namespace TorvaVia.Core.Store.Measurements
             // empty array.
             var hasSignaturePart = cells.Length > 73;
             return new(
-                startedIntervalTo: DateTimeOffset.ParseExact(cells[0], "O", CultureInfo.InvariantCulture),
-                secondsIntegrated: ParseInt(cells[1]),
-                state: (StateFlags)ParseInt(cells[2]),
-                leqA: ParseDecimal(cells[3]),
-                leqC: ParseDecimal(cells[4]),
-                leqZ: ParseDecimal(cells[5]),
-                maxFA: ParseDecimal(cells[6]),
-                maxFC: ParseDecimal(cells[7]),
-                maxFZ: ParseDecimal(cells[8]),
-                leqSpectrum: cells[9..40].Select(ParseDecimal).ToArray(),
-                maxFSpectrum: cells[40..71].Select(ParseDecimal).ToArray(),
-                signatureBlockNumber: ParseInt(cells[71]),
-                intervalsInSignature: ParseInt(cells[72]),
-                signature: hasSignaturePart ? Convert.FromBase64String(cells[73]) : [])
+                IntervalTo: DateTimeOffset.ParseExact(cells[0], "O", CultureInfo.InvariantCulture),
+                SecondsIntegrated: ParseInt(cells[1]),
+                State: (StateFlags)ParseInt(cells[2]),
+                LeqA: ParseDecimal(cells[3]),
+                LeqC: ParseDecimal(cells[4]),
+                LeqZ: ParseDecimal(cells[5]),
+                MaxFA: ParseDecimal(cells[6]),
+                MaxFC: ParseDecimal(cells[7]),
+                MaxFZ: ParseDecimal(cells[8]),
+                LeqSpectrum: cells[9..40].Select(ParseDecimal).ToArray(),
+                MaxFSpectrum: cells[40..71].Select(ParseDecimal).ToArray(),
+                SignatureBlockNumber: ParseInt(cells[71]),
+                IntervalsInSignature: ParseInt(cells[72]),
+                Signature: hasSignaturePart ? Convert.FromBase64String(cells[73]) : [])
             { };
         }
 

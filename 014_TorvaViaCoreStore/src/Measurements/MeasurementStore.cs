@@ -9,6 +9,7 @@ using TorvaVia.Core.Models;
 using TorvaVia.UI.Utils;
 using DrabeLix.SensorInterface;
 using ObraTo;
+using Interval = TorvaVia.Core.Models.Interval;
 
 namespace TorvaVia.Core.Store.Measurements;
 
@@ -195,7 +196,7 @@ public class MeasurementStore : IMeasurementStore
 
         // Certificates are loaded lazily through the callback, so a recording does not keep their
         // contents in memory.
-        var recording = new Recording(recordingId, recordingStart.RemoveNanoseconds(), null,
+        var recording = new Recording(recordingId, PelroLix.DateTimeOffsetExtensions.RemoveNanoseconds(recordingStart), null,
             sensorMetadata.LevelCalibration, sensorMetadata.SensorInfo, meta.Offsets,
             file => _fileSystemStore.GetRecordingCertificate(measurementId, recordingId, file));
 
@@ -214,12 +215,12 @@ public class MeasurementStore : IMeasurementStore
         return await _fileSystemStore.ExportMeasurement(measurementId);
     }
 
-    public Task<(Guid MeasurementId, string Name, int Version, bool IsValid)> Peek(Stream measurement)
+    public Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement)
     {
         return Peek(measurement, false);
     }
 
-    public async Task<(Guid MeasurementId, string Name, int Version, bool IsValid)> Peek(Stream measurement, bool leaveOpen)
+    public async Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement, bool leaveOpen)
     {
         return await _fileSystemStore.Peek(measurement, leaveOpen);
     }
@@ -233,7 +234,7 @@ public class MeasurementStore : IMeasurementStore
         await ReloadIntoCache(measurementId);
     }
 
-    public async Task<(Guid MeasurementId, string Name)> ImportMeasurement(string filePath)
+    public async Task<(Guid id, string name)> ImportMeasurement(string filePath)
     {
         var info = await _fileSystemStore.ImportMeasurement(filePath);
         await ReloadIntoCache(info.MeasurementId);

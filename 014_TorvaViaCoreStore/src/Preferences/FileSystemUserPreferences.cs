@@ -30,6 +30,7 @@ internal record FileSystemUserPreferences : FileSystemItem {
     public Guid? SenseGatewayInstanceId { get; set; }
     public Guid? SenseGatewayOrganizationId { get; set; }
     public string SenseGatewayKey { get; set; }
+    public bool SenseGatewayDev { get; set; }
     public string UpdateChannel { get; set; }
     public string OperatorPin { get; set; }
     public bool RemoteControlEnabled { get; set; }
@@ -88,6 +89,7 @@ internal record FileSystemUserPreferences : FileSystemItem {
             UpdateChannel
         ) {
             OperatorPin = OperatorPin,
+            SenseGatewayDev = SenseGatewayDev,
             RemoteControlEnabled = RemoteControlEnabled,
             LevelerBypass = LevelerBypass,
         };
@@ -112,6 +114,7 @@ internal record FileSystemUserPreferences : FileSystemItem {
             domainPrefs.UpdateChannel
         ) {
             OperatorPin = domainPrefs.OperatorPin,
+            SenseGatewayDev = domainPrefs.SenseGatewayDev,
             RemoteControlEnabled = domainPrefs.RemoteControlEnabled,
             LevelerBypass = domainPrefs.LevelerBypass,
         };

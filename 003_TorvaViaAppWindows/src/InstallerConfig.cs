@@ -1,0 +1,15 @@
+namespace TorvaVia.App.Windows;
+
+/// <summary>
+/// Download locations used by the installer paths of the app: the WebView2 runtime bootstrapper
+/// and the Velopack feed root (channels "win" and "win-&lt;suffix&gt;", see WindowsUpdater).
+/// </summary>
+internal static class InstallerConfig
+{
+  /// <summary>
+  /// Fixed name in the temp folder; it is deleted after the installer ran.
+  /// </summary>
+  public static string WebView2InstallerFile => Path.Combine(Path.GetTempPath(), "WebView2RuntimeSetup.exe");
+  public const string WebView2InstallerUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
+  public const string AppInstallerUrl = "https://updates.example/dl/app/win";
+}
