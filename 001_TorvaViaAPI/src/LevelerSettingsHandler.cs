@@ -74,6 +74,11 @@ namespace TorvaVia.API
                 return Results.Ok(new LevelerSettingsResponse(newLevelerSettings));
 
             }
+            // The store throws for an unknown id instead of returning null.
+            catch (InvalidOperationException)
+            {
+                return Results.NotFound();
+            }
             finally
             {
 

@@ -80,7 +80,7 @@ public class ReportTests
         Assert.Contains("Band change", text);
     }
 
-    private static string PdfText(string path)
+    internal static string PdfText(string path)
     {
         using var process = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
         var text = process.StandardOutput.ReadToEnd();

@@ -534,6 +534,10 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
                     lastDailyMeasurementDatasets.Remove(lastDailyMeasurementDataset.Key);
                 }
             }
+
+            // The file's own day is pending too (empty unless data lands on it), so a day whose
+            // intervals all moved to a neighbouring day is deleted instead of keeping its old content.
+            if (index < filesByDate.Count) lastDailyMeasurementDatasets.TryAdd(filesByDate[index], []);
             
             foreach (var currentDailyMeasurementDataset in currentDailyMeasurementDataSets)
             {

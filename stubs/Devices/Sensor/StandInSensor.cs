@@ -92,10 +92,11 @@ public sealed class StandInSensor
         reader.Start();
         try
         {
-            while (!ct.IsCancellationRequested)
+            for (long last = 0; !ct.IsCancellationRequested;)
             {
                 await Task.Delay(1000 - DateTime.UtcNow.Millisecond, ct);
-                Second(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                // A timer that fires a little early would otherwise give the same second twice.
+                if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() is var now && now != last) Second(last = now);
             }
         }
         catch (OperationCanceledException) { }
