@@ -50,8 +50,10 @@ public static class LeqCalcExtensions
 
             // Drops samples from the window's start until it spans at most dtSeconds plus 500 ms
             // of slack, each sample counted from its start (timestamp minus duration). With
-            // dtSeconds 60, a sample starting 60.6 s before the current one is dropped.
-            while (e1.Current.DtMillis - (e2.Current.DtMillis - e2.Current.DurationMillis)
+            // dtSeconds 60, a sample starting 60.6 s before the current one is dropped. The current
+            // sample itself stays, even when it alone is longer than the window.
+            while (!ReferenceEquals(e2.Current, e1.Current)
+                   && e1.Current.DtMillis - (e2.Current.DtMillis - e2.Current.DurationMillis)
                    > dtSeconds * 1000 + 500)
             {
                 durSum -= e2.Current.DurationMillis;

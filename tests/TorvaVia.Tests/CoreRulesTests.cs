@@ -20,6 +20,12 @@ public class CoreRulesTests
 
         Assert.Equal(60, result[0].LeqDt, 3);
         Assert.Equal(67.4, result[1].LeqDt, 1);
+
+        // A sample longer than the window is kept alone instead of running past the end.
+        var longSample = data.Append(new Sample(t0.AddSeconds(200), 50));
+        var durations = new Dictionary<double, int> { [60] = 1, [70] = 1, [50] = 120 };
+        var last = longSample.LeqSeries(s => s.To, s => TimeSpan.FromSeconds(durations[s.Level]), s => s.Level, 60).Last();
+        Assert.Equal(50, last.LeqDt, 3);
     }
 
     [Fact]
