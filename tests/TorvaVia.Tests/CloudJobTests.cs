@@ -292,9 +292,10 @@ public class CloudJobTests : IAsyncLifetime
         _sp.GetRequiredService<ITelemetry>().RegisterStartup();
         _sp.GetRequiredService<ILogger<CloudJobTests>>().LogWarning("Telemetry test entry");
         foreach (var service in _sp.GetServices<IHostedService>()) await service.StartAsync(CancellationToken.None);
-        var instanceId = (await _sp.GetRequiredService<IUserPreferencesStore>().GetUserPreferences()).SenseGatewayInstanceId;
 
         await Until(async () => (await _cloudHttp.GetFromJsonAsync<JsonElement>("admin/telemetry")).GetArrayLength() > 0);
+        // The telemetry service creates the instance id on its first upload.
+        var instanceId = (await _sp.GetRequiredService<IUserPreferencesStore>().GetUserPreferences()).SenseGatewayInstanceId;
         var telemetry = (await _cloudHttp.GetFromJsonAsync<JsonElement>("admin/telemetry")).EnumerateArray().Single();
         Assert.Equal(instanceId, telemetry.GetProperty("instanceId").GetGuid());
         var entries = telemetry.GetProperty("entries").EnumerateArray().Select(e => e.GetRawText()).ToList();
