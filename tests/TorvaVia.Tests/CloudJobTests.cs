@@ -39,24 +39,6 @@ public class CloudJobTests : IAsyncLifetime
     private ServiceProvider _sp = null!;
     private readonly FailingGateway _gateway = DispatchProxy.Create<ISenseGatewayClient, FailingGateway>() as FailingGateway ?? throw new();
 
-    private sealed class NoFileExporter : IFileExporter
-    {
-        public Task Export(Stream stream, string fileName) => Task.CompletedTask;
-    }
-
-    /// <summary>No leveler: the process's one USB watcher belongs to the leveler tests' discovery.</summary>
-    private sealed class NoLevelers : ILevelerDiscovery
-    {
-        public event EventHandler<DiscoveredLeveler>? LevelerConnected { add { } remove { } }
-        public event EventHandler<DiscoveredLeveler>? LevelerDisconnected { add { } remove { } }
-        public IEnumerable<DiscoveredLeveler> DiscoveredLevelers => [];
-        public Task InitializeUSBSupport() => Task.CompletedTask;
-        public ILevelerConnection Connect(DiscoveredLeveler leveler) => throw new InvalidOperationException();
-        public ILevelerConnection ConnectUsingSerialNumber(string serialNumber) => throw new InvalidOperationException();
-        public ILevelerConnection ConnectUsingPort(string serialPort) => throw new InvalidOperationException();
-        public void Dispose() { }
-    }
-
     /// <summary>The program's gateway client, answering a chosen HTTP status to data uploads when asked to.</summary>
     public class FailingGateway : DispatchProxy
     {
@@ -86,10 +68,10 @@ public class CloudJobTests : IAsyncLifetime
         var services = new ServiceCollection().AddLogging(l => l.AddTelemetryLogger())
             .AddSenseGatewayClient(o => o.BaseUri = _cloudHttp.BaseAddress)
             .AddDrabeLixLevelerInterface()
-            .AddTorvaViaCore<DummyUpdater, NoFileExporter>()
+            .AddTorvaViaCore<DummyUpdater, TestWebHost.NoFileExporter>()
             .AddTorvaViaFileSystemStore()
             .AddSingleton(discovery)
-            .AddSingleton<ILevelerDiscovery>(new NoLevelers());
+            .AddSingleton<ILevelerDiscovery>(new TestWebHost.NoLevelers());
         services.AddSingleton<ISenseGatewayClient>(sp =>
         {
             _gateway.Inner = ActivatorUtilities.CreateInstance<SenseGatewayClient>(sp);
@@ -138,7 +120,7 @@ public class CloudJobTests : IAsyncLifetime
         return id;
     }
 
-    private static async Task Until(Func<Task<bool>> condition, int seconds = 40)
+    internal static async Task Until(Func<Task<bool>> condition, int seconds = 40)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!await condition())
@@ -289,6 +271,9 @@ public class CloudJobTests : IAsyncLifetime
     [Fact]
     public async Task Telemetry_uploads_the_startup_and_log_entries()
     {
+        // Entries left by earlier tests in the shared data folder would fill the first upload.
+        var buffer = _sp.GetRequiredService<TelemetryBuffer>();
+        while (buffer.TryDequeue(out _)) { }
         _sp.GetRequiredService<ITelemetry>().RegisterStartup();
         _sp.GetRequiredService<ILogger<CloudJobTests>>().LogWarning("Telemetry test entry");
         foreach (var service in _sp.GetServices<IHostedService>()) await service.StartAsync(CancellationToken.None);
@@ -328,6 +313,8 @@ public class CloudRegistrationTests
         (await cloudHttp.GetAsync(registration.GetProperty("confirmationLink").GetString())).EnsureSuccessStatusCode();
         Assert.True((await (await ui.PostAsync($"{Ui}/cloud/registration/check", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("confirmed").GetBoolean());
 
+        // The stored key starts the uplink, which then reports the instance as registered.
+        await CloudJobTests.Until(async () => (await ui.GetFromJsonAsync<JsonElement>($"{Ui}/cloud")).GetProperty("registered").GetBoolean());
         var instanceId = (await app.Services.GetRequiredService<IUserPreferencesStore>().GetUserPreferences()).SenseGatewayInstanceId;
         Assert.Equal(instanceId, (await ui.GetFromJsonAsync<JsonElement>($"{Ui}/cloud/instance")).GetProperty("id").GetGuid());
         Assert.Equal(HttpStatusCode.NoContent, (await ui.PutAsJsonAsync($"{Ui}/cloud/remote-control", new { enabled = true })).StatusCode);

@@ -20,16 +20,11 @@ namespace TorvaVia.Tests;
 [Collection("StandInSensor")]
 public class CoreTests
 {
-    private sealed class NoFileExporter : IFileExporter
-    {
-        public Task Export(Stream stream, string fileName) => Task.CompletedTask;
-    }
-
     private static async Task<IServiceProvider> Core(ISensorDiscovery? discovery = null)
     {
         var services = new ServiceCollection().AddLogging().AddTorvaViaFileSystemStore().AddDrabeLixLevelerInterface()
             .AddSenseGatewayClient(o => o.BaseUri = new Uri("http://127.0.0.1:9/"));
-        services.AddTorvaViaCore<DummyUpdater, NoFileExporter>();
+        services.AddTorvaViaCore<DummyUpdater, TestWebHost.NoFileExporter>();
         if (discovery != null) services.AddSingleton(discovery);
         var sp = services.BuildServiceProvider();
         await sp.GetRequiredService<IStoreInitializer>().Initialize();

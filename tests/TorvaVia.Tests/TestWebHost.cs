@@ -53,7 +53,7 @@ public static class TestWebHost
         return client;
     }
 
-    private class NoFileExporter : IFileExporter
+    internal class NoFileExporter : IFileExporter
     {
         public Task Export(Stream stream, string fileName) => Task.CompletedTask;
     }
@@ -70,7 +70,7 @@ public static class TestWebHost
         public void Dispose() { }
     }
 
-    private sealed class NoLevelers : ILevelerDiscovery
+    internal sealed class NoLevelers : ILevelerDiscovery
     {
         public event EventHandler<DiscoveredLeveler>? LevelerConnected { add { } remove { } }
         public event EventHandler<DiscoveredLeveler>? LevelerDisconnected { add { } remove { } }
