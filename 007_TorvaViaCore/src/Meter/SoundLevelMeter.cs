@@ -529,7 +529,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         var sensorCert = await sensor.GetSensorCertificate();
 
         var wpModesSupported = CompatibilityInfo.SupportsWeatherProtectionCompensationFilterModes(sysInfo);
-        // On firmware without filter modes, an enabled filter is reported as Idaho.
+        // On firmware without filter modes, an enabled filter is reported as ON_V1_OEM.
         var wpMode = wpModesSupported
             ? await sensor.GetWeatherProtectionCompensationFilterMode()
             : (await sensor.GetWeatherProtectionCompensationFilterState() ? WPFilterModes.ON_V1_OEM : WPFilterModes.OFF);
