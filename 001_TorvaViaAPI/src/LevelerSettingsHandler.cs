@@ -32,7 +32,16 @@ namespace TorvaVia.API
             try
             {
 
-                var m = await _measurementStore.GetMeasurement(request.MeasurementId);
+                TorvaVia.Core.Models.MeasurementMeta? m;
+                try
+                {
+                    m = await _measurementStore.GetMeasurement(request.MeasurementId);
+                }
+                // The store throws for an unknown id instead of returning null.
+                catch (InvalidOperationException)
+                {
+                    m = null;
+                }
 
                 if (m == default) 
                 {
@@ -73,11 +82,6 @@ namespace TorvaVia.API
 
                 return Results.Ok(new LevelerSettingsResponse(newLevelerSettings));
 
-            }
-            // The store throws for an unknown id instead of returning null.
-            catch (InvalidOperationException)
-            {
-                return Results.NotFound();
             }
             finally
             {
