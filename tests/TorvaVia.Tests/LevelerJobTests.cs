@@ -9,6 +9,8 @@ using PelroLix;
 using StandIn.Leveler;
 using TorvaVia.Core.Leveler;
 
+using static TorvaVia.Tests.TestWebHost;
+
 namespace TorvaVia.Tests;
 
 /// <summary>Leveler jobs drive both shared stand-ins (sensor and leveler): run alone, after the parallel collections.</summary>
@@ -59,14 +61,6 @@ public class LevelerJobTests
     }
 
     private static async Task<JsonElement> Get(HttpClient ui, string path) => await ui.GetFromJsonAsync<JsonElement>(Ui + path);
-
-    private static async Task<JsonElement> Send(HttpClient ui, HttpMethod method, string path, object? body, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var response = await ui.SendAsync(new HttpRequestMessage(method, Ui + path) { Content = body == null ? null : JsonContent.Create(body) });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
-    }
 
     /// <summary>A measurement leveled over <paramref name="connection"/>, limit 52 dB(A): the stand-in sensor plays 62 dB(A).</summary>
     private static async Task<string> Measurement(HttpClient ui, object connection)
@@ -136,11 +130,11 @@ public class LevelerJobTests
         var (app, ui, device) = await Start();
         await using var host = app;
         // The network settings read off the L1 over USB: its host name, key and certificate pin.
-        var fromUsb = await Send(ui, HttpMethod.Post, "/leveler-link/settings-from-usb", null);
+        var fromUsb = await Send(ui, HttpMethod.Post, "/leveler-link/settings-from-usb", null, HttpStatusCode.OK);
         Assert.Equal(("l1Network", device.EffectiveHostname + ".local", StandInLeveler.ApiKey, "httpsPinned", device.CertificateSha256),
             (fromUsb.GetProperty("type").GetString(), fromUsb.GetProperty("host").GetString(), fromUsb.GetProperty("apiKey").GetString(),
                 fromUsb.GetProperty("security").GetString(), fromUsb.GetProperty("certificateSha256").GetString()));
-        Assert.Equal(device.CertificateSha256, (await Send(ui, HttpMethod.Post, "/leveler-device/certificate", new { host = NetworkHost }))
+        Assert.Equal(device.CertificateSha256, (await Send(ui, HttpMethod.Post, "/leveler-device/certificate", new { host = NetworkHost }, HttpStatusCode.OK))
             .GetProperty("certificateSha256").GetString());
         using (HttpApi.Announce(device, 443, 80))
         {
@@ -150,7 +144,7 @@ public class LevelerJobTests
         }
 
         var network = new { type = "l1Network", host = NetworkHost, apiKey = StandInLeveler.ApiKey, security = "httpsPinned", certificateSha256 = device.CertificateSha256 };
-        Assert.Equal(StandInLeveler.Serial, (await Send(ui, HttpMethod.Post, "/leveler-link/test", network)).GetProperty("serial").GetString());
+        Assert.Equal(StandInLeveler.Serial, (await Send(ui, HttpMethod.Post, "/leveler-link/test", network, HttpStatusCode.OK)).GetProperty("serial").GetString());
         var changed = await Send(ui, HttpMethod.Post, "/leveler-link/test", network with { certificateSha256 = new string('0', 64) }, HttpStatusCode.Conflict);
         Assert.Equal(device.CertificateSha256, changed.GetProperty("detail").GetString());
 
@@ -167,16 +161,16 @@ public class LevelerJobTests
         try
         {
             var ethernet = new { dhcp = false, ip = "10.0.0.5", netmask = "255.255.255.0", gateway = "10.0.0.1", dns = "" };
-            Assert.True((await Send(ui, HttpMethod.Put, "/leveler-device/ethernet", ethernet)).GetProperty("persisted").GetBoolean());
+            Assert.True((await Send(ui, HttpMethod.Put, "/leveler-device/ethernet", ethernet, HttpStatusCode.OK)).GetProperty("persisted").GetBoolean());
             var refused = await Send(ui, HttpMethod.Put, "/leveler-device/ethernet", ethernet with { ip = "10.0.0.256" }, HttpStatusCode.BadRequest);
             Assert.True(refused.GetProperty("errors").TryGetProperty("ip", out _));
             var wifi = new { enabled = true, ssid = "Stage", password = "short", dhcp = true, ip = "", netmask = "", gateway = "", dns = "" };
             await Send(ui, HttpMethod.Put, "/leveler-device/wifi", wifi, HttpStatusCode.BadRequest);
-            await Send(ui, HttpMethod.Put, "/leveler-device/wifi", wifi with { password = "long enough" });
-            var key = (await Send(ui, HttpMethod.Post, "/leveler-device/api-key", null)).GetProperty("apiKey").GetString();
+            await Send(ui, HttpMethod.Put, "/leveler-device/wifi", wifi with { password = "long enough" }, HttpStatusCode.OK);
+            var key = (await Send(ui, HttpMethod.Post, "/leveler-device/api-key", null, HttpStatusCode.OK)).GetProperty("apiKey").GetString();
             Assert.Equal(32, key!.Length);
             var api = new { hostname = " Stage-L1 ", apiKey = key, adminPassword = "", tls = "selfSigned" };
-            await Send(ui, HttpMethod.Put, "/leveler-device/network-api", api);
+            await Send(ui, HttpMethod.Put, "/leveler-device/network-api", api, HttpStatusCode.OK);
             await Send(ui, HttpMethod.Put, "/leveler-device/network-api", api with { hostname = "stage_l1" }, HttpStatusCode.BadRequest);
 
             Assert.Equal((new EthernetConfig(false, "10.0.0.5", "255.255.255.0", "10.0.0.1", ""), "Stage", "stage-l1", key),

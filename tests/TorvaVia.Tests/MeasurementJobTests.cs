@@ -9,6 +9,8 @@ using TorvaVia.Core;
 using TorvaVia.Core.Measurement;
 using Interval = TorvaVia.Core.Models.Interval;
 
+using static TorvaVia.Tests.TestWebHost;
+
 namespace TorvaVia.Tests;
 
 /// <summary>The measurement jobs through the UI API of the host as the desktop host builds it.</summary>
@@ -18,15 +20,6 @@ public class MeasurementJobTests
     private const string Ui = "/api/ui/v1";
     private static readonly HttpMethod Post = HttpMethod.Post, Put = HttpMethod.Put, Delete = HttpMethod.Delete;
     private static readonly object Leq1Limit75 = new { values = new[] { new { valueSpec = "Leq_A_1", upperLimit = 75, upperWarning = 70 } } };
-
-    private static async Task<JsonElement> Send(HttpClient ui, HttpMethod method, string path, object? body = null,
-        HttpStatusCode expected = HttpStatusCode.NoContent)
-    {
-        var response = await ui.SendAsync(new HttpRequestMessage(method, Ui + path) { Content = body == null ? null : JsonContent.Create(body) });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
-    }
 
     private static Task<JsonElement> Get(HttpClient ui, string path) => Send(ui, HttpMethod.Get, path, null, HttpStatusCode.OK);
 

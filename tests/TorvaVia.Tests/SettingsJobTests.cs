@@ -9,6 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using TorvaVia.Core.Preferences;
 
+using static TorvaVia.Tests.TestWebHost;
+
 namespace TorvaVia.Tests;
 
 /// <summary>
@@ -25,14 +27,6 @@ public class SettingsJobTests
     {
         var (sensors, _, _) = await SharedStandInSensor.Get();
         return await TestWebHost.StartAsync(services: s => s.AddSingleton(sensors));
-    }
-
-    private static async Task<JsonElement> Send(HttpClient ui, HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.NoContent)
-    {
-        var response = await ui.SendAsync(new HttpRequestMessage(method, Ui + path) { Content = body == null ? null : JsonContent.Create(body) });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
     }
 
     private static async Task<string> CreateMeasurement(HttpClient ui) =>

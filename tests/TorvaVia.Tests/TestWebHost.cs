@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using DrabeLix.LevelerInterface;
 using DrabeLix.SensorInterface;
 using Microsoft.AspNetCore.Builder;
@@ -51,6 +54,15 @@ public static class TestWebHost
         var client = app.GetTestClient();
         client.DefaultRequestHeaders.Add("Origin", Origin);
         return client;
+    }
+
+    /// <summary>Sends a request to the UI API, asserts its status and returns the JSON body (default when empty).</summary>
+    public static async Task<JsonElement> Send(HttpClient ui, HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.NoContent)
+    {
+        var response = await ui.SendAsync(new HttpRequestMessage(method, "/api/ui/v1" + path) { Content = body == null ? null : JsonContent.Create(body) });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(expected == response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement;
     }
 
     internal class NoFileExporter : IFileExporter
