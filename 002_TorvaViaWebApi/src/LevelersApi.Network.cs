@@ -1,6 +1,3 @@
-// EthernetConfigDto / WifiConfigDto are the leveler's own records (DrabeLix.LevelerInterface).
-global using EthernetConfigDto = DrabeLix.LevelerInterface.EthernetConfig;
-global using WifiConfigDto = DrabeLix.LevelerInterface.WifiConfig;
 using System.Security.Cryptography;
 
 using MelriNex.SenseGateway.Client;
@@ -10,6 +7,13 @@ using MelriNex.SenseGateway.Models;
 using DrabeLix.LevelerInterface;
 namespace TorvaVia.WebApi
 {
+    /// <summary>Ethernet — DHCP toggle + static fields.</summary>
+    public record EthernetConfigDto(bool Dhcp, string Ip, string Netmask, string Gateway, string Dns);
+
+    /// <summary>WiFi — enable + credentials + static fields.</summary>
+    public record WifiConfigDto(bool Enabled, string Ssid, string Password, bool Dhcp,
+        string Ip, string Netmask, string Gateway, string Dns);
+
     /// <summary>Local API — hostname / ApiKey / AdminPassword / TLS.</summary>
     public record NetworkApiConfigDto(
         string       Hostname,

@@ -54,11 +54,10 @@ internal static class MeasurementCharts {
                 // Nur die erste gefüllte Reihe bekommt eine Fläche.
                 firstFilled = false;
                 double[] bottom = yPositions.Select(y => double.IsNaN(y) ? double.NaN : areaBottom).ToArray();
-                // The area bottom copies the NaN of gap points so FillY leaves the same gaps as
-                // the line; otherwise the fill would bridge missing data.
+                // The area bottom copies the NaN of gap points, and one area is added per stretch
+                // between them (ScottPlot's FillY draws nothing once its data hold a NaN), so the
+                // fill leaves the same gaps as the line; the last area carries the legend entry.
                 ScottPlot.Plottables.FillY fillY = null!;
-                // ScottPlot's FillY draws nothing once its data hold a NaN, so one area is added
-                // per stretch between the gap markers; the last one carries the legend entry.
                 foreach ((double[] runX, double[] runY, double[] runBottom) in NaNFreeRuns(xPositions, yPositions, bottom)) {
                     fillY = plot.Add.FillY(runX, runY, runBottom);
                     fillY.FillColor = color.WithAlpha(180);

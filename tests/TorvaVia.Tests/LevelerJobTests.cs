@@ -78,7 +78,7 @@ public class LevelerJobTests
         await Send(ui, HttpMethod.Post, "/meter/start", null, HttpStatusCode.NoContent);
         try
         {
-            await Until(() => device.CurrentSource == source && device.GainReduction > 1, "the gain reduction from " + source);
+            await Until(() => device.CurrentSource == source && device.GainReduction < -1, "the gain reduction from " + source);
             var leveler = await Get(ui, "/leveler");
             Assert.Equal("active", leveler.GetProperty("state").GetString());
             Assert.True(leveler.GetProperty("gainReduction").GetDecimal() < 0);

@@ -346,7 +346,7 @@ namespace TorvaVia.Core.LevelerDevice
             // Priority order: disabled, then no reduction, then panic, then reduction. Panic is
             // reported only while some reduction is active.
             var relay = disabled ? StateDisabled : gr == 0m ? StateNoReduction : _leveler.Panic ? StatePanic : StateReduction;
-            return (new LevelerCommand(GainReduction: (float)-gr, Bypass: false, TorvaViaState: relay), false);
+            return (new LevelerCommand(GainReduction: (float)gr, Bypass: false, TorvaViaState: relay), false);
         }
 
         private static LineLevel ToLineLevel(LevelReading r) => new((decimal)r.LineA, (decimal)r.LineC, (decimal)r.LineZ);

@@ -130,8 +130,6 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
             var next = data.MoveNextAsync();
 
             // 4. Set measure values and sync clock
-            // The recording starts when the values are enabled, so an interval sent at once falls within it.
-            var recordingStart = WallClock.Now;
             await connection.SetEnabledMeasureValues(EnabledMeasureValues.TI);
             await connection.SyncClock();
             _log.LogTrace("Set measure values and synced clock");
@@ -141,7 +139,7 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
             // The aggregator is switched to this measurement before the recording exists, so the
             // first tick is aggregated for the right measurement.
             _aggregator.ForMeasurement(_measurementMeta.Id);
-            var recording = await _measurementStore.StartNewRecording(_measurementMeta.Id, recordingStart, meta);
+            var recording = await _measurementStore.StartNewRecording(_measurementMeta.Id, WallClock.Now, meta);
             RecordingUpdated?.Invoke(this, recording);
             // Signalled only after the recording is stored and announced; callers awaiting
             // RecordingStarted can rely on the recording existing.

@@ -527,9 +527,9 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
             {
                 if (!currentDailyMeasurementDataSets.ContainsKey(lastDailyMeasurementDataset.Key))
                 {
-                    // Only days that received data are written. A source day whose intervals all
-                    // moved to a neighbouring day keeps its old file with its old content, because
-                    // no empty list is ever passed for it.
+                    // A pending day this file adds nothing to is complete and written out; a source
+                    // day whose intervals all moved to a neighbouring day is written empty, which
+                    // deletes its file.
                     await OverwriteMeasurementData(measurementId, lastDailyMeasurementDataset.Key, lastDailyMeasurementDataset.Value);
                     lastDailyMeasurementDatasets.Remove(lastDailyMeasurementDataset.Key);
                 }

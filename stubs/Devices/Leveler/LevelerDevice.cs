@@ -113,7 +113,7 @@ public sealed class LevelerDevice
             if (!Take(source, client))
                 return false;
             if (bypass is { } b) Bypass = b;
-            if (gain is { } g) GainReduction = Math.Max(0, g);
+            if (gain is { } g) GainReduction = Math.Min(0, g); // a reduction is <= 0 dB
             if (torvaViaState is { } s) TorvaViaState = s;
             return true;
         }
@@ -170,14 +170,14 @@ public sealed class LevelerDevice
 
     /// <summary>
     /// Channel 1 is the line input (the tone), channel 2 the leveler's output: the input less the
-    /// gain reduction unless bypassed. Z, A and C weighting of the tone's frequency.
+    /// (negative) gain reduction unless bypassed. Z, A and C weighting of the tone's frequency.
     /// </summary>
     public LevelReading Levels()
     {
         lock (_lock)
         {
             var input = ToneDb;
-            var output = Bypass ? input : input - GainReduction;
+            var output = Bypass ? input : input + GainReduction;
             float a = AWeighting(ToneHz), c = CWeighting(ToneHz);
             return new LevelReading(DateTimeOffset.Now, input, input + a, input + c, output, output + a, output + c);
         }

@@ -29,6 +29,7 @@ public sealed class StandInSensor
     private Stream? _out;
     private string _vals = "NONE", _adc = "BOTH", _wpMode = "OFF";
     private int _syncCycles, _blockNo, _inBlock = 15;
+    private bool _opening;
     private uint _ticks, _frames;
     private readonly byte[] _block = new byte[15 * 136];
 
@@ -139,8 +140,9 @@ public sealed class StandInSensor
             case "VALS?":
                 return Reply(_vals);
             case "VALS!" when f.Length == 2 && f[1] is "NONE" or "FTI" or "TI" or "I" or "F" or "T":
-                // Values (re)enabled: integration restarts and the next interval opens a new signed block.
-                lock (_intervalTicks) { _vals = f[1]; _intervalTicks.Clear(); _inBlock = 15; }
+                // Values (re)enabled: integration restarts at the next interval boundary, and the
+                // interval that ends at the boundary after it opens a new signed block.
+                lock (_intervalTicks) { _vals = f[1]; _intervalTicks.Clear(); _inBlock = 15; _opening = true; }
                 return Ok();
             case "SYNCCLOCK!" when f.Length == 3:
                 _syncCycles++;
@@ -170,7 +172,8 @@ public sealed class StandInSensor
 
     private static bool IsBase64(string s) => Convert.TryFromBase64String(s, new byte[s.Length], out _);
 
-    /// <summary>Once a second: a tick and a frame, an interval at each multiple of the interval length, diagnostics every 10 s.</summary>
+    /// <summary>Once a second: a tick and a frame, an interval at each multiple of the interval length
+    /// (the first one a whole interval after the boundary that follows enabling the values), diagnostics every 10 s.</summary>
     private void Second(long unixSeconds)
     {
         if (_vals == "NONE") return;
@@ -201,7 +204,12 @@ public sealed class StandInSensor
             lock (_intervalTicks)
             {
                 _intervalTicks.Add(tick);
-                if (unixSeconds % _intervalSeconds == 0) SendInterval(flags);
+                if (unixSeconds % _intervalSeconds == 0)
+                {
+                    if (_opening) _intervalTicks.Clear();
+                    else SendInterval(flags);
+                    _opening = false;
+                }
             }
         }
         if (unixSeconds % 10 == 0)
