@@ -34,7 +34,11 @@ public class SensorDiscovery : ISensorDiscovery
         _log = loggerFactory.CreateLogger<SensorDiscovery>();
         _loggerFactory = loggerFactory;
 
-        if (OperatingSystem.IsWindows())
+        if (OperatingSystem.IsMacOS())
+        {
+            _usbEventWatcher = new UsbWatcherMac(loggerFactory.CreateLogger<UsbWatcherMac>());
+        }
+        else if (OperatingSystem.IsWindows())
         {
             _usbEventWatcher = new UsbWatcherWindows(loggerFactory.CreateLogger<UsbWatcherWindows>());
         }

@@ -1,11 +1,13 @@
+using System.Diagnostics;
 using System.Runtime.Versioning;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 
 namespace DrabeLix.LevelerInterface.UsbEvent
 {
     /// <summary>
-    /// macOS watcher in its plainest form: the leveler's USB CDC port shows up as
-    /// /dev/cu.usbmodem*; the ports are polled and each one found is listed as a leveler.
+    /// macOS watcher in its plainest form: the system's USB registry is polled, and each
+    /// /dev/cu.* callout port of a USB device with the leveler's VID/PID is listed as a leveler.
     /// </summary>
     [SupportedOSPlatform("macos")]
     class UsbWatcherMac : IUsbWatcher
@@ -55,18 +57,48 @@ namespace DrabeLix.LevelerInterface.UsbEvent
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// `ioreg -r -c IOUSBHostDevice -l -w0` prints each USB device with its properties, followed
+        /// by its subtree, where the serial driver's IOSerialBSDClient names the callout port; so a
+        /// port belongs to the device line printed last before it.
+        /// </summary>
         private static List<UsbSerialDevice> Scan()
-            => Directory.GetFiles("/dev", "cu.usbmodem*")
-                .Select(port => new UsbSerialDevice
+        {
+            var found = new List<UsbSerialDevice>();
+            UsbSerialDevice? device = null;
+            using var ioreg = Process.Start(new ProcessStartInfo("ioreg", "-r -c IOUSBHostDevice -l -w0") { RedirectStandardOutput = true })!;
+            while (ioreg.StandardOutput.ReadLine() is { } line)
+            {
+                if (line.Contains("<class IOUSBHostDevice,"))
                 {
-                    ProductName = "Leveler",
-                    // The port name carries the device's USB serial number after "usbmodem".
-                    SerialNumber = Path.GetFileName(port)["cu.usbmodem".Length..],
-                    SerialPort = port,
-                    VendorID = LevelerConstants.LevelerVid,
-                    ProductID = LevelerConstants.LevelerPid,
-                })
-                .ToList();
+                    device = new UsbSerialDevice();
+                    continue;
+                }
+                var property = Regex.Match(line, "\"([^\"]+)\" = \"?([^\"]*)\"?$");
+                if (device == null || !property.Success)
+                    continue;
+                var value = property.Groups[2].Value;
+                switch (property.Groups[1].Value)
+                {
+                    case "idVendor": device.VendorID = ushort.Parse(value); break;
+                    case "idProduct": device.ProductID = ushort.Parse(value); break;
+                    case "USB Serial Number": device.SerialNumber = value; break;
+                    case "USB Product Name": device.ProductName = value; break;
+                    case "IOCalloutDevice" when device.VendorID == LevelerConstants.LevelerVid && device.ProductID == LevelerConstants.LevelerPid:
+                        found.Add(new UsbSerialDevice
+                        {
+                            ProductName = device.ProductName,
+                            SerialNumber = device.SerialNumber,
+                            SerialPort = value,
+                            VendorID = device.VendorID,
+                            ProductID = device.ProductID,
+                        });
+                        break;
+                }
+            }
+            ioreg.WaitForExit();
+            return found;
+        }
 
         public void Dispose()
         {
