@@ -29,7 +29,7 @@ namespace Microsoft.Extensions.DependencyInjection
 namespace OrchardCore.Localization
 {
     /// <summary>Parsed .po catalogs per culture name, read once from the resources folder.</summary>
-    public class PortableObjectCatalogs(IOptions<LocalizationOptions> options, IHostEnvironment environment)
+    internal class PortableObjectCatalogs(IOptions<LocalizationOptions> options, IHostEnvironment environment)
     {
         private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, string>> _catalogs = new();
 
@@ -81,13 +81,13 @@ namespace OrchardCore.Localization
         }
     }
 
-    public class PortableObjectStringLocalizerFactory(PortableObjectCatalogs catalogs) : IStringLocalizerFactory
+    internal class PortableObjectStringLocalizerFactory(PortableObjectCatalogs catalogs) : IStringLocalizerFactory
     {
         public IStringLocalizer Create(Type resourceSource) => new PortableObjectStringLocalizer(catalogs);
         public IStringLocalizer Create(string baseName, string location) => new PortableObjectStringLocalizer(catalogs);
     }
 
-    public class PortableObjectStringLocalizer(PortableObjectCatalogs catalogs) : IStringLocalizer
+    internal class PortableObjectStringLocalizer(PortableObjectCatalogs catalogs) : IStringLocalizer
     {
         public LocalizedString this[string name]
         {

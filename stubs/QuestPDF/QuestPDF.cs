@@ -27,10 +27,10 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
-    public enum Unit { Point, Centimetre }
+    public enum LicenseType { Professional }
+    public enum Unit { Centimetre }
     public enum FontWeight { Normal = 400, Bold = 700 }
-    public enum ImageCompressionQuality { Best, VeryHigh, High, Medium, Low, VeryLow }
+    public enum ImageCompressionQuality { Best }
 
     public readonly record struct Color(uint Argb)
     {
@@ -111,7 +111,7 @@ namespace QuestPDF.Helpers
 
     public static class PageSizes
     {
-        public static PageSize A4 => new(595.4f, 842f);
+        public static PageSize A4 => new(595.28f, 841.89f); // 210 x 297 mm (ISO 216)
 
         public static PageSize Landscape(this PageSize size) =>
             new(Math.Max(size.Width, size.Height), Math.Min(size.Width, size.Height));
@@ -148,7 +148,7 @@ namespace QuestPDF.Fluent
         internal TextStyle DefaultStyle = TextStyle.Default;
         internal readonly Container HeaderC = new(), ContentC = new(), FooterC = new();
 
-        static float Points(float value, Unit unit) => unit == Unit.Centimetre ? value * 72f / 2.54f : value;
+        static float Points(float value, Unit unit) => value * 72f / 2.54f; // Centimetre, the only unit
 
         public void Size(PageSize size) => PageSize = size;
         public void MarginTop(float value, Unit unit) => Top = Points(value, unit);
@@ -694,9 +694,10 @@ namespace QuestPDF.Engine
     /// <summary>An image generated when laid out, at the pixel size of its area at the set DPI.</summary>
     internal sealed class DynamicImageElement(Func<GenerateDynamicImageDescriptor, byte[]?> source) : Element
     {
-        public int Dpi = 288;
+        public int Dpi;
 
-        public override float Measure(Ctx c, float w) => w / 2;
+        /// <summary>No height of its own: it fills the height its container sets.</summary>
+        public override float Measure(Ctx c, float w) => 0;
 
         public override void Draw(Ctx c, float x, float y, float w, float h)
         {

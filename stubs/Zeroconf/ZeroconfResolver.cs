@@ -1,6 +1,6 @@
 // Stand-in for the Zeroconf NuGet package (not served here): only the members the leveler's network
 // discovery calls (ZeroconfResolver.ResolveAsync, IZeroconfHost, IService). The DNS-SD browse is real,
-// done by Makaretu.Dns.Multicast; in this environment it runs on the loopback interface only.
+// done by Makaretu.Dns.Multicast on every interface that is up, loopback included.
 using System.Net.NetworkInformation;
 using Makaretu.Dns;
 
@@ -32,15 +32,14 @@ public static class ZeroconfResolver
     /// <paramref name="retries"/> more times, and collects the PTR/SRV/TXT/A records answered within
     /// <paramref name="scanTime"/> into one host per service instance.
     /// </summary>
-    public static async Task<IReadOnlyList<IZeroconfHost>> ResolveAsync(string protocol, TimeSpan scanTime = default,
-        int retries = 2, int retryDelayMilliseconds = 2000, CancellationToken cancellationToken = default)
+    public static async Task<IReadOnlyList<IZeroconfHost>> ResolveAsync(string protocol, TimeSpan scanTime,
+        int retries, int retryDelayMilliseconds, CancellationToken cancellationToken = default)
     {
-        if (scanTime == default)
-            scanTime = TimeSpan.FromSeconds(2);
         var service = protocol.TrimEnd('.');
         var records = new List<ResourceRecord>();
-        using var mdns = new MulticastService(nics => NetworkInterface.GetAllNetworkInterfaces()
-            .Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback)) { UseIpv6 = false };
+        // Makaretu leaves loopback out when another interface is up, so it is named here.
+        using var mdns = new MulticastService(_ => NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback)) { UseIpv6 = false };
         mdns.AnswerReceived += (_, e) =>
         {
             lock (records)
