@@ -271,10 +271,13 @@ public class CloudJobTests : IAsyncLifetime
     [Fact]
     public async Task Telemetry_uploads_the_startup_and_log_entries()
     {
-        // Entries left by earlier tests in the shared data folder would fill the first upload.
+        // Created, the service reloads the buffer that earlier tests left in the shared data folder;
+        // those entries would fill the first upload, so they are drained after it exists.
+        var startCount = _sp.GetRequiredService<ITelemetryStateStore>().LoadState().AppStartCounter + 1;
+        var telemetryService = _sp.GetRequiredService<ITelemetry>();
         var buffer = _sp.GetRequiredService<TelemetryBuffer>();
         while (buffer.TryDequeue(out _)) { }
-        _sp.GetRequiredService<ITelemetry>().RegisterStartup();
+        telemetryService.RegisterStartup();
         _sp.GetRequiredService<ILogger<CloudJobTests>>().LogWarning("Telemetry test entry");
         foreach (var service in _sp.GetServices<IHostedService>()) await service.StartAsync(CancellationToken.None);
 
@@ -285,7 +288,7 @@ public class CloudJobTests : IAsyncLifetime
         Assert.Equal(instanceId, telemetry.GetProperty("instanceId").GetGuid());
         var entries = telemetry.GetProperty("entries").EnumerateArray().Select(e => e.GetRawText()).ToList();
         Assert.Contains(entries, e => e.Contains("Telemetry test entry"));
-        Assert.Contains(entries, e => e.Contains(Environment.MachineName));
+        Assert.Contains(entries, e => e.Contains(Environment.MachineName) && e.Contains($"\"appStartCount\":{startCount},"));
         foreach (var service in _sp.GetServices<IHostedService>()) await service.StopAsync(CancellationToken.None);
     }
 }

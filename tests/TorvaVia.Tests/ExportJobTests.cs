@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
@@ -110,7 +111,7 @@ public class ExportJobTests
         Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
         var path = Path.Combine(Path.GetTempPath(), $"report-{id:N}.pdf");
         await File.WriteAllBytesAsync(path, await response.Content.ReadAsByteArrayAsync());
-        var text = ReportTests.PdfText(path);
+        var text = PdfText(path);
         File.Delete(path);
         Assert.Contains("Report job", text);
         Assert.Contains(Serial, text);
@@ -143,5 +144,13 @@ public class ExportJobTests
             Environment.SetEnvironmentVariable("PHOTINO_SAVE_FILE_PATH", null);
             File.Delete(path);
         }
+    }
+
+    private static string PdfText(string path)
+    {
+        using var process = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return text;
     }
 }

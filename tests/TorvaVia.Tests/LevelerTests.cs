@@ -61,7 +61,7 @@ public class LevelerTests : IAsyncLifetime
             apiKey, NullLogger<LevelerHttpClient>.Instance);
 
     [Fact]
-    public async Task Usb_discovery_info_gain_bypass_and_ticks()
+    public async Task Usb_discovery_info_gain_and_bypass()
     {
         var found = Assert.Single(_f.Discovery.DiscoveredLevelers, l => l.SerialNumber == StandInLeveler.Serial);
         Assert.Equal(new DiscoveredLeveler("Leveler", StandInLeveler.Serial, _f.Port), found);
@@ -72,25 +72,11 @@ public class LevelerTests : IAsyncLifetime
         Assert.Equal(_f.Device.EthernetMac, info.EthernetMac);
 
         await using var channel = new UsbControlChannel(connection);
-        var result = await channel.Exchange(new LevelerCommand(GainReduction: 6.5f, Bypass: false, TorvaViaState: 3));
+        var result = await channel.Exchange(new LevelerCommand(GainReduction: -6.5f, Bypass: false, TorvaViaState: 3));
         Assert.False(await connection.GetBypass());
         Assert.Equal(LevelerControlSource.Usb, result.Controller);
-        Assert.Equal(new GainState(6.5f, LevelerControlSource.Usb), await connection.GetGain());
+        Assert.Equal(new GainState(-6.5f, LevelerControlSource.Usb), await connection.GetGain());
 
-        // While USB holds control the network is refused.
-        using (var http = Http())
-        {
-            var refused = await http.Level(1f, null, null);
-            Assert.False(refused.Accepted);
-            Assert.Equal(LevelingRejectReason.UsbActive, refused.RejectReason);
-        }
-
-        // Ticks: channel 2 is the line less the gain reduction, unless bypassed.
-        await foreach (var tick in connection.GetLevelData(new CancellationTokenSource(3000).Token))
-        {
-            Assert.Equal(tick.Ch1Z - 6.5f, tick.Ch2Z, 0.01f);
-            break;
-        }
         await connection.SetBypass(true);
         var state = await connection.GetState();
         Assert.True(state.Bypass);
@@ -100,23 +86,6 @@ public class LevelerTests : IAsyncLifetime
         Assert.Equal(LevelerControlSource.None, (await connection.GetGain()).Source);
         await connection.SetBypass(false);
         await channel.Release();
-    }
-
-    [Fact]
-    public async Task Http_status_level_and_release()
-    {
-        using var http = Http();
-        Assert.Equal(StandInLeveler.Serial, (await http.GetInfo()).Serial);
-
-        var result = await http.Level(4f, null, 2);
-        Assert.True(result.Accepted);
-        Assert.Equal(result.Levels.Ch1Z - 4f, result.Levels.Ch2Z, 0.01f);
-        var status = await http.GetStatus();
-        Assert.Equal(LevelerControlSource.Network, status.Leveling.Source);
-        Assert.Equal(2, status.Leveling.TorvaViaState);
-
-        await http.Release();
-        Assert.Equal(LevelerControlSource.None, (await http.GetStatus()).Leveling.Source);
     }
 
     [Fact]

@@ -118,8 +118,10 @@ public class MeasurementJobTests
             valueProfile = new { values = new[] { new { valueSpec = "Leq_A_1", upperLimit = 60, upperWarning = 55 } } } });
         var screen = (await Get(ui, "/live-screens"))[0].GetProperty("id").GetString();
         Assert.Equal("no-current-measurement", Code(await Send(ui, Put, "/measurements/current/live-screen", new { liveScreenId = screen }, HttpStatusCode.NotFound)));
+        Assert.Equal("no-active-measurement", Code(await Send(ui, Post, "/meter/start", null, HttpStatusCode.Conflict)));
 
         await Send(ui, Post, $"/measurements/{id}/activate");
+        Assert.Equal("already-active", Code(await Send(ui, Post, $"/measurements/{id}/activate", null, HttpStatusCode.Conflict)));
         await Send(ui, Put, "/measurements/current/live-screen", new { liveScreenId = screen });
         var current = await Get(ui, "/measurements/current");
         Assert.Equal((id, screen), (current.GetProperty("id").GetString(), current.GetProperty("liveScreenId").GetString()));
@@ -128,6 +130,7 @@ public class MeasurementJobTests
         try
         {
             Assert.Equal("measuring", (await Get(ui, "/meter")).GetProperty("state").GetString());
+            Assert.Equal("already-started", Code(await Send(ui, Post, "/meter/start", null, HttpStatusCode.Conflict)));
             Assert.Equal("not-stopped", Code(await Send(ui, Post, "/meter/deactivate", null, HttpStatusCode.Conflict)));
             Assert.Equal("not-stopped", Code(await Send(ui, Post, $"/measurements/{id}/complete", null, HttpStatusCode.Conflict)));
             Assert.Equal("measurement-running", Code(await Send(ui, Put, $"/measurements/{id}/offsets", new { dbA = 1, dbC = 0, dbZ = 0 }, HttpStatusCode.Conflict)));

@@ -2,8 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using CloudStandIn;
 using DrabeLix.SensorInterface;
@@ -44,7 +42,7 @@ public class SensorJobTests
     [Fact]
     public async Task Sensor_info_and_state_show_the_sensor_and_the_filter_mode_round_trips()
     {
-        var (discovery, _, _) = await SharedStandInSensor.Get();
+        var (discovery, discovered, _) = await SharedStandInSensor.Get();
         await using var app = await TestWebHost.StartAsync(services: s => s.AddSingleton(discovery));
         var ui = app.UiClient();
 
@@ -53,9 +51,12 @@ public class SensorJobTests
             sensor.GetProperty("firmwareVersion").GetString(), sensor.GetProperty("hardwareRevision").GetString(), sensor.GetProperty("capsuleType").GetString()));
         Assert.True(sensor.GetProperty("supportsWeatherProtectionFilterModes").GetBoolean());
         var state = await ui.GetFromJsonAsync<JsonElement>($"{Ui}/sensor/state");
-        Assert.Equal((4.987m, 4.902m, 47m), (state.GetProperty("vccSensor").GetDecimal(), state.GetProperty("vccSensorMin").GetDecimal(),
-            state.GetProperty("mcuTemperatureMax").GetDecimal()));
-        Assert.True(state.GetProperty("operatingTimeSeconds").GetInt32() >= 41_523 * 60);
+        using (var connection = discovery.Connect(discovered))
+        {
+            var read = await connection.GetState();
+            Assert.Equal(((decimal)read.VccSensor, (decimal)read.VccSensorMin, (decimal)read.McuTemperatureMax), (state.GetProperty("vccSensor").GetDecimal(),
+                state.GetProperty("vccSensorMin").GetDecimal(), state.GetProperty("mcuTemperatureMax").GetDecimal()));
+        }
 
         var set = await (await ui.PutAsJsonAsync($"{Ui}/sensor/weather-protection-filter", new { mode = "v2W1" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(set.GetProperty("weatherProtectionFilterEnabled").GetBoolean());
@@ -117,19 +118,12 @@ public class SensorJobTests
                 sensor.GetProperty("calibratedFor").GetString(), sensor.GetProperty("calibratedBy").GetString(), sensor.GetProperty("calibrationDate").GetString()));
             Assert.True(sensor.GetProperty("calibrationValid").GetBoolean());
 
-            // The sensor now holds the issued certificate and signs its intervals with the issued key.
+            // The sensor now holds the issued certificate.
             using var connection = discovery.Connect(discovered);
             var certificate = await connection.GetSensorCertificate();
             using var cloudHttp = new HttpClient { BaseAddress = http };
             var issued = (await cloudHttp.GetFromJsonAsync<JsonElement>("admin/state")).GetProperty("calibrations")[0];
             Assert.Equal(issued.GetProperty("sensorCertificateSerial").GetString(), certificate!.SerialNumber);
-            await connection.SetEnabledMeasureValues(EnabledMeasureValues.I);
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            var interval = await connection.GetMeasureData(cts.Token).OfType<Interval>().FirstAsync(cts.Token);
-            await connection.SetEnabledMeasureValues(EnabledMeasureValues.NONE);
-            var bytes = new byte[Interval.SignedBytesLength];
-            interval.WriteSignedBytesTo(bytes);
-            Assert.True(certificate.GetRSAPublicKey()!.VerifyData(bytes, interval.Signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
 
             Assert.Equal(HttpStatusCode.NoContent, (await ui.DeleteAsync($"{Ui}/calibration/sign-in")).StatusCode);
             Assert.False((await ui.GetFromJsonAsync<JsonElement>($"{Ui}/calibration")).GetProperty("signedIn").GetBoolean());

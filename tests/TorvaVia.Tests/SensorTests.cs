@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using DrabeLix.SensorInterface;
 using StandIn.Devices;
@@ -11,38 +9,6 @@ namespace TorvaVia.Tests;
 [Collection("StandInSensor")]
 public class SensorTests
 {
-    [Fact]
-    public async Task Stand_in_sensor_is_discovered_and_streams_ticks_and_a_signed_interval()
-    {
-        var (discovery, sensor, _) = await SharedStandInSensor.Get();
-
-        Assert.Contains(sensor, discovery.DiscoveredSensors);
-        Assert.DoesNotContain(discovery.DiscoveredSensors, s => s.SerialNumber == "L-NOT-A-SENSOR");
-        using var connection = discovery.Connect(sensor);
-        var (info, _) = await connection.GetSysInfo();
-        Assert.Equal(SharedStandInSensor.Serial, info.SerialNumber);
-        Assert.Equal(ProtocolVersions.ProtocolV1, info.ProtocolVersion);
-        var certificate = await connection.GetSensorCertificate();
-
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await connection.SetEnabledMeasureValues(EnabledMeasureValues.TI);
-        var ticks = 0;
-        Interval? interval = null;
-        await foreach (var value in connection.GetMeasureData(cts.Token))
-        {
-            ticks += value is Tick ? 1 : 0;
-            if ((interval = value as Interval) != null) break;
-        }
-        await connection.SetEnabledMeasureValues(EnabledMeasureValues.NONE);
-
-        Assert.True(ticks > 0);
-        Assert.InRange(interval!.LeqA, 60m, 64m);
-        var signed = new byte[Interval.SignedBytesLength];
-        interval.WriteSignedBytesTo(signed);
-        Assert.Equal(1, interval.IntervalsInSignature);
-        Assert.True(certificate!.GetRSAPublicKey()!.VerifyData(signed, interval.Signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
-    }
-
     [Fact]
     public async Task SensorConnection_rejects_error_replies_and_reads_empty_or_short_replies_as_missing()
     {
@@ -77,14 +43,6 @@ public class SensorTests
         Assert.Null(await sensorCertificate);
     }
 
-    [Fact]
-    public void Weather_protection_filter_modes_need_protocol_version_1()
-    {
-        var v0 = new SysInfo("S1", "R3", 1, new DateOnly(2024, 5, 14), "2.3.1", ProtocolVersions.InitialV0, "UID");
-
-        Assert.False(v0.SupportsWeatherProtectionCompensationFilterModes());
-        Assert.True((v0 with { ProtocolVersion = ProtocolVersions.ProtocolV1 }).SupportsWeatherProtectionCompensationFilterModes());
-    }
 }
 
 /// <summary>

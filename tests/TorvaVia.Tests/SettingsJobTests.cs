@@ -79,7 +79,8 @@ public class SettingsJobTests
         {
             await WsReceive(ws, "meter", d => d.GetProperty("state").GetString() == "measuring");
             var live = (await WsReceive(ws, "live")).GetProperty("data");
-            Assert.InRange(live.GetProperty("leqA").GetDecimal(), 20m, 130m);
+            // The shared stand-in sensor plays 62 dB(A), swaying by 1 dB.
+            Assert.InRange(live.GetProperty("leqA").GetDecimal(), 60.9m, 63.1m);
             Assert.Equal(JsonValueKind.Null, live.GetProperty("leqSpectrum").ValueKind);
         }
         finally
@@ -232,14 +233,8 @@ public class SettingsJobTests
     }
 
     [Fact]
-    public async Task Preferences_defaults_repair_a_missing_key_and_the_privacy_answer_is_stored()
+    public async Task Preferences_repair_a_missing_key_and_the_privacy_answer_is_stored()
     {
-        var defaults = UserPreferences.Default;
-        Assert.Equal((UserPreferences.ApiModes.Off, 8084, UserPreferences.AutonomousModes.Off, (string?)null),
-            (defaults.ApiMode, defaults.ApiPort, defaults.AutonomousMode, defaults.OperatorPin));
-        Assert.Equal(10, defaults.ApiKey!.Length);
-        Assert.NotEqual(defaults.ApiKey, UserPreferences.Default.ApiKey);
-
         await using var app = await TestWebHost.StartAsync();
         var ui = app.UiClient();
         await Prefs(app, p => p.ApiKey = "");

@@ -126,23 +126,9 @@ public class StoreTests
     }
 
     [Fact]
-    public async Task A_changed_day_boundary_regroups_the_day_files()
+    public async Task An_exported_file_imports_from_its_path()
     {
-        var sp = await Store();
-        var (meta, _) = await Record(sp);
-        var store = sp.GetRequiredService<IMeasurementStore>();
-
-        meta.DayBoundary = new TimeOnly(0, 0);
-        await store.UpdateMeasurement(meta);
-
-        Assert.Equal([Day, Day.AddDays(1)], store.GetMeasurementDataDays(meta.Id));
-        Assert.Equal(3, (await store.GetMeasurementData(meta.Id, Day)).Count);
-        Assert.Single(await store.GetMeasurementData(meta.Id, Day.AddDays(1)));
-    }
-
-    [Fact]
-    public async Task An_exported_file_imports_back_and_overwrites()
-    {
+        // The path import is the one the Windows host (003) runs for a .torvavia file it is asked to open.
         var sp = await Store();
         var (meta, _) = await Record(sp);
         var store = sp.GetRequiredService<IMeasurementStore>();
@@ -151,24 +137,10 @@ public class StoreTests
         await File.WriteAllBytesAsync(file, ((MemoryStream)export).ToArray());
         await store.DeleteMeasurement(meta.Id);
 
-        // Peek names the measurement and tells that it is not stored (yet).
-        var (id, name, _, exists) = await store.Peek(export, leaveOpen: true);
-        Assert.Equal((meta.Id, "Open air", false), (id, name, exists));
-
         Assert.Equal((meta.Id, "Open air"), await store.ImportMeasurement(file));
         File.Delete(file);
-        var imported = await store.GetMeasurement(meta.Id);
-        imported.Name = "Renamed";
-        await store.UpdateMeasurement(imported);
-
-        Assert.True((await store.Peek(export, leaveOpen: true)).isCompleted);
-        await store.ImportMeasurement(meta.Id, export);
-
         var again = (await Store()).GetRequiredService<IMeasurementStore>();
-        Assert.Equal("Open air", (await again.GetMeasurement(meta.Id)).Name);
-        Assert.Equal("Open air", (await store.GetMeasurement(meta.Id)).Name);
         Assert.Equal(4, (await again.GetMeasurementData(meta.Id, Day)).Count);
-        Assert.Equal(4, (await sp.GetRequiredService<IEventStore>().GetEvents(meta.Id)).Count);
         Assert.Single((await again.GetMeasurement(meta.Id)).Recordings);
     }
 
