@@ -199,13 +199,21 @@ public class CloudJobTests : IAsyncLifetime
         Task Record(int minute) => store.StoreMeasurementData(measurement.Id, measurement.DayBoundary, new Interval(t0.AddMinutes(minute), 60,
             StateFlags.Ok, 60, 70, 80, 65, 75, 85, new decimal[31], new decimal[31], 1, 1, []));
 
+        // The worker rewrites the progress file while it is read here; a read that meets the write is tried again.
+        async Task<int?> Refused()
+        {
+            while (true)
+                try { return (await progress.GetUploadProgress(measurement.Id))!.Refused; }
+                catch (IOException) { await Task.Delay(50); }
+        }
+
         // 5xx: retried later, nothing marked.
         _gateway.UploadStatus = HttpStatusCode.ServiceUnavailable;
         await Record(1);
         await Until(() => Task.FromResult(_gateway.Failed > 0));
         _gateway.UploadStatus = null;
         await Until(async () => Count(await Held(measurement.Id), "intervals") == 1);
-        Assert.Null((await progress.GetUploadProgress(measurement.Id))!.Refused);
+        Assert.Null(await Refused());
 
         // 401: the session counts as failed and the worker connects again.
         _gateway.UploadStatus = HttpStatusCode.Unauthorized;
@@ -217,7 +225,7 @@ public class CloudJobTests : IAsyncLifetime
         // Another 4xx (the measurement was deleted in the cloud: 410): refused, and no longer uploaded.
         (await _cloudHttp.DeleteAsync($"admin/measurements/{measurement.Id}")).EnsureSuccessStatusCode();
         await Record(3);
-        await Until(async () => (await progress.GetUploadProgress(measurement.Id))!.Refused == 410);
+        await Until(async () => await Refused() == 410);
         Assert.Equal(2, Count(await Held(measurement.Id), "intervals"));
     }
 
@@ -327,7 +335,7 @@ public class CloudRegistrationTests
 
         var unregistered = await (await ui.DeleteAsync($"{Ui}/cloud/registration")).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(unregistered.GetProperty("cloudUnregistered").GetBoolean());
-        Assert.False((await ui.GetFromJsonAsync<JsonElement>($"{Ui}/cloud")).GetProperty("registered").GetBoolean());
+        await CloudJobTests.Until(async () => !(await ui.GetFromJsonAsync<JsonElement>($"{Ui}/cloud")).GetProperty("registered").GetBoolean());
         Assert.Equal(0, (await cloudHttp.GetFromJsonAsync<JsonElement>("admin/state")).GetProperty("instances").GetArrayLength());
 
         // With the cloud down a registration cannot start.

@@ -132,25 +132,28 @@ internal class UplinkWorker : BackgroundService
     internal async Task StreamLiveValue(StreamedLiveValue liveValue)
     {
         // Live values are dropped when there is no connection. They are not buffered.
-        if (_hubConnection is null)
+        var hubConnection = _hubConnection;
+        if (hubConnection is null)
         {
             return;
         }
         try
         {
-            await _hubConnection.StreamLiveValue(liveValue);
+            await hubConnection.StreamLiveValue(liveValue);
         }
         catch (Exception e)
         {
             _logger.LogWarning(e, "Unexpected error while streaming live value");
             // Any streaming failure drops the connection. The worker loop then sees Offline and
-            // reconnects.
-            _status.ConnectionState = ConnectionState.Offline;
-            if (_hubConnection is not null)
+            // reconnects. A connection the worker has already let go (on stop) leaves the state
+            // as the worker set it.
+            lock (_status)
             {
-                await _hubConnection.DisposeAsync();
+                if (_hubConnection != hubConnection) return;
+                _status.ConnectionState = ConnectionState.Offline;
                 _hubConnection = null;
             }
+            await hubConnection.DisposeAsync();
         }
     }
 
@@ -160,23 +163,25 @@ internal class UplinkWorker : BackgroundService
         // repeated periodically.
         _lastKnownState = state;
 
-        if (_hubConnection is null)
+        var hubConnection = _hubConnection;
+        if (hubConnection is null)
         {
             return;
         }
         try
         {
-            await _hubConnection.StreamLiveState(state);
+            await hubConnection.StreamLiveState(state);
         }
         catch (Exception e)
         {
             _logger.LogWarning(e, "Unexpected error while streaming live state");
-            _status.ConnectionState = ConnectionState.Offline;
-            if (_hubConnection is not null)
+            lock (_status)
             {
-                await _hubConnection.DisposeAsync();
+                if (_hubConnection != hubConnection) return;
+                _status.ConnectionState = ConnectionState.Offline;
                 _hubConnection = null;
             }
+            await hubConnection.DisposeAsync();
         }
     }
 
@@ -247,11 +252,17 @@ internal class UplinkWorker : BackgroundService
             }
         }
 
-        // On shutdown the connection is released and the status shows Disabled.
-        if (_hubConnection is not null)
+        // On shutdown the connection is released and the status shows Disabled. The field is
+        // cleared first, so a send that fails on this connection cannot set Offline afterwards.
+        LiveValueHubConnection? hubConnection;
+        lock (_status)
         {
-            await _hubConnection.DisposeAsync();
+            hubConnection = _hubConnection;
             _hubConnection = null;
+        }
+        if (hubConnection is not null)
+        {
+            await hubConnection.DisposeAsync();
         }
 
         _status.ConnectionState = ConnectionState.Disabled;
