@@ -144,16 +144,7 @@ internal class UplinkWorker : BackgroundService
         catch (Exception e)
         {
             _logger.LogWarning(e, "Unexpected error while streaming live value");
-            // Any streaming failure drops the connection. The worker loop then sees Offline and
-            // reconnects. A connection the worker has already let go (on stop) leaves the state
-            // as the worker set it.
-            lock (_status)
-            {
-                if (_hubConnection != hubConnection) return;
-                _status.ConnectionState = ConnectionState.Offline;
-                _hubConnection = null;
-            }
-            await hubConnection.DisposeAsync();
+            await DropFailedConnection(hubConnection);
         }
     }
 
@@ -175,14 +166,24 @@ internal class UplinkWorker : BackgroundService
         catch (Exception e)
         {
             _logger.LogWarning(e, "Unexpected error while streaming live state");
-            lock (_status)
-            {
-                if (_hubConnection != hubConnection) return;
-                _status.ConnectionState = ConnectionState.Offline;
-                _hubConnection = null;
-            }
-            await hubConnection.DisposeAsync();
+            await DropFailedConnection(hubConnection);
         }
+    }
+
+    /// <summary>
+    /// Any streaming failure drops the connection. The worker loop then sees Offline and
+    /// reconnects. A connection the worker has already let go (on stop) leaves the state as the
+    /// worker set it.
+    /// </summary>
+    private async Task DropFailedConnection(LiveValueHubConnection hubConnection)
+    {
+        lock (_status)
+        {
+            if (_hubConnection != hubConnection) return;
+            _status.ConnectionState = ConnectionState.Offline;
+            _hubConnection = null;
+        }
+        await hubConnection.DisposeAsync();
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
