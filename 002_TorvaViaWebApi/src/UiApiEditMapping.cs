@@ -67,8 +67,8 @@ internal static class UiApiEditMapping
                 storedSecurity = LevelerNetworkSecurity.HttpsSystemTrust;
                 break;
 
-            // Every TLS mode other than Disabled and Required, including values added to TlsMode
-            // later, maps to Tls.
+            // Every TLS mode other than Off and Custom, including values added to TlsMode later,
+            // maps to HttpsPinned.
             default:
                 storedSecurity = LevelerNetworkSecurity.HttpsPinned;
                 break;

@@ -84,7 +84,7 @@ internal static partial class UiApiSettingsEndpoints
         {
             var (mode, measurementId) = body.Value;
 
-            // Any mode other than None needs an existing measurement that isn't completed. A
+            // Any mode other than Off needs an existing measurement that isn't completed. A
             // missing id and a completed measurement both give the same error.
             if (mode != UserPreferences.AutonomousModes.Off)
             {

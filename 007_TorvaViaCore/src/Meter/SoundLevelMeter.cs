@@ -656,7 +656,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
     {
         try
         {
-            // Only a running measurement gets a stop event with UnexpectedShutdown; otherwise just
+            // Only a running measurement gets a stop event with SoftwareShutDown; otherwise just
             // the resume loop is ended.
             if (State == RecordingState.Measuring)
                 await StopAsync(RecordingStoppedReason.SoftwareShutDown);
