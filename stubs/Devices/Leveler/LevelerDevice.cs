@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using DrabeLix.LevelerInterface;
 using DrabeLix.LevelerInterface.Network;
+using StandIn.Devices;
 
 namespace StandIn.Leveler;
 
@@ -86,14 +87,20 @@ public sealed class LevelerDevice
     /// </summary>
     private bool Take(LevelerControlSource source, string? client)
     {
-        if (Source != LevelerControlSource.None && DateTimeOffset.Now - _lastCommand > Lease)
-            ReleaseLocked();
+        EndLapsedLease();
         if (Source != LevelerControlSource.None && (Source != source || Client != client))
             return false;
         Source = source;
         Client = client;
         _lastCommand = DateTimeOffset.Now;
         return true;
+    }
+
+    /// <summary>A holder that sent nothing for the lease time loses control. Called with the lock held.</summary>
+    private void EndLapsedLease()
+    {
+        if (Source != LevelerControlSource.None && DateTimeOffset.Now - _lastCommand > Lease)
+            ReleaseLocked();
     }
 
     private void ReleaseLocked()
@@ -132,8 +139,7 @@ public sealed class LevelerDevice
         {
             lock (_lock)
             {
-                if (Source != LevelerControlSource.None && DateTimeOffset.Now - _lastCommand > Lease)
-                    ReleaseLocked();
+                EndLapsedLease();
                 return Source;
             }
         }
@@ -178,27 +184,13 @@ public sealed class LevelerDevice
         {
             var input = ToneDb;
             var output = Bypass ? input : input + GainReduction;
-            float a = AWeighting(ToneHz), c = CWeighting(ToneHz);
+            float a = (float)Weighting.A(ToneHz), c = (float)Weighting.C(ToneHz);
             return new LevelReading(DateTimeOffset.Now, input, input + a, input + c, output, output + a, output + c);
         }
     }
 
     /// <summary>The room level the leveler's own measurement gives: speakers fed by the output, 15 dB above the line.</summary>
     public float Fenledex => Levels().Ch2A + 15f;
-
-    private static float AWeighting(double f)
-    {
-        double f2 = f * f;
-        double ra = 12194.0 * 12194.0 * f2 * f2 / ((f2 + 20.6 * 20.6) * Math.Sqrt((f2 + 107.7 * 107.7) * (f2 + 737.9 * 737.9)) * (f2 + 12194.0 * 12194.0));
-        return (float)(20 * Math.Log10(ra) + 2.0);
-    }
-
-    private static float CWeighting(double f)
-    {
-        double f2 = f * f;
-        double rc = 12194.0 * 12194.0 * f2 / ((f2 + 20.6 * 20.6) * (f2 + 12194.0 * 12194.0));
-        return (float)(20 * Math.Log10(rc) + 0.06);
-    }
 
     public static string F(float v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 }

@@ -18,6 +18,9 @@ public sealed class StandInSensor
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private const int Bands = 31;
+    /// <summary>A- and C-weighted sum of a flat spectrum of 0 dB bands.</summary>
+    private static readonly double FlatA = Sum(Enumerable.Range(0, Bands).Select(i => Weighting.A(Freq(i))));
+    private static readonly double FlatC = Sum(Enumerable.Range(0, Bands).Select(i => Weighting.C(Freq(i))));
 
     private readonly object _writeLock = new();
     private readonly Dictionary<string, string> _stored = new();
@@ -184,9 +187,8 @@ public sealed class StandInSensor
         var flags = _wpMode == "OFF" ? 0 : 16;
         // A flat third-octave spectrum whose A-weighted sum is the level, slowly swaying by 1 dB.
         var la = _level + Math.Sin(unixSeconds * 2 * Math.PI / 10);
-        var band = la - Sum(Enumerable.Range(0, Bands).Select(i => WeightA(Freq(i))));
-        double[] Levels(double b) => [b + Sum(Enumerable.Range(0, Bands).Select(i => WeightA(Freq(i)))),
-            b + Sum(Enumerable.Range(0, Bands).Select(i => WeightC(Freq(i)))), b + 10 * Math.Log10(Bands)];
+        var band = la - FlatA;
+        double[] Levels(double b) => [b + FlatA, b + FlatC, b + 10 * Math.Log10(Bands)];
         double[] tick = [.. Levels(band), .. Levels(band + 1.2), .. Enumerable.Repeat(band, Bands), .. Enumerable.Repeat(band + 1.2, Bands)];
         tick = [.. tick.Select(v => Math.Round(v, 1))];
         if (_vals.Contains('T'))
@@ -262,18 +264,6 @@ public sealed class StandInSensor
     }
 
     private static double Freq(int band) => 1000 * Math.Pow(10, (band - 17) / 10.0);
-
-    private static double WeightA(double f)
-    {
-        double f2 = f * f, r = 12194.0 * 12194 * f2 * f2 / ((f2 + 20.6 * 20.6) * Math.Sqrt((f2 + 107.7 * 107.7) * (f2 + 737.9 * 737.9)) * (f2 + 12194.0 * 12194));
-        return 20 * Math.Log10(r) + 2.0;
-    }
-
-    private static double WeightC(double f)
-    {
-        var f2 = f * f;
-        return 20 * Math.Log10(12194.0 * 12194 * f2 / ((f2 + 20.6 * 20.6) * (f2 + 12194.0 * 12194))) + 0.06;
-    }
 
     private static double Sum(IEnumerable<double> levels) => 10 * Math.Log10(levels.Sum(l => Math.Pow(10, l / 10)));
 
