@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
@@ -24,15 +23,6 @@ public class ExternalApiJobTests
         var sensors = sensor ? (await SharedStandInSensor.Get()).Discovery : null;
         return await TestWebHost.StartAsync(a => a.Services.GetRequiredService<ITorvaViaAPI>().InitializeStandalone(),
             s => { if (sensors != null) s.AddSingleton(sensors); });
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>Sets mode and port through the UI; returns a client of the external API with the key.</summary>
@@ -66,7 +56,7 @@ public class ExternalApiJobTests
         var ui = app.UiClient();
         try
         {
-            var first = FreePort();
+            var first = TestWebHost.FreePort();
             var api = await ExternalApi(ui, "readControl", first);
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/api/state")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("/swagger/current/swagger.json")).StatusCode);
@@ -74,7 +64,7 @@ public class ExternalApiJobTests
             Assert.Equal(("readControl", first, Key), (settings.GetProperty("mode").GetString(), settings.GetProperty("port").GetInt32(),
                 settings.GetProperty("apiKey").GetString()));
 
-            var second = await ExternalApi(ui, "readControl", FreePort());
+            var second = await ExternalApi(ui, "readControl", TestWebHost.FreePort());
             Assert.Equal(HttpStatusCode.OK, (await second.GetAsync("/api/state")).StatusCode);
             await Assert.ThrowsAsync<HttpRequestException>(() => api.GetAsync("/api/state"));
 
@@ -96,7 +86,7 @@ public class ExternalApiJobTests
         // An external leveler is the SenseApi link (the L1 link would answer usb_override); the sensor plays 62 dB(A).
         Assert.Equal(HttpStatusCode.NoContent, (await ui.PutAsJsonAsync($"{Ui}/measurements/{id}/leveler",
             new { connection = new { type = "senseApi" }, settings = new { limitValueDbA = 52, mode = "plainPidLeveler" } })).StatusCode);
-        var api = await ExternalApi(ui, "readControl", FreePort());
+        var api = await ExternalApi(ui, "readControl", TestWebHost.FreePort());
         try
         {
             Assert.Equal("An id is required for this action", (await Control(api, "activate")).GetProperty("errorMessage").GetString());
@@ -138,7 +128,7 @@ public class ExternalApiJobTests
         await using var app = await Start();
         var ui = app.UiClient();
         var id = (await Post(ui, $"{Ui}/measurements", new { name = "External settings", dayBoundary = "00:00" }, HttpStatusCode.Created)).GetProperty("id").GetString()!;
-        var api = await ExternalApi(ui, "readControl", FreePort());
+        var api = await ExternalApi(ui, "readControl", TestWebHost.FreePort());
         try
         {
             var saved = await Post(api, "/api/leveler/settings", new { measurementId = id, mode = 10, limitValueDbA = 55 });

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using DrabeLix.LevelerInterface;
 using DrabeLix.LevelerInterface.Control;
 using DrabeLix.LevelerInterface.Network;
@@ -19,20 +17,11 @@ public sealed class StandInLeveler
     public const string ApiKey = "test-key";
     public LevelerDevice Device { get; } = new(Serial, ApiKey, 80f, 1000f);
     public string Port { get; } = $"/tmp/torvavia-test-leveler-{Environment.ProcessId}";
-    public int HttpsPort { get; } = FreePort();
+    public int HttpsPort { get; } = TestWebHost.FreePort();
     public LevelerDiscovery Discovery { get; } = new();
 
     private static readonly Lazy<Task<StandInLeveler>> Instance = new(Start);
     public static Task<StandInLeveler> Get() => Instance.Value;
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static async Task<StandInLeveler> Start()
     {
@@ -40,7 +29,7 @@ public sealed class StandInLeveler
         var usb = new UsbLine(s.Device, s.Port);
         usb.Start();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => usb.Stop();
-        await HttpApi.Build(s.Device, s.HttpsPort, FreePort()).StartAsync();
+        await HttpApi.Build(s.Device, s.HttpsPort, TestWebHost.FreePort()).StartAsync();
         UsbStandIn.Add($"303A|83D1|{Serial}|Leveler|{s.Port}");
         await s.Discovery.InitializeUSBSupport();
         return s;

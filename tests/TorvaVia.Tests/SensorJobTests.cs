@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using CloudStandIn;
 using DrabeLix.SensorInterface;
@@ -22,9 +21,6 @@ public class SensorJobTests
     private const string Ui = "/api/ui/v1";
     private static readonly string CloudStateDir = Path.Combine(Path.GetTempPath(), "torvavia-tests-signin");
 
-    [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetEnv(string name, string value, int overwrite);
-
     /// <summary>
     /// OpenSSL takes the trusted CAs from SSL_CERT_FILE when the process first checks a certificate, so the
     /// sign-in stand-in's CA bundle (system CAs and its certificate, kept in <see cref="CloudStateDir"/>) is
@@ -35,8 +31,7 @@ public class SensorJobTests
     {
         using var cloud = CloudApp.Build([$"--Cloud:StateDir={CloudStateDir}"]);
         var bundle = cloud.Services.GetRequiredService<TlsFiles>().CaBundle;
-        SetEnv("SSL_CERT_FILE", bundle, 1);
-        Environment.SetEnvironmentVariable("SSL_CERT_FILE", bundle);
+        UsbStandIn.SetEnvironment("SSL_CERT_FILE", bundle);
     }
 
     [Fact]

@@ -102,9 +102,15 @@ public static class UsbStandIn
         {
             var current = Marshal.PtrToStringAnsi(GetEnv("USB_STANDIN_DEVICES"));
             var devices = string.IsNullOrEmpty(current) ? device : current + ";" + device;
-            SetEnv("USB_STANDIN_DEVICES", devices, 1);
-            Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", devices);
+            SetEnvironment("USB_STANDIN_DEVICES", devices);
         }
+    }
+
+    /// <summary>Sets a variable in the native environment (read by native code: the watcher stand-in, OpenSSL) and the managed copy.</summary>
+    internal static void SetEnvironment(string name, string value)
+    {
+        SetEnv(name, value, 1);
+        Environment.SetEnvironmentVariable(name, value);
     }
 }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using DrabeLix.LevelerInterface;
 using DrabeLix.SensorInterface;
@@ -46,6 +47,16 @@ public static class TestWebHost
         app.MapTorvaViaUi();
         await app.StartAsync();
         return app;
+    }
+
+    /// <summary>A loopback port that is free now.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>A client of the started host that sends the accepted Origin.</summary>
