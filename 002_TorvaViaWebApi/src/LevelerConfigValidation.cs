@@ -99,9 +99,8 @@ internal static class LevelerConfigValidation
         if (string.IsNullOrWhiteSpace(ip))
             return false;
         var parts = ip.Trim().Split('.');
-        // int.TryParse accepts a leading sign and leading zeros, so "010" and "+1" both count as
-        // valid octets.
-        return parts.Length == 4 && parts.All(p =>
+        // Each octet is plain digits without a sign, space or leading zero ("010" and "+1" fail).
+        return parts.Length == 4 && parts.All(p => p.All(char.IsAsciiDigit) && (p.Length == 1 || p[0] != '0') &&
             int.TryParse(p, out var n) && n is >= 0 and <= 255);
     }
 

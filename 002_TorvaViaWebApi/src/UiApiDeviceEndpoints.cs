@@ -296,12 +296,12 @@ internal static class UiApiDeviceEndpoints
 
 			WifiConfig current = await devices.GetWifiConfig();
 
-			// Validation runs only when WiFi is enabled, so a disabled WiFi keeps whatever SSID
-			// and password were sent, with null turned into an empty string.
+			// Validation runs only when WiFi is enabled, so a disabled WiFi keeps whatever SSID,
+			// password and static fields were sent, with null turned into an empty string.
 			WifiConfig config = new(v.Enabled, v.Ssid ?? "", v.Password ?? "", v.Dhcp,
-				v.Dhcp ? current.Ip : v.Ip.Trim(),
-				v.Dhcp ? current.Netmask : v.Netmask.Trim(),
-				v.Dhcp ? current.Gateway : v.Gateway.Trim(),
+				v.Dhcp ? current.Ip : v.Ip?.Trim() ?? "",
+				v.Dhcp ? current.Netmask : v.Netmask?.Trim() ?? "",
+				v.Dhcp ? current.Gateway : v.Gateway?.Trim() ?? "",
 				v.Dhcp ? current.Dns : v.Dns?.Trim() ?? "");
 
 			return await Save(() => devices.SetWifiConfig(config));

@@ -145,10 +145,11 @@ internal sealed class UiLiveHub : IDisposable
         finally
         {
             // Removed before completing the queue, so no broadcast picks this client after its
-            // queue is closed; the client's subscriptions then stop counting for the preview and
-            // network watch the next time those are re-evaluated.
+            // queue is closed; the preview and network watch are re-evaluated without its
+            // subscriptions.
             lock (_clientsLock)
                 _clients.Remove(client);
+            UpdateWatches();
             client.Queue.Writer.TryComplete();
             // Errors from the send loop are swallowed so disconnect cleanup always finishes.
             try { await send; } catch (Exception) { }

@@ -164,6 +164,8 @@ public class LevelerJobTests
             Assert.True((await Send(ui, HttpMethod.Put, "/leveler-device/ethernet", ethernet, HttpStatusCode.OK)).GetProperty("persisted").GetBoolean());
             var refused = await Send(ui, HttpMethod.Put, "/leveler-device/ethernet", ethernet with { ip = "10.0.0.256" }, HttpStatusCode.BadRequest);
             Assert.True(refused.GetProperty("errors").TryGetProperty("ip", out _));
+            // A disabled WiFi without DHCP needs no static fields.
+            await Send(ui, HttpMethod.Put, "/leveler-device/wifi", new { enabled = false, dhcp = false }, HttpStatusCode.OK);
             var wifi = new { enabled = true, ssid = "Stage", password = "short", dhcp = true, ip = "", netmask = "", gateway = "", dns = "" };
             await Send(ui, HttpMethod.Put, "/leveler-device/wifi", wifi, HttpStatusCode.BadRequest);
             await Send(ui, HttpMethod.Put, "/leveler-device/wifi", wifi with { password = "long enough" }, HttpStatusCode.OK);

@@ -150,7 +150,8 @@ public sealed class UsbLine
                 var w = d.Wifi;
                 return $"*WIFICFG;{(w.Enabled ? "1" : "0")};{w.Ssid};{w.Password};{(w.Dhcp ? "dhcp" : "static")};{w.Ip};{w.Netmask};{w.Gateway};{w.Dns}";
             case "*WIFICFG!":
-                if (f[4] == "static" && !(ValidAddress(f[5]) && ValidAddress(f[6])))
+                // The static address of a disabled radio is not checked.
+                if (f[1] == "1" && f[4] == "static" && !(ValidAddress(f[5]) && ValidAddress(f[6])))
                     return "*ERR;INVALID";
                 d.Wifi = new WifiConfig(f[1] == "1", f[2], f[3], f[4] == "dhcp", f[5], f[6], f[7], f[8]);
                 return "*WIFICFG;OK";
