@@ -7,9 +7,10 @@ namespace TorvaVia.App.Windows;
 internal static class InstallerConfig
 {
   /// <summary>
-  /// Fixed name in the temp folder; it is deleted after the installer ran.
+  /// A new name in the temp folder on each read, so a file left by an interrupted run is never in
+  /// the way; it is deleted after the installer ran.
   /// </summary>
-  public static string WebView2InstallerFile => Path.Combine(Path.GetTempPath(), "WebView2RuntimeSetup.exe");
+  public static string WebView2InstallerFile => Path.Combine(Path.GetTempPath(), $"WebView2RuntimeSetup-{Guid.NewGuid():N}.exe");
   public const string WebView2InstallerUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
   public const string AppInstallerUrl = "https://updates.example/dl/app/win";
 }

@@ -107,8 +107,8 @@ internal static class Program
       var installerFile = InstallerConfig.WebView2InstallerFile;
       var client = new HttpClient();
       using var stream = client.GetStreamAsync(InstallerConfig.WebView2InstallerUrl).GetAwaiter().GetResult();
-      // CreateNew throws if the installer file is left over from an earlier run, which lands in
-      // the catch below and is rethrown.
+      // The installer file's name is new for each run (InstallerConfig), so CreateNew never meets
+      // a file left over from an earlier run.
       using (var fileStream = new FileStream(installerFile, FileMode.CreateNew))
       {
         stream.CopyTo(fileStream);
