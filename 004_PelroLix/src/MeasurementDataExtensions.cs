@@ -23,9 +23,9 @@ public static class MeasurementDataExtensions
         foreach (var recording in recordings.OrderByDescending(r => r.From))
         {
             var recordingTo = recording.To;
-            // A missing To, or one earlier than the next recording's From, is extended up to that
-            // From, closing any gap. The latest open recording gets DateTimeOffset.MaxValue.
-            if (!recordingTo.HasValue || recordingTo.Value < nextKnownFrom)
+            // Only a missing To is extended up to the next recording's From; a closed To stays. The
+            // latest open recording gets DateTimeOffset.MaxValue.
+            if (!recordingTo.HasValue)
                 recordingTo = nextKnownFrom;
             result.Insert(0, new RecordingWithResolvedBounds<T>(recording, recording.From, recordingTo.Value));
             nextKnownFrom = recording.From;

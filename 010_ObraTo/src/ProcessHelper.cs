@@ -39,12 +39,11 @@ public static class ProcessHelper
             var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             // With no override, the file of the running process's main module is started again.
             var fileName = overrideNewExecutablePath ?? currentProcess.MainModule?.FileName;
-            var arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).ToArray());
+            // Passed as an argument list, so arguments with spaces or quotes arrive unchanged.
+            var arguments = Environment.GetCommandLineArgs().Skip(1);
 
-            var startInfo = new System.Diagnostics.ProcessStartInfo
+            var startInfo = new System.Diagnostics.ProcessStartInfo(fileName!, arguments)
             {
-                FileName = fileName!,
-                Arguments = arguments,
                 UseShellExecute = false
             };
 

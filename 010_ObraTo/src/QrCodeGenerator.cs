@@ -9,10 +9,10 @@ public static class QrCodeGenerator
         var payloadGenerator = new PayloadGenerator.Url(url);
         var payload = payloadGenerator.ToString();
 
-        var qrGenerator = new QRCodeGenerator();
+        using var qrGenerator = new QRCodeGenerator();
         // Level Q can recover about 25% of damaged codewords, at the cost of a larger code.
-        var qrCodeData = qrGenerator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
-        var pngQrCode = new PngByteQRCode(qrCodeData);
+        using var qrCodeData = qrGenerator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
+        using var pngQrCode = new PngByteQRCode(qrCodeData);
 
         // Each module is 20 pixels wide; the result is plain base64 PNG bytes without a data-URI
         // prefix.

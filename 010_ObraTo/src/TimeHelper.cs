@@ -22,7 +22,7 @@ public static class TimeHelper
                                                       fromDate.ToDateTime(TimeOnly.MinValue)).TotalDays) + 1;
 
         return Enumerable.Range(0, amountOfRelevantDays)
-            .Select(day => DateOnly.FromDateTime(from.DateTime).AddDays(day))
+            .Select(day => fromDate.AddDays(day))
             .ToList();
     }
 

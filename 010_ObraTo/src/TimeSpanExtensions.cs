@@ -20,7 +20,8 @@ public static class TimeSpanExtensions
             return $"{Math.Floor(ts.Value.TotalHours):0}h {ts.Value.Minutes:00}m";
         }
 
-        if (ts.Value.TotalMinutes > 1)
+        // From exactly one minute on, minutes are shown: 60 seconds prints "1m 00s".
+        if (ts.Value.TotalMinutes >= 1)
         {
             return $"{Math.Floor(ts.Value.TotalMinutes):0}m {ts.Value.Seconds:00}s"; 
         }

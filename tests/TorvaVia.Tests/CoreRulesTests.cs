@@ -1,5 +1,6 @@
 using ObraTo;
 using PelroLix;
+using TorvaVia.Core.Models;
 
 // Test classes share one data folder and one stand-in sensor and leveler: they run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -39,5 +40,26 @@ public class CoreRulesTests
         Assert.Equal(2, ranges.Count);
         Assert.Equal(t0.AddSeconds(60), ranges[0].To);
         Assert.Equal(t0.AddSeconds(200), ranges[1].From);
+    }
+
+    [Fact]
+    public void Recording_bounds_extend_only_an_open_end_to_the_next_recording()
+    {
+        var t0 = new DateTimeOffset(2026, 1, 1, 8, 0, 0, TimeSpan.Zero);
+        Recording Rec(int from, int? to) => new(Guid.NewGuid(), t0.AddHours(from), to is null ? null : t0.AddHours(to.Value), null, null, new Offsets(0, 0, 0), _ => null);
+
+        var bounds = new[] { Rec(2, 3), Rec(0, null), Rec(4, 5) }.FixupRecordingBounds().Select(b => b.To).ToList();
+
+        Assert.Equal([t0.AddHours(2), t0.AddHours(3), t0.AddHours(5)], bounds);
+    }
+
+    [Fact]
+    public void Measurement_days_start_at_the_first_measurement_date_and_spans_print_whole_minutes()
+    {
+        var days = TimeHelper.GetMeasurementDaysBetweenInclusive(new DateTimeOffset(2026, 1, 5, 3, 0, 0, TimeSpan.Zero),
+            new DateTimeOffset(2026, 1, 5, 7, 0, 0, TimeSpan.Zero), new TimeOnly(6, 0));
+        Assert.Equal([new DateOnly(2026, 1, 4), new DateOnly(2026, 1, 5)], days);
+
+        Assert.Equal("1m 00s", ((TimeSpan?)TimeSpan.FromMinutes(1)).HumanizeTimeSpan());
     }
 }
