@@ -39,9 +39,10 @@ public abstract class MaintenanceApiClientBase
             throw new InvalidOperationException("Invalid response.");
         }
 
-        var z = await response.Content.ReadFromJsonAsync<SignLevelCalibrationResponseWithSensorCert>();
-        // A non-success status throws here even if the body parsed.
+        // A non-success status throws before the body is read, so an error body that is not JSON
+        // cannot hide it.
         response.EnsureSuccessStatusCode();
+        var z = await response.Content.ReadFromJsonAsync<SignLevelCalibrationResponseWithSensorCert>();
 
         if (z is null)
         {
