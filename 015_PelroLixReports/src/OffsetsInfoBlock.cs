@@ -49,10 +49,10 @@ public class OffsetsInfoBlock(IStringLocalizer loc, ICoreMeasurement measurement
     }
 
     /// <summary>
-    /// Both bounds take the latest IntervalTo of the intervals. With no intervals, no clamping
-    /// takes place.
+    /// The lower bound is the earliest interval start (its end less its integration time), the
+    /// upper bound the latest IntervalTo. With no intervals, no clamping takes place.
     /// </summary>
-    private readonly DateTimeOffset _minDt = intervals.Any() ? intervals.Min(i => i.IntervalTo) : DateTimeOffset.MinValue;
+    private readonly DateTimeOffset _minDt = intervals.Any() ? intervals.Min(i => i.IntervalTo.AddSeconds(-i.SecondsIntegrated)) : DateTimeOffset.MinValue;
     private readonly DateTimeOffset _maxDt = intervals.Any() ? intervals.Max(i => i.IntervalTo) : DateTimeOffset.MaxValue;
 
     public void Compose(IContainer container)

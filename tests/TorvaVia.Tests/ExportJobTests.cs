@@ -116,6 +116,8 @@ public class ExportJobTests
         Assert.Contains("Report job", text);
         Assert.Contains(Serial, text);
         Assert.Contains("Encore", text);
+        // The offsets range starts with the first interval (22:00-22:01), not at its end.
+        Assert.Contains("22:00 - 22:03", text);
     }
 
     [Fact]
