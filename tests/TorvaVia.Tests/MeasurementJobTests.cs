@@ -94,13 +94,15 @@ public class MeasurementJobTests
         var ui = app.UiClient();
         var id = await Create(ui, new { name = "Late night", dayBoundary = "00:00", valueProfile = Leq1Limit75 });
         await Store(app, id, new DateTimeOffset(new DateTime(2025, 7, 2, 3, 0, 0, DateTimeKind.Local)), 60);
+        await Store(app, id, new DateTimeOffset(new DateTime(2025, 7, 3, 3, 0, 0, DateTimeKind.Local)), 61);
         var edit = (string boundary) => Send(ui, Put, $"/measurements/{id}", new { name = "Late night", dayBoundary = boundary, offsets = new { dbA = 0, dbC = 0, dbZ = 0 } });
         var days = async () => (await Get(ui, $"/measurements/{id}/days")).EnumerateArray().Select(d => d.GetProperty("day").GetString()).ToList();
 
         await edit("05:30");
-        Assert.Equal(["2025-07-01"], await days());
+        Assert.Equal(["2025-07-02", "2025-07-01"], await days());
         await edit("00:00");
-        Assert.Equal(["2025-07-02"], await days());
+        // 07-02 takes 07-01's interval while its own moves on to 07-03.
+        Assert.Equal(["2025-07-03", "2025-07-02"], await days());
         Assert.Single((await Get(ui, $"/measurements/{id}/days/2025-07-02")).GetProperty("intervals").EnumerateArray());
         await Send(ui, Delete, $"/measurements/{id}");
     }

@@ -520,6 +520,10 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
             
             var currentDailyMeasurementDataSets = SplitMeasurementData(lastMeasurementData, newDayBoundary);
 
+            // The file's own day joins the pending days before the flush, so a day whose intervals
+            // all moved to a neighbouring day is deleted, and one written with data moved in stays.
+            if (index < filesByDate.Count) lastDailyMeasurementDatasets.TryAdd(filesByDate[index], []);
+
             // Entries are removed from the dictionary while it is being enumerated here. The
             // Dictionary enumerator throws an InvalidOperationException after a removal, so this
             // loop cannot flush more than one pending day per pass without failing.
@@ -534,10 +538,6 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
                     lastDailyMeasurementDatasets.Remove(lastDailyMeasurementDataset.Key);
                 }
             }
-
-            // The file's own day is pending too (empty unless data lands on it), so a day whose
-            // intervals all moved to a neighbouring day is deleted instead of keeping its old content.
-            if (index < filesByDate.Count) lastDailyMeasurementDatasets.TryAdd(filesByDate[index], []);
             
             foreach (var currentDailyMeasurementDataset in currentDailyMeasurementDataSets)
             {
