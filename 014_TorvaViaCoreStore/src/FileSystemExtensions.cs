@@ -40,12 +40,12 @@ internal static class FileSystemExtensions
         string tempFileName = $"{path}.{GetRandomSuffix()}.tmp";
         await file.WriteAllTextAsync(tempFileName, content, encoding);
 
-        // If the file exists, use Copy with source & destination filenames. Otherwise, use Move
+        // If the file exists, use Move with overwrite. Otherwise, use Move
         if (file.Exists(path))
         {
-            // Overwriting copy replaces the existing target; the temp file is then removed.
-            file.Copy(tempFileName, path, true);
-            file.Delete(tempFileName);
+            // Overwriting move replaces the existing target in one step, so a reader that does not
+            // take the lock sees the old or the new file, never a partly copied one.
+            file.Move(tempFileName, path, true);
             return;
         }
 
