@@ -7,8 +7,8 @@ namespace TorvaVia.Core.Store;
 
 /// <summary>
 /// Keeps the whole list of TDomain records as one JSON array in a single file. Every operation
-/// reads the full file and writes the full list back, and the read and write are separate lock
-/// acquisitions, so two concurrent edits can overwrite each other.
+/// reads the full file and writes the full list back; edits hold one lock from the read to the
+/// write, so two concurrent edits do not overwrite each other.
 /// </summary>
 internal abstract class JsonFileStore<TDomain, TFileSystem>
 {
@@ -16,6 +16,12 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
     private readonly string _appDataDirectory;
     private readonly string _filePath;
     private readonly ILogger<JsonFileStore<TDomain, TFileSystem>> _log;
+
+    /// <summary>
+    /// Static, so every instance of a store type shares it: an edit reads, changes and rewrites
+    /// the whole file, and parallel edits would otherwise overwrite each other's changes.
+    /// </summary>
+    private static readonly SemaphoreSlim _editSemaphore = new(1, 1);
 
     public abstract TDomain ToDomain(TFileSystem item);
     public abstract TFileSystem FromDomain(TDomain item);
@@ -61,49 +67,73 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
 
     public async Task Create(TDomain item)
     {
-        var storedItems = await ReadFromDisk();
-        var newItemIdentifier = GetIdentifier(item);
-        if (storedItems.Any(storedItem => GetIdentifier(storedItem) == newItemIdentifier))
+        await _editSemaphore.WaitAsync();
+        try
         {
-            throw new ArgumentException($"There is already a {typeof(TDomain)} with the id '{newItemIdentifier}'");
-        }
+            var storedItems = await ReadFromDisk();
+            var newItemIdentifier = GetIdentifier(item);
+            if (storedItems.Any(storedItem => GetIdentifier(storedItem) == newItemIdentifier))
+            {
+                throw new ArgumentException($"There is already a {typeof(TDomain)} with the id '{newItemIdentifier}'");
+            }
 
-        storedItems.Add(item);
-        await WriteToDisk(storedItems);
+            storedItems.Add(item);
+            await WriteToDisk(storedItems);
+        }
+        finally
+        {
+            _editSemaphore.Release();
+        }
     }
 
     public async Task Update(TDomain item)
     {
-        var storedItems = await ReadFromDisk();
-        var updateItemIdentifier = GetIdentifier(item);
-        var storedItem =
-            storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == updateItemIdentifier);
-        if (storedItem == null)
+        await _editSemaphore.WaitAsync();
+        try
         {
-            throw new ArgumentException(
-                $"The {typeof(TDomain)} with id '{updateItemIdentifier}' was not found on disk.");
-        }
+            var storedItems = await ReadFromDisk();
+            var updateItemIdentifier = GetIdentifier(item);
+            var storedItem =
+                storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == updateItemIdentifier);
+            if (storedItem == null)
+            {
+                throw new ArgumentException(
+                    $"The {typeof(TDomain)} with id '{updateItemIdentifier}' was not found on disk.");
+            }
 
-        // Remove then Add puts the updated record at the end of the list, so stored order changes
-        // on every update.
-        storedItems.Remove(storedItem);
-        storedItems.Add(item);
-        await WriteToDisk(storedItems);
+            // Remove then Add puts the updated record at the end of the list, so stored order changes
+            // on every update.
+            storedItems.Remove(storedItem);
+            storedItems.Add(item);
+            await WriteToDisk(storedItems);
+        }
+        finally
+        {
+            _editSemaphore.Release();
+        }
     }
 
     public async Task Upsert(TDomain item)
     {
-        var storedItems = await ReadFromDisk();
-        var updateItemIdentifier = GetIdentifier(item);
-        var storedItem =
-            storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == updateItemIdentifier);
-        if (storedItem != null)
+        await _editSemaphore.WaitAsync();
+        try
         {
-            storedItems.Remove(storedItem);
-        }
+            var storedItems = await ReadFromDisk();
+            var updateItemIdentifier = GetIdentifier(item);
+            var storedItem =
+                storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == updateItemIdentifier);
+            if (storedItem != null)
+            {
+                storedItems.Remove(storedItem);
+            }
 
-        storedItems.Add(item);
-        await WriteToDisk(storedItems);
+            storedItems.Add(item);
+            await WriteToDisk(storedItems);
+        }
+        finally
+        {
+            _editSemaphore.Release();
+        }
     }
 
     /// <summary>
@@ -111,27 +141,43 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
     /// </summary>
     public async Task Delete(Guid id, bool throwIfNotFound = true)
     {
-        var storedItems = await ReadFromDisk();
-        var storedItem = storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == id);
-        if (storedItem == null)
+        await _editSemaphore.WaitAsync();
+        try
         {
-            if (throwIfNotFound)
+            var storedItems = await ReadFromDisk();
+            var storedItem = storedItems.FirstOrDefault(storedItem => GetIdentifier(storedItem) == id);
+            if (storedItem == null)
             {
-                throw new ArgumentException($"The {typeof(TDomain)} with id '{id}' does not exist");
+                if (throwIfNotFound)
+                {
+                    throw new ArgumentException($"The {typeof(TDomain)} with id '{id}' does not exist");
+                }
+
+                return;
             }
 
-            return;
+            storedItems.Remove(storedItem);
+            await WriteToDisk(storedItems);
         }
-
-        storedItems.Remove(storedItem);
-        await WriteToDisk(storedItems);
+        finally
+        {
+            _editSemaphore.Release();
+        }
     }
 
     public async Task DeleteAll()
     {
-        var storedItems = await ReadFromDisk();
-        storedItems.Clear();
-        await WriteToDisk(storedItems);
+        await _editSemaphore.WaitAsync();
+        try
+        {
+            var storedItems = await ReadFromDisk();
+            storedItems.Clear();
+            await WriteToDisk(storedItems);
+        }
+        finally
+        {
+            _editSemaphore.Release();
+        }
     }
 
     private async Task WriteToDisk(List<TDomain> domainItems)
@@ -157,10 +203,10 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
         }
         catch (JsonException e)
         {
-            // The hh format is a 12-hour clock with no AM/PM marker, so two corruptions 12 hours
-            // apart on the same day get the same name, and the Move then fails.
+            // The HH format is a 24-hour clock, so two corruptions 12 hours apart on the same day
+            // get different names.
             var corruptedFileName =
-                $"{Path.GetFileNameWithoutExtension(_filePath)}_corrupted_{DateTime.Now:yyyy-MM-dd_hhmmss}{Path.GetExtension(_filePath)}";
+                $"{Path.GetFileNameWithoutExtension(_filePath)}_corrupted_{DateTime.Now:yyyy-MM-dd_HHmmss}{Path.GetExtension(_filePath)}";
             var directoryName = Path.GetDirectoryName(_filePath) ?? "";
             var corruptedFilePath = Path.Combine(directoryName, corruptedFileName);
             _log.LogError(e,
@@ -185,8 +231,8 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
 
     private async Task EnsureFile()
     {
-        // The existence check and the create happen under separate lock decisions, so two callers
-        // can both find the file missing. File.Create truncates, so the second one rewrites "[]".
+        // The existence check runs without the lock, so two callers can both find the file missing.
+        // File.Create truncates, so the check is repeated under the lock before creating.
         var isFilePresent = _fileSystem.AccessFileSystem(fs => fs.File.Exists(_filePath));
 
         if (isFilePresent)
@@ -196,6 +242,7 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
 
         await _fileSystem.LockAccessFileSystem(async fs =>
         {
+            if (fs.File.Exists(_filePath)) return;
             await using var stream = fs.File.Create(_filePath);
             var json = "[]";
             await stream.WriteAsync(Encoding.UTF8.GetBytes(json));
