@@ -22,26 +22,40 @@ internal class EventStore : FileSystemStoreBase, IEventStore
         ]
     };
 
+    /// <summary>
+    /// Static, so a single lock covers all instances: adding an event reads, extends and rewrites
+    /// events.json, and parallel adds would otherwise take the same id and drop each other's event.
+    /// </summary>
+    private static readonly SemaphoreSlim _addEventSemaphore = new(1, 1);
+
     public EventStore(IFileSystem fileSystem, ILoggerFactory loggerFactory) : base(fileSystem, loggerFactory)
     {
     }
 
     public async Task AddEvent(Guid measurementId, Event eventData)
     {
-        var events = await ReadFromDisk(measurementId);
+        await _addEventSemaphore.WaitAsync();
+        try
+        {
+            var events = await ReadFromDisk(measurementId);
         
-        // Ids continue from the current maximum rather than the count, so gaps left by ids
-        // restored from older files never produce a duplicate; an empty file starts at 0.
-        var nextId = events.Count == 0 ? 0 : events.Max(e => e.MeasurementEventId) + 1;
+            // Ids continue from the current maximum rather than the count, so gaps left by ids
+            // restored from older files never produce a duplicate; an empty file starts at 0.
+            var nextId = events.Count == 0 ? 0 : events.Max(e => e.MeasurementEventId) + 1;
         
-        // Fill in MeasurementEventId and Origin (if not already set by the caller)
-        var newEvent = eventData with { MeasurementEventId = nextId, Origin = eventData.Origin ?? EventOriginScope.Current };
+            // Fill in MeasurementEventId and Origin (if not already set by the caller)
+            var newEvent = eventData with { MeasurementEventId = nextId, Origin = eventData.Origin ?? EventOriginScope.Current };
         
-        events.Add(newEvent);
+            events.Add(newEvent);
         
-        // The whole file is read, extended and rewritten, so every add costs a full read and write
-        // of events.json.
-        await WriteToDisk(measurementId, events);
+            // The whole file is read, extended and rewritten, so every add costs a full read and write
+            // of events.json.
+            await WriteToDisk(measurementId, events);
+        }
+        finally
+        {
+            _addEventSemaphore.Release();
+        }
     }
 
     public Task<List<Event>> GetEvents(Guid measurementId)
