@@ -20,6 +20,12 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
     private const string DaySummaryFileName = "day-summary.json";
     private readonly ILogger<FileSystemMeasurementDaySummaryStore> _log;
 
+    /// <summary>
+    /// Static, so a single lock covers all instances: updating one day reads, changes and rewrites
+    /// the whole file, and parallel updates would otherwise drop each other's summary.
+    /// </summary>
+    private static readonly SemaphoreSlim _updateDayOverviewSemaphore = new(1, 1);
+
     public FileSystemMeasurementDaySummaryStore(
         IFileSystem fileSystem,
         ILoggerFactory loggerFactory
@@ -119,28 +125,36 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
         MeasurementDaySummary measurementDaySummary
     )
     {
-        var existingDaySummaries = await GetDayOverviews(
-            measurementId
-        );
-        // Only the first entry with the same day is replaced, so at most one summary per day is
-        // added by this call.
-        var index = existingDaySummaries
-            .FindIndex(summary => summary.Day == day);
-        if (index != -1)
+        await _updateDayOverviewSemaphore.WaitAsync();
+        try
         {
-            existingDaySummaries.RemoveAt(index);
+            var existingDaySummaries = await GetDayOverviews(
+                measurementId
+            );
+            // Only the first entry with the same day is replaced, so at most one summary per day is
+            // added by this call.
+            var index = existingDaySummaries
+                .FindIndex(summary => summary.Day == day);
+            if (index != -1)
+            {
+                existingDaySummaries.RemoveAt(index);
+            }
+            // The new summary is added even when its own Day differs from the day argument.
+            existingDaySummaries.Add(measurementDaySummary);
+
+            var sortedList = existingDaySummaries
+                .OrderBy(summary => summary.Day);
+
+            // The list is sorted by day here and again before writing.
+            await UpdateDayOverviews(
+                measurementId,
+                sortedList.ToList()
+            );
         }
-        // The new summary is added even when its own Day differs from the day argument.
-        existingDaySummaries.Add(measurementDaySummary);
-
-        var sortedList = existingDaySummaries
-            .OrderBy(summary => summary.Day);
-
-        // The list is sorted by day here and again before writing.
-        await UpdateDayOverviews(
-            measurementId,
-            sortedList.ToList()
-        );
+        finally
+        {
+            _updateDayOverviewSemaphore.Release();
+        }
     }
 
     public async Task UpdateDayOverviews(
