@@ -50,10 +50,10 @@ internal class TelemetryStateStore : ITelemetryStateStore
                 catch (JsonException)
                 {
                     // The corrupt file is renamed aside rather than deleted, so its content stays
-                    // available and the next save writes a new file. The hh pattern is a 12-hour
-                    // clock, so names from the same time in the morning and evening collide.
+                    // available and the next save writes a new file. The HH pattern is a 24-hour
+                    // clock, so names from the same time in the morning and evening differ.
                     var corruptedFilename =
-                        $"{Path.GetFileNameWithoutExtension(_stateFileName)}_corrupted_{DateTime.Now:yyyy-MM-dd_hhmmss}{Path.GetExtension(_stateFileName)}";
+                        $"{Path.GetFileNameWithoutExtension(_stateFileName)}_corrupted_{DateTime.Now:yyyy-MM-dd_HHmmss}{Path.GetExtension(_stateFileName)}";
                     var corruptedFilepath = _fs.Path.Combine(_basePath, corruptedFilename);
                     // A failing Move is caught by the outer handler and still ends in a fresh
                     // state.
