@@ -347,9 +347,10 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
        
         if (entry == null) throw new ArgumentException("The import contains no metadata information", nameof(measurement));
         
-        // This counts entries whose names end in "tsv". Leveling statistics files share that
-        // extension, so both kinds add to the day count.
-        var measurmentDaysCount = archive.Entries.Count(entry => entry.Name.EndsWith(MeasurementDataFileExtension));
+        // This counts entries whose names end in "tsv" in the measurement data folder. Leveling
+        // statistics files share that extension but lie in their own folder, so they are not counted.
+        var measurementDataDirectoryName = Path.GetFileName(FileSystemPaths.GetMeasurementDataDirectoryPath(Guid.Empty));
+        var measurmentDaysCount = archive.Entries.Count(entry => entry.Name.EndsWith(MeasurementDataFileExtension) && entry.FullName.StartsWith(measurementDataDirectoryName + "/"));
         
         var metadataStream = entry.Open();
         
