@@ -347,9 +347,10 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
        
         if (entry == null) throw new ArgumentException("The import contains no metadata information", nameof(measurement));
         
-        // This counts entries whose names end in "tsv". Leveling statistics files share that
-        // extension, so both kinds add to the day count.
-        var measurmentDaysCount = archive.Entries.Count(entry => entry.Name.EndsWith(MeasurementDataFileExtension));
+        // This counts entries whose names end in "tsv" in the measurement data folder. Leveling
+        // statistics files share that extension but lie in their own folder, so they are not counted.
+        var measurementDataDirectoryName = Path.GetFileName(FileSystemPaths.GetMeasurementDataDirectoryPath(Guid.Empty));
+        var measurmentDaysCount = archive.Entries.Count(entry => entry.Name.EndsWith(MeasurementDataFileExtension) && entry.FullName.StartsWith(measurementDataDirectoryName + "/"));
         
         var metadataStream = entry.Open();
         
@@ -520,6 +521,10 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
             
             var currentDailyMeasurementDataSets = SplitMeasurementData(lastMeasurementData, newDayBoundary);
 
+            // The file's own day joins the pending days before the flush, so a day whose intervals
+            // all moved to a neighbouring day is deleted, and one written with data moved in stays.
+            if (index < filesByDate.Count) lastDailyMeasurementDatasets.TryAdd(filesByDate[index], []);
+
             // Entries are removed from the dictionary while it is being enumerated here. The
             // Dictionary enumerator throws an InvalidOperationException after a removal, so this
             // loop cannot flush more than one pending day per pass without failing.
@@ -534,10 +539,6 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
                     lastDailyMeasurementDatasets.Remove(lastDailyMeasurementDataset.Key);
                 }
             }
-
-            // The file's own day is pending too (empty unless data lands on it), so a day whose
-            // intervals all moved to a neighbouring day is deleted instead of keeping its old content.
-            if (index < filesByDate.Count) lastDailyMeasurementDatasets.TryAdd(filesByDate[index], []);
             
             foreach (var currentDailyMeasurementDataset in currentDailyMeasurementDataSets)
             {
