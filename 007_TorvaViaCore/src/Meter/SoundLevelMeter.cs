@@ -380,7 +380,6 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         catch (Exception e)
         {
             _log.LogError(e, "Processing {event} failed", nameof(DiscoveryOnSensorDisconnected));
-            throw;
         }
     }
 
@@ -423,7 +422,6 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         catch (Exception e)
         {
             _log.LogError(e, "Processing {event} failed", nameof(DiscoveryOnSensorConnected));
-            throw;
         }
     }
 
