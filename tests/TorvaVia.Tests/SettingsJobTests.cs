@@ -7,7 +7,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging.Abstractions;
 using TorvaVia.Core.Preferences;
+using TorvaVia.Core.Update;
 
 using static TorvaVia.Tests.TestWebHost;
 
@@ -230,6 +232,26 @@ public class SettingsJobTests
         {
             await Send(ui, HttpMethod.Put, "/settings/update-channel", new { beta = false });
         }
+    }
+
+    [Fact]
+    public async Task Update_checks_go_on_after_a_check_fails()
+    {
+        var worker = new UpdateWorker(new OfflineUpdater(), NullLogger<UpdateWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        // The first check fails (offline); the worker then waits for the next one instead of ending.
+        await Assert.ThrowsAsync<TimeoutException>(() => worker.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(2)));
+        await worker.StopAsync(CancellationToken.None);
+    }
+
+    private sealed class OfflineUpdater : IUpdater
+    {
+        public bool SupportsUpdates => true;
+        public bool SelfUpdating => true;
+        public string? ManualUpdateInstructions => null;
+        public string? IssueDetails => null;
+        public Task<string?> CheckForUpdates() => Task.FromException<string?>(new HttpRequestException("offline"));
+        public Task UpdateToLatest(Action<(int? Percent, UpdateStep Step)> progressReport) => Task.CompletedTask;
     }
 
     [Fact]

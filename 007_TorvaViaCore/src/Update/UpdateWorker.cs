@@ -27,7 +27,16 @@ public class UpdateWorker(IUpdater updater, ILogger<UpdateWorker> logger) : Back
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                await CheckForUpdates();
+                // A failed check is logged and the loop waits for the next one, so one outage does
+                // not end the periodic checks.
+                try
+                {
+                    await CheckForUpdates();
+                }
+                catch (Exception e)
+                {
+                    logger.LogError(e, "Failed to run update check in background");
+                }
 
                 try
                 {
