@@ -148,6 +148,9 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
 
             var signatureChecker = new IntervalSignatureChecker(sensorCert);
             var diagnosticsCheck = new SensorDiagnosticsCheck();
+            // Each interval's background work is chained to the previous one's, so the signature
+            // checker gets the intervals one at a time and in arrival order.
+            var intervalWork = Task.CompletedTask;
 
             // Loop debug time tick
             var sw = new Stopwatch();
@@ -189,11 +192,9 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
                         // always sees this interval stored.
                         await _measurementStore.StoreMeasurementData(_measurementMeta.Id, _measurementMeta.DayBoundary, intervalModel);
 
-                        Task.Run(async () =>
+                        intervalWork = intervalWork.ContinueWith(async _ =>
                         {
                             await _measurementAnalysis.RecalculateDayOverview(_measurementMeta.Id, currentMeasurementDay);
-                            // The checker is called from background tasks, so intervals may reach
-                            // it out of arrival order.
                             var signatureResult = signatureChecker.RegisterInterval(intervalModel);
                             // An interval signed with an expired certificate is reported even when
                             // its signature is valid.
@@ -202,7 +203,7 @@ internal class MeasurementWorker : BackgroundService, IMeasurementWorker
                                 IntervalSignatureCheckFailed?.Invoke(this, signatureResult);
                             }
                             IntervalRecorded?.Invoke(this, intervalModel);
-                        })
+                        }).Unwrap()
                         .ContinueWith(t => _log.LogError(t.Exception, "Error while processing interval event subscribers"),
                                       TaskContinuationOptions.OnlyOnFaulted);
 
