@@ -28,8 +28,10 @@ namespace TorvaVia.Core
             foreach (var day in days)
             {
                 await WriteMeasurementDayToStream(writer, measurementId, day, withHeader);
-                // Only the first day written gets the header line.
-                withHeader = false;
+                // Only the first day that wrote something gets the header line; a day without
+                // value series writes nothing.
+                await writer.FlushAsync();
+                withHeader = stream.Length == 0;
             }
 
             await writer.FlushAsync();
