@@ -240,7 +240,7 @@ class MeasurementCommands(IMeasurementStore measurementStore,
     }
 
     MeasurementMeta measurement = await Load(id);
-    measurement.Complete(DateTimeOffset.Now);
+    measurement.Complete(WallClock.Now);
     await measurementStore.UpdateMeasurement(measurement);
     // Autonomous mode bound to this measurement is switched off so it never resumes recording into
     // a completed or deleted measurement.
