@@ -581,7 +581,8 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
     {
         await CancelResume();
         var cts = new CancellationTokenSource();
-        _resumeCts = cts;
+        // A loop that a concurrent StartResume began in the meantime is cancelled, not orphaned.
+        Interlocked.Exchange(ref _resumeCts, cts)?.Cancel();
         _resumeTask = ResumeWhenDataReturns(cts.Token);
     }
 
