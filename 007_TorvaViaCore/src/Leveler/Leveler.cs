@@ -231,11 +231,13 @@ internal partial class Leveler : ILeveler, IDisposable
         _lineLevelZMin = _lineLevelZMin is not null && _lineLevelZMin < LineLevelDbZ
             ? _lineLevelZMin.Value
             : LineLevelDbZ;
-        _lineLevelZLeqLinearSum ??= 0;
         // Levels are summed as linear power, 10^(dB/10), so the interval Leq can be averaged in
-        // energy, e.g. 90 dB adds 1e9. This assumes a Z line level exists, otherwise the null
-        // value throws.
-        _lineLevelZLeqLinearSum += Math.Pow(10.0, (double)LineLevelDbZ!.Value / 10);
+        // energy, e.g. 90 dB adds 1e9. A cycle without a Z line level adds nothing.
+        if (LineLevelDbZ != null)
+        {
+            _lineLevelZLeqLinearSum ??= 0;
+            _lineLevelZLeqLinearSum += Math.Pow(10.0, (double)LineLevelDbZ.Value / 10);
+        }
 
         // Only a negative value counts as active reduction; zero means the circuit is idle.
         GainReductionActive = GainReduction != null && GainReduction < 0;
