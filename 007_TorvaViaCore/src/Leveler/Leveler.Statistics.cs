@@ -54,14 +54,15 @@ internal partial class Leveler
             return;
         }
         
-        // Storing is not awaited; only a failure is logged, from the continuation, which reads the
-        // current measurement again at that later time.
-        _ = _measurementStore.StoreLevelingStatistics(_slm.CurrentMeasurement.Id, _slm.CurrentMeasurement.DayBoundary, levelingStatistics)
+        // Storing is not awaited; only a failure is logged, from the continuation, under the
+        // measurement the statistics were stored for.
+        var measurementId = _slm.CurrentMeasurement.Id;
+        _ = _measurementStore.StoreLevelingStatistics(measurementId, _slm.CurrentMeasurement.DayBoundary, levelingStatistics)
             .ContinueWith(task =>
                 _log.LogError(
                     task.Exception,
                     "Unable to store leveling statistics for measurement {MeasurementId}",
-                    _slm.CurrentMeasurement.Id
+                    measurementId
                 ),
                 TaskContinuationOptions.OnlyOnFaulted);
 
