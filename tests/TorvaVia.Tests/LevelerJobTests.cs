@@ -220,4 +220,28 @@ public class LevelerJobTests
         audience.Level(80f, 80f);
         Assert.Equal(0m, audience.GainReduction);
     }
+
+    [Fact]
+    public void A_reset_circuit_starts_fresh()
+    {
+        var circuit = new LevelerCircuit();
+        circuit.Update(90m, null, false, false);
+        circuit.Level(100f, 80f);
+        circuit.Reset();
+        circuit.Level(100f, 80f);
+        Assert.Equal(-2.4m, circuit.GainReduction);
+    }
+
+    [Fact]
+    public void A_compensated_level_under_the_limit_holds_no_reduction_below_zero()
+    {
+        // Raw 95 dB is over the limit, but line + offset (70 + 15) explain only 85 dB of it.
+        var audience = new LevelerCircuit();
+        audience.Update(90m, 15m, true, false);
+        for (var i = 0; i < 20; i++) audience.Level(95f, 70f);
+        Assert.Equal(0m, audience.GainReduction);
+        // 5 dB over the limit then reduces at once: 0.11 * 5 + 0.13 * (5 - -5) = 1.85 dB.
+        audience.Level(100f, 80f);
+        Assert.Equal(-1.85m, audience.GainReduction);
+    }
 }

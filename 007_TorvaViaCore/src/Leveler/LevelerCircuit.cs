@@ -97,6 +97,8 @@ public class LevelerCircuit
 
     private float? _lineFenledexCorrelationSum = null;
 
+    private int _lineFenledexCorrelationCycles = 0;
+
     #endregion Statistik
 
     public LevelerCircuit()
@@ -119,6 +121,8 @@ public class LevelerCircuit
         ReductionIntegral = 0.0f;
         ReductionProportional = 0.0f;
         InPanic = false;
+        _gainReduction = 0.0f;
+        _previousDiff1S = 0.0f;
     }
 
     public void Update(decimal limit, decimal? fenledexLineOffset, bool enableAudienceCompensation, bool enablePanicMode)
@@ -159,7 +163,7 @@ public class LevelerCircuit
         // separate running sum. With both integral factors at zero, this term is always zero.
         float reductionIntegral = (ReductionIntegral + diff) * factorIntegral;
         // The differential term reacts to the change in deviation since the last cycle. The first
-        // cycle after construction compares against a previous deviation of zero.
+        // cycle after construction or a reset compares against a previous deviation of zero.
         float reductionDifferential = (diff - _previousDiff1S) * _baseFactorDifferential;
 
         // If the deviation over the limit exceeds the threshold AND panic mode is
@@ -222,6 +226,10 @@ public class LevelerCircuit
         {
             _gainReduction = _maxGainReduction;
         }
+        else if (_gainReduction < 0.0f)
+        {
+            _gainReduction = 0.0f;
+        }
 
         // This is stored after use so the next cycle's differential term sees this cycle's
         // deviation.
@@ -230,8 +238,8 @@ public class LevelerCircuit
         // The public value is negative dB. For example, a held 3.456 gives -3.46.
         GainReduction = Math.Round((-1.0m) * (decimal)_gainReduction, 2);
 
-        // A held reduction that went negative would otherwise show as a gain boost, so the public
-        // value is clamped to 0 or below.
+        // The held reduction is kept at 0 or above, so it never shows as a gain boost; the public
+        // value is clamped to 0 or below as well.
         if (GainReduction > 0)
         {
             GainReduction = 0;
@@ -258,9 +266,10 @@ public class LevelerCircuit
         {
             _lineFenledexCorrelationMax = _lineFenledexCorrelationMax != null ? Math.Max(_lineFenledexCorrelationMax.Value, _lineCorrelation.Value) : _lineCorrelation;
             _lineFenledexCorrelationMin = _lineFenledexCorrelationMin != null ? Math.Min(_lineFenledexCorrelationMin.Value, _lineCorrelation.Value) : _lineCorrelation;
-            // Correlation statistics only count cycles where compensation was active. The mean,
-            // however, divides by all cycles.
+            // Correlation statistics only count cycles where compensation was active, and the
+            // mean divides by those cycles only.
             _lineFenledexCorrelationSum = _lineFenledexCorrelationSum.GetValueOrDefault() + _lineCorrelation;
+            _lineFenledexCorrelationCycles++;
         }
     }
 
@@ -282,6 +291,7 @@ public class LevelerCircuit
         _lineFenledexCorrelationMax = null;
         _lineFenledexCorrelationMin = null;
         _lineFenledexCorrelationSum = null;
+        _lineFenledexCorrelationCycles = 0;
     }
 
     /// <summary>
@@ -313,7 +323,7 @@ public class LevelerCircuit
         // The correlation statistics are null when no cycle was compensated, so callers must
         // handle a missing value.
         result.LineFenledexCorrelationMean = _levelingCycles > 0 && _lineFenledexCorrelationSum != null
-            ? (decimal)Math.Round(_lineFenledexCorrelationSum.Value / _levelingCycles, 3)
+            ? (decimal)Math.Round(_lineFenledexCorrelationSum.Value / _lineFenledexCorrelationCycles, 3)
             : null;
         result.LineFenledexCorrelationMin = _lineFenledexCorrelationMin != null ? (decimal)Math.Round(_lineFenledexCorrelationMin.Value, 3) : null;
         result.LineFenledexCorrelationMax = _lineFenledexCorrelationMax != null ? (decimal)Math.Round(_lineFenledexCorrelationMax.Value, 3) : null;
