@@ -229,11 +229,15 @@ namespace TorvaVia.Core.LevelerDevice
                         // line levels.
                         _leveler.Level(new List<LineLevel> { ToLineLevel(levels) }, LevelerType, firmwareVersion);
 
-                        // NextCommand may clear controlling; if Exchange then throws, the release
-                        // is never sent and the finally block does not retry it either.
+                        // Controlling is cleared only once the release went through; if Exchange
+                        // or Release throws, the next cycle or the finally block releases again.
                         var (command, release) = NextCommand(ref controlling);
                         var result = await channel.Exchange(command, ct);
-                        if (release) await channel.Release(ct);
+                        if (release)
+                        {
+                            await channel.Release(ct);
+                            controlling = false;
+                        }
                         levels = result.Levels;
 
                         // An empty command asks for no control, so a not-accepted result is
@@ -313,9 +317,10 @@ namespace TorvaVia.Core.LevelerDevice
         }
 
         /// <summary>
-        /// Decides the next exchange command from the current state, flipping
-        /// <paramref name="controlling"/> on the way (release the control when idle, re-take it when
-        /// measuring again). The bool in the result asks for an explicit release right away.
+        /// Decides the next exchange command from the current state, setting
+        /// <paramref name="controlling"/> on the way (re-take the control when measuring again). The
+        /// bool in the result asks for an explicit release right away, after which the caller
+        /// clears it.
         /// </summary>
         private (LevelerCommand Command, bool Release) NextCommand(ref bool controlling)
         {
@@ -325,9 +330,8 @@ namespace TorvaVia.Core.LevelerDevice
                 // Stopped and not controlling sends an empty command, which keeps the levels
                 // flowing without claiming the device.
                 if (!controlling) return (new LevelerCommand(), false);
-                controlling = false;
-                // Sent once on the transition to stopped: zero gain and the stopped relay state,
-                // followed by an explicit release.
+                // Sent on the transition to stopped: zero gain and the stopped relay state,
+                // followed by an explicit release that clears controlling.
                 return (new LevelerCommand(GainReduction: 0f, TorvaViaState: StateMeasurementStopped), true);
             }
 
