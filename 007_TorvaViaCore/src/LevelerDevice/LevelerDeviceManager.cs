@@ -19,6 +19,11 @@ internal class LevelerDeviceManager : ILevelerDeviceManager, IDisposable
     /// Set only after the device info has loaded, so it changes together with ActiveLevelerInfo.
     /// </summary>
     private DiscoveredLeveler _activeDiscoveredLeveler = null;
+    /// <summary>
+    /// Discovery events and Initialize update the active leveler one at a time, so a slower load
+    /// cannot overwrite a newer selection.
+    /// </summary>
+    private readonly SemaphoreSlim _activeLevelerLock = new(1, 1);
     public bool IsConnected => ActiveLevelerInfo is not null;
 
     public event EventHandler<LevelerDeviceInfo> ActiveLevelerChanged;
@@ -291,37 +296,45 @@ internal class LevelerDeviceManager : ILevelerDeviceManager, IDisposable
 
     private async Task SetActiveLevelerFromDiscovered()
     {
-        // The most recently listed leveler wins. An empty list yields null and clears the active
-        // device.
-        var newActiveDiscovered = _discovery.DiscoveredLevelers.LastOrDefault();
-        if (newActiveDiscovered != _activeDiscoveredLeveler)
+        await _activeLevelerLock.WaitAsync();
+        try
         {
-            if (newActiveDiscovered is not null)
+            // The most recently listed leveler wins. An empty list yields null and clears the active
+            // device.
+            var newActiveDiscovered = _discovery.DiscoveredLevelers.LastOrDefault();
+            if (newActiveDiscovered != _activeDiscoveredLeveler)
             {
-                var deviceInfo = await LoadLevelerInfoWithRetry(newActiveDiscovered);
-                // If loading fails, the previous active leveler is kept unchanged and no event is
-                // raised.
-                if (deviceInfo is null)
-                    return;
+                if (newActiveDiscovered is not null)
+                {
+                    var deviceInfo = await LoadLevelerInfoWithRetry(newActiveDiscovered);
+                    // If loading fails, the previous active leveler is kept unchanged and no event is
+                    // raised.
+                    if (deviceInfo is null)
+                        return;
                 
-                _log.LogInformation("Active leveler changed! Using: {LevelerSn} on port {LevelerPort}",
-                    newActiveDiscovered.SerialNumber, newActiveDiscovered.SerialPort);
+                    _log.LogInformation("Active leveler changed! Using: {LevelerSn} on port {LevelerPort}",
+                        newActiveDiscovered.SerialNumber, newActiveDiscovered.SerialPort);
                 
-                // Set state before rebinding and raising the event, so handlers see the new device
-                // and the status connection targets it.
-                ActiveLevelerInfo = deviceInfo;
-                _activeDiscoveredLeveler = newActiveDiscovered;
-                RebindStatusConnection();
-                ActiveLevelerChanged?.Invoke(this, deviceInfo);
+                    // Set state before rebinding and raising the event, so handlers see the new device
+                    // and the status connection targets it.
+                    ActiveLevelerInfo = deviceInfo;
+                    _activeDiscoveredLeveler = newActiveDiscovered;
+                    RebindStatusConnection();
+                    ActiveLevelerChanged?.Invoke(this, deviceInfo);
+                }
+                else
+                {
+                    _log.LogInformation("Active leveler set to null. No leveler found.");
+                    ActiveLevelerInfo = null;
+                    _activeDiscoveredLeveler = null;
+                    RebindStatusConnection();
+                    ActiveLevelerChanged?.Invoke(this, null);
+                }
             }
-            else
-            {
-                _log.LogInformation("Active leveler set to null. No leveler found.");
-                ActiveLevelerInfo = null;
-                _activeDiscoveredLeveler = null;
-                RebindStatusConnection();
-                ActiveLevelerChanged?.Invoke(this, null);
-            }
+        }
+        finally
+        {
+            _activeLevelerLock.Release();
         }
     }
     private async Task<LevelerDeviceInfo> LoadLevelerInfoWithRetry(DiscoveredLeveler discoveredLeveler)
