@@ -44,10 +44,11 @@ public class CloudJobTests : IAsyncLifetime
     {
         public ISenseGatewayClient Inner = null!;
         public HttpStatusCode? UploadStatus;
-        public int Failed;
+        public int Failed, Uploads;
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
+            if (method!.Name is "UploadIntervals" or "UploadEvents" or "UploadLevelingStats") Interlocked.Increment(ref Uploads);
             if (UploadStatus is { } status && method!.Name is "UploadIntervals" or "UploadEvents" or "UploadLevelingStats")
             {
                 Interlocked.Increment(ref Failed);
@@ -227,6 +228,38 @@ public class CloudJobTests : IAsyncLifetime
         await Record(3);
         await Until(async () => await Refused() == 410);
         Assert.Equal(2, Count(await Held(measurement.Id), "intervals"));
+    }
+
+    [Fact]
+    public async Task Uplink_switched_off_and_on_resumes_from_what_the_cloud_holds()
+    {
+        await Register();
+        var store = _sp.GetRequiredService<IMeasurementStore>();
+        var progress = _sp.GetRequiredService<IUploadProgressStore>();
+        var commands = _sp.GetRequiredService<IMeasurementCommands>();
+        var m = await CreateUplinkMeasurement("Resume");
+        // An interval and its leveling statistics that ended on a whole second.
+        var to = DateTimeOffset.Now;
+        to = to.AddTicks(-to.Ticks % TimeSpan.TicksPerSecond);
+        await store.StoreMeasurementData(m.Id, m.DayBoundary, new Interval(to, 60,
+            StateFlags.Ok, 60, 70, 80, 65, 75, 85, new decimal[31], new decimal[31], 1, 1, []));
+        await store.StoreLevelingStatistics(m.Id, m.DayBoundary, new LevelingStatistics { StatisticsTo = to, LevelingCycles = 3, Mode = LevelerModes.Off });
+        // Done: the meta synced and the leveling statistics (the last data of a cycle) uploaded; the file may be mid-write.
+        async Task<bool> Done()
+        {
+            try { return await progress.GetUploadProgress(m.Id) is { MeasurementMetaSyncPending: false, LastLevelingStatsUploaded: not null }; }
+            catch (IOException) { return false; }
+        }
+
+        await commands.Update(m.Id, new MeasurementUpdate(m.Name, m.DayBoundary, m.Offsets, true));
+        await Until(Done);
+        Assert.Equal((1, 1, 1), (Count(await Held(m.Id), "intervals"), Count(await Held(m.Id), "events"), Count(await Held(m.Id), "levelingStats")));
+        await commands.Update(m.Id, new MeasurementUpdate(m.Name, m.DayBoundary, m.Offsets, false));
+        var uploads = _gateway.Uploads;
+        await commands.Update(m.Id, new MeasurementUpdate(m.Name, m.DayBoundary, m.Offsets, true));
+        await Until(Done);
+        // The meta sync answers what the cloud holds: nothing is sent again.
+        Assert.Equal(uploads, _gateway.Uploads);
     }
 
     [Fact]

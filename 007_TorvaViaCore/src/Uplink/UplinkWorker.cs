@@ -103,8 +103,7 @@ internal class UplinkWorker : BackgroundService
         DateTimeOffset? latestLevelingStatsUploaded, int? latestMeasurementEventId)
     {
 
-        // A missing entry takes all three cloud positions. An existing entry takes only the
-        // interval position.
+        // A missing or an existing entry takes all three cloud positions.
         var uploadProgress = await _uploadProgressStore.GetUploadProgress(measurementId);
         if(uploadProgress is null)
         {
@@ -120,6 +119,8 @@ internal class UplinkWorker : BackgroundService
         else
         {
             uploadProgress.LastIntervalUploaded = lastIntervalUploaded;
+            uploadProgress.LastLevelingStatsUploaded = latestLevelingStatsUploaded;
+            uploadProgress.LastMeasurementEventIdUploaded = latestMeasurementEventId;
         }
 
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
@@ -670,6 +671,11 @@ internal class UplinkWorker : BackgroundService
         // point. Data uploads then resume from the cloud's state, not from the station's last
         // record.
         await OverwriteLastTransmittedForMeasurement(measurement.Id, syncResult.LatestCloudIntervalTo, syncResult.LatestCloudLevelingStatsTo, syncResult.LatestCloudMeasurementEventId);
+        // The cycle's own entry takes the same positions, so the upsert below keeps them and the
+        // data uploads of this cycle start there.
+        uploadProgress.LastIntervalUploaded = syncResult.LatestCloudIntervalTo;
+        uploadProgress.LastLevelingStatsUploaded = syncResult.LatestCloudLevelingStatsTo;
+        uploadProgress.LastMeasurementEventIdUploaded = syncResult.LatestCloudMeasurementEventId;
         // The pending flag is cleared only after the cloud sync and the position overwrite have
         // both succeeded.
         uploadProgress.MeasurementMetaSyncPending = false;
@@ -689,6 +695,9 @@ internal class UplinkWorker : BackgroundService
             modelFormSingleRecording);
         var latestIntervalMeta = syncResult.LatestCloudIntervalTo;
         await OverwriteLastTransmittedForMeasurement(measurement.Id, syncResult.LatestCloudIntervalTo, syncResult.LatestCloudLevelingStatsTo, syncResult.LatestCloudMeasurementEventId);
+        uploadProgress.LastIntervalUploaded = syncResult.LatestCloudIntervalTo;
+        uploadProgress.LastLevelingStatsUploaded = syncResult.LatestCloudLevelingStatsTo;
+        uploadProgress.LastMeasurementEventIdUploaded = syncResult.LatestCloudMeasurementEventId;
         // The id is removed only after the cloud has accepted the sync. If the call fails, the
         // recording stays pending for the next cycle.
         uploadProgress.RecordingsSyncPending.Remove(recordingId);
