@@ -245,20 +245,22 @@ internal class Uplink : IUplink
     /// <summary>
     /// Each recorded interval re-ensures the current measurement is queued. This relies on the
     /// worker ignoring ids already in the queue. Measurements without cloud uplink are skipped.
+    /// The measurement is read once, as it may be deactivated while this async void handler runs.
     /// </summary>
     private async void ActivateUploadForMeasurement(object? sender, Models.Interval e)
     {
-        if (_slm.CurrentMeasurement == null)
+        var measurement = _slm.CurrentMeasurement;
+        if (measurement == null)
         {
             return;
         }
 
-        if (!_slm.CurrentMeasurement.EnableCloudUplink)
+        if (!measurement.EnableCloudUplink)
         {
             return;
         }
 
-        await _worker.EnsureMeasurementInUploadQueue(_slm.CurrentMeasurement.Id);
+        await _worker.EnsureMeasurementInUploadQueue(measurement.Id);
     }
 
     private async Task SyncRecording(Models.Recording recording)
