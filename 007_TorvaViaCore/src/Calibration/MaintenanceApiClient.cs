@@ -95,7 +95,13 @@ namespace TorvaVia.Core.Calibration
                 .Create(clientId)
                 .WithB2CAuthority(_policySignUpSignInUri)
                 .WithRedirectUri(redirectUri)
-                .WithLogging((level, message, containsPii) => log.Log((Microsoft.Extensions.Logging.LogLevel)level, message),
+                .WithLogging((level, message, containsPii) => log.Log(level switch
+                    {
+                        Microsoft.Identity.Client.LogLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
+                        Microsoft.Identity.Client.LogLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
+                        Microsoft.Identity.Client.LogLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Debug,
+                        _ => Microsoft.Extensions.Logging.LogLevel.Information
+                    }, message),
                     Microsoft.Identity.Client.LogLevel.Always,
                     enablePiiLogging: false) // pii = personally identifiable information: usually user ids.
                 .Build();
