@@ -22,8 +22,7 @@ internal sealed class MacSleepPreventer : ISleepPreventer
 		// Unmanaged buffer sized for a uint, which receives the assertion id written by IOKit.
 		_assertionId = Marshal.AllocHGlobal(Marshal.SizeOf<uint>());
 
-		// Created once and reused for every declaration; Dispose frees only the id buffer, never
-		// this string.
+		// Created once and reused for every declaration; Dispose releases it with the id buffer.
 		_assertionName = NativeMethods.CFStringCreateWithCString(nint.Zero,
 			"TorvaVia recording.",
 			NativeMethods.CFStringBuiltInEncodings.kCFStringEncodingUTF8);
@@ -43,7 +42,11 @@ internal sealed class MacSleepPreventer : ISleepPreventer
 		}
 	}
 
-	public void Dispose() => Marshal.FreeHGlobal(_assertionId);
+	public void Dispose()
+	{
+		Marshal.FreeHGlobal(_assertionId);
+		NativeMethods.CFRelease(_assertionName);
+	}
 
 	private static class NativeMethods
 	{
@@ -52,6 +55,10 @@ internal sealed class MacSleepPreventer : ISleepPreventer
 		internal static extern nint CFStringCreateWithCString(nint allocator,
 			string str,
 			CFStringBuiltInEncodings encoding);
+
+		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation",
+			EntryPoint = "CFRelease")]
+		internal static extern void CFRelease(nint cf);
 
 		[DllImport("/System/Library/Frameworks/IOKit.framework/IOKit",
 			EntryPoint = "IOPMAssertionDeclareUserActivity")]
