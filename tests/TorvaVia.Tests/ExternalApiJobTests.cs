@@ -46,8 +46,9 @@ public class ExternalApiJobTests
     private static async Task<JsonElement> Control(HttpClient api, string action, string? id = null) =>
         await Post(api, "/api/control", new { action, id });
 
-    private static async Task<JsonElement> Level(HttpClient api, int? levelZ = 85) => await Post(api, "/api/leveler",
-        new { lineLevels = new[] { new { levelA = 80, levelC = 82, levelZ } }, externalLevelerType = "test", externalLevelerVersion = "1" });
+    /// <summary>The external leveler sends A and C line levels only: a leveler may send no Z level at all.</summary>
+    private static async Task<JsonElement> Level(HttpClient api) => await Post(api, "/api/leveler",
+        new { lineLevels = new[] { new { levelA = 80, levelC = 82, levelZ = (int?)null } }, externalLevelerType = "test", externalLevelerVersion = "1" });
 
     [Fact]
     public async Task Settings_restart_the_external_api_on_the_new_port_and_off_stops_it()
@@ -77,9 +78,8 @@ public class ExternalApiJobTests
         }
     }
 
-    /// <summary>A leveler may send no Z line level at all (<paramref name="levelZ"/> null).</summary>
-    [Theory, InlineData(85), InlineData(null)]
-    public async Task Control_records_with_the_sensor_and_the_external_leveler_loop_reduces_bypasses_and_stops(int? levelZ)
+    [Fact]
+    public async Task Control_records_with_the_sensor_and_the_external_leveler_loop_reduces_bypasses_and_stops()
     {
         await using var app = await Start(sensor: true);
         var ui = app.UiClient();
@@ -93,7 +93,7 @@ public class ExternalApiJobTests
             Assert.Equal("An id is required for this action", (await Control(api, "activate")).GetProperty("errorMessage").GetString());
             Assert.Equal("Unknown action", (await Control(api, "jump")).GetProperty("errorMessage").GetString());
             Assert.True((await Control(api, "activate", id)).GetProperty("success").GetBoolean());
-            Assert.Equal(1, (await Level(api, levelZ)).GetProperty("state").GetInt32()); // measurement_stopped
+            Assert.Equal(1, (await Level(api)).GetProperty("state").GetInt32()); // measurement_stopped
             Assert.True((await Control(api, " Start ")).GetProperty("success").GetBoolean());
 
             JsonElement live = default, level = default;
@@ -101,7 +101,7 @@ public class ExternalApiJobTests
             {
                 Assert.True(DateTime.UtcNow < end, $"no reduction: {level}");
                 live = (await api.GetFromJsonAsync<JsonElement>("/api/live")).GetProperty("lastLiveValue");
-                level = await Level(api, levelZ);
+                level = await Level(api);
             }
             Assert.InRange(live.GetProperty("leq1sA").GetDecimal(), 60m, 64m);
             Assert.True(level.GetProperty("gainReduction").GetDecimal() < 0);
@@ -109,7 +109,7 @@ public class ExternalApiJobTests
             Assert.Equal(("Measuring", id), (state.GetProperty("slmState").GetString(), state.GetProperty("currentMeasurement").GetProperty("id").GetString()));
 
             Assert.True((await Control(api, "leveler-bypass")).GetProperty("success").GetBoolean());
-            Assert.Equal(99, (await Level(api, levelZ)).GetProperty("state").GetInt32());
+            Assert.Equal(99, (await Level(api)).GetProperty("state").GetInt32());
             Assert.True((await Control(api, "leveler-disable-bypass")).GetProperty("success").GetBoolean());
             Assert.True((await Control(api, "stop")).GetProperty("success").GetBoolean());
             Assert.Equal("Stopped", (await api.GetFromJsonAsync<JsonElement>("/api/state")).GetProperty("slmState").GetString());
