@@ -125,12 +125,13 @@ internal partial class SensorConnection : ISensorConnection
             throw new InvalidOperationException("Unable to get a comm slot! Too much load!");
         }
         _log.LogTrace("Request (4 ch): {RequestSub} - _pendingRequestSema taken", request[..4]);
+        TaskCompletionSource<string>? tcs = null;
         try
         {
             // RunContinuationsAsynchronously keeps the awaiting caller's continuation off the read
             // thread. Otherwise TrySetResult in ProcessLine would run caller code inline and stall
             // port reading.
-            _pendingRequestTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _pendingRequestTcs = tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             using var ct = new CancellationTokenSource();
             // The timeout callback fails the pending TCS with a TimeoutException. That exception
@@ -140,7 +141,7 @@ internal partial class SensorConnection : ISensorConnection
             {
                 if (_pendingRequestTcs is null) return;
                 _log.LogTrace("Cancelling pending request from timeout CancellationTokenSource");
-                _pendingRequestTcs?.TrySetException(new TimeoutException("Request timed out!"));
+                tcs.TrySetException(new TimeoutException("Request timed out!"));
             }, false);
 
             // TrimEnd strips trailing whitespace so the command ends with exactly the port's
@@ -152,14 +153,15 @@ internal partial class SensorConnection : ISensorConnection
             ct.CancelAfter(RequestTimeoutMs);
 
             _log.LogTrace("Request (4 ch): {RequestSub} - request sent", request[..4]);
-            var result = await _pendingRequestTcs.Task;
+            var result = await tcs.Task;
             // This is cleared so later "*" lines that arrive with no request in flight fall
-            // through to the warning branch of ProcessLine.
-            _pendingRequestTcs = null;
+            // through to the warning branch of ProcessLine. The slot is already free, so only this
+            // request's own TCS is cleared, never that of a request that has taken the slot since.
+            Interlocked.CompareExchange(ref _pendingRequestTcs, null, tcs);
             _log.LogTrace("Request (4 ch): {RequestSub} - response arrived", request[..4]);
             // A device error reply still counts as a completed exchange. The semaphore was already
-            // released by ProcessLine, so the CurrentCount check in the catch keeps it from being
-            // released twice.
+            // released by ProcessLine, so the catch sees the completed TCS and does not release it
+            // twice.
             if (result.StartsWith("*ERR"))
             {
                 throw new MalformedResponseException(request, result);
@@ -168,10 +170,11 @@ internal partial class SensorConnection : ISensorConnection
         }
         catch (Exception)
         {
-            // This releases only if the count is still taken. The read thread may have released it
-            // already, and releasing twice would let two requests share one reply slot.
-            if (_pendingRequestSema.CurrentCount < 1) _pendingRequestSema.Release();
-            _pendingRequestTcs = null;
+            // This releases only if no reply completed this request: the read thread released the
+            // slot for such a reply, and releasing twice would let two requests share one reply
+            // slot. The count check covers Dispose, which frees the slot itself.
+            if (tcs?.Task.IsCompletedSuccessfully != true && _pendingRequestSema.CurrentCount < 1) _pendingRequestSema.Release();
+            Interlocked.CompareExchange(ref _pendingRequestTcs, null, tcs);
             throw;
         }
     }
@@ -362,13 +365,12 @@ internal partial class SensorConnection : ISensorConnection
             // 1000-char line logs its first 200 chars plus "... (1000 chars)".
             _log.LogTrace("{Line}", line.Length > QueueBacklogWarnThreshold ? $"{line.AsSpan(0, QueueBacklogWarnThreshold)}... ({line.Length} chars)" : line);
         }
-        if (line.StartsWith("*") && _pendingRequestTcs is not null)
+        if (line.StartsWith("*") && _pendingRequestTcs is { } pending)
         {
             // TrySetResult is used because the timeout callback or Dispose may already have
-            // completed the TCS. In that case the late reply is dropped, but the semaphore is
-            // still released below.
-            _pendingRequestTcs.TrySetResult(line);
-            if (_pendingRequestSema.CurrentCount < 1)
+            // completed the TCS. In that case the late reply is dropped and the semaphore is left
+            // to the failed request's catch in SendRequest.
+            if (pending.TrySetResult(line) && _pendingRequestSema.CurrentCount < 1)
             {
                 _pendingRequestSema.Release();
                 _log.LogTrace("_pendingRequestSema released - Response (4 ch): {requestSub}", line.Length > 4 ? line[..4] : line);

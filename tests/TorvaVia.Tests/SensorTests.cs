@@ -43,6 +43,37 @@ public class SensorTests
         Assert.Null(await sensorCertificate);
     }
 
+    /// <summary>
+    /// The first caller's continuation (here on a held context, like a busy UI thread) runs only after the
+    /// next request has taken the freed slot; that request still gets its reply.
+    /// </summary>
+    [Theory]
+    [InlineData("*STATE;5;1;3300;3200;30;40")]
+    [InlineData("*ERR;STATE?")]
+    public async Task SensorConnection_keeps_the_next_request_when_the_previous_caller_resumes_late(string firstReply)
+    {
+        using var pty = new PtyPair();
+        using var device = new RawDevice(pty.Device);
+        using var discovery = new SensorDiscovery();
+        using var connection = discovery.ConnectUsingPort(pty.App);
+        var held = new HeldContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(held);
+        _ = connection.GetState();
+        SynchronizationContext.SetSynchronizationContext(previous);
+        var second = Task.Run(() => connection.GetState());
+
+        await device.Answer(firstReply);
+        Assert.Equal("*STATE?", await device.Answer("*STATE;5;7;3300;3200;30;40", held.Run));
+        Assert.Equal(7, (await second.WaitAsync(TimeSpan.FromSeconds(5))).ClockSyncCycles);
+    }
+
+    private sealed class HeldContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+        public void Run() { while (_posted.TryDequeue(out var p)) p.Item1(p.Item2); }
+    }
 }
 
 /// <summary>
@@ -144,9 +175,10 @@ internal sealed class RawDevice(string port) : IDisposable
     private readonly StreamReader _in = new(new FileStream(port, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1), Encoding.ASCII);
     private readonly FileStream _out = new(port, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
 
-    public async Task<string?> Answer(string reply)
+    public async Task<string?> Answer(string reply, Action? beforeReply = null)
     {
         var request = await _in.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        beforeReply?.Invoke();
         await _out.WriteAsync(Encoding.ASCII.GetBytes(reply + "\n"));
         return request;
     }
