@@ -736,7 +736,8 @@ internal partial class SensorConnection : ISensorConnection
     public async IAsyncEnumerable<MeasureValue> GetMeasureData([EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var queue = new ConcurrentQueue<MeasureValue>();
-        _measureValueQueues.Add(queue);
+        lock (_measureValueQueues)
+            _measureValueQueues.Add(queue);
 
         try
         {
@@ -766,7 +767,8 @@ internal partial class SensorConnection : ISensorConnection
         }
         finally
         {
-            _measureValueQueues.Remove(queue);
+            lock (_measureValueQueues)
+                _measureValueQueues.Remove(queue);
         }
     }
 
@@ -929,12 +931,15 @@ internal partial class SensorConnection : ISensorConnection
     }
 
     /// <summary>
-    /// Iterates over a snapshot, so a consumer that adds or removes its queue mid-send does not
-    /// break the enumeration.
+    /// Iterates over a snapshot taken under the lock that guards Add and Remove, so a consumer that
+    /// adds or removes its queue mid-send does not break the enumeration.
     /// </summary>
     private void SendMeasureValue(MeasureValue val)
     {
-        foreach (var measureValueQueue in _measureValueQueues.ToArray())
+        ConcurrentQueue<MeasureValue>[] measureValueQueues;
+        lock (_measureValueQueues)
+            measureValueQueues = _measureValueQueues.ToArray();
+        foreach (var measureValueQueue in measureValueQueues)
         {
             measureValueQueue.Enqueue(val);
         }
