@@ -309,9 +309,10 @@ internal partial class SensorConnection : ISensorConnection
                         _log.LogWarning("Parse queue backlog {Backlog} lines - the parser is not keeping up with the sensor", backlog);
                     }
                 }
-                else if (backlog == 0)
+                else if (backlog <= 1)
                 {
-                    // Re-arm the warning once the backlog has fully drained
+                    // Re-arm the warning once the backlog has fully drained (only the line just
+                    // added is queued)
                     Interlocked.Exchange(ref _queueBacklogWarned, 0);
                 }
             }
@@ -550,10 +551,11 @@ internal partial class SensorConnection : ISensorConnection
         {
             caliResponse = await SendRequest("*LEVELCALI?");
             var caliSplit = caliResponse.Split(';');
-            // A two-part reply whose first field is "EMPTY" means no calibration is stored.
+            // A two-part reply whose field after the echoed tag is "EMPTY" means no calibration is
+            // stored.
             if (caliSplit.Length == 2)
             {
-                if (caliSplit[0].Equals("EMPTY", StringComparison.OrdinalIgnoreCase))
+                if (caliSplit[1].Equals("EMPTY", StringComparison.OrdinalIgnoreCase))
                 {
                     _log.LogDebug("{request} returned empty response (EMPTY).", "*LEVELCALI?");
                     return (null, null);
