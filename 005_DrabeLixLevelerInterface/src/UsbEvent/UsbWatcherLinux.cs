@@ -64,7 +64,13 @@ namespace DrabeLix.LevelerInterface.UsbEvent
         private bool _initialEnumerationDone;
         private List<UsbSerialDevice> _levelerUsbDevices;
 
-        public IEnumerable<UsbSerialDevice> LevelerUsbDevices => _levelerUsbDevices;
+        /// <summary>
+        /// A snapshot taken under the lock that guards the native thread's changes to the list.
+        /// </summary>
+        public IEnumerable<UsbSerialDevice> LevelerUsbDevices
+        {
+            get { lock (_levelerUsbDevices) return _levelerUsbDevices.ToArray(); }
+        }
 
         // Cancellation token source to signal the background thread to stop when the object is disposed.
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
@@ -176,7 +182,8 @@ namespace DrabeLix.LevelerInterface.UsbEvent
                     return;
                 }
 
-                _levelerUsbDevices.Add(device);
+                lock (_levelerUsbDevices)
+                    _levelerUsbDevices.Add(device);
 
                 //we only want to report devices once the initial enumeration is completed
                 if (_initialEnumerationDone)
@@ -211,7 +218,8 @@ namespace DrabeLix.LevelerInterface.UsbEvent
                 }
 
                 _log.LogInformation("Deletion event received for id: {device}. Remove from LevelerUsbDevices list.", device);
-                _levelerUsbDevices.Remove(device);
+                lock (_levelerUsbDevices)
+                    _levelerUsbDevices.Remove(device);
                 UsbDeviceRemoved?.Invoke(this, device);
 
             }

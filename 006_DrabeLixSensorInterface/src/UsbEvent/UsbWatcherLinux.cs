@@ -41,7 +41,13 @@ internal class UsbWatcherLinux : IUsbWatcher, IDisposable
 
     public event EventHandler<UsbSerialDevice>? UsbDeviceRemoved;
 
-    public IEnumerable<UsbSerialDevice>? SensorUsbDevices => _sensorUsbDevices;
+    /// <summary>
+    /// A snapshot taken under the lock that guards the native thread's changes to the list.
+    /// </summary>
+    public IEnumerable<UsbSerialDevice>? SensorUsbDevices
+    {
+        get { lock (_sensorUsbDevices) return _sensorUsbDevices.ToArray(); }
+    }
 
     public async Task Startup()
     {
@@ -117,7 +123,8 @@ internal class UsbWatcherLinux : IUsbWatcher, IDisposable
                 return;
             }
 
-            _sensorUsbDevices.Add(usbDevice);
+            lock (_sensorUsbDevices)
+                _sensorUsbDevices.Add(usbDevice);
 
             if (_initialEnumerationDone)
             {
@@ -152,7 +159,8 @@ internal class UsbWatcherLinux : IUsbWatcher, IDisposable
 
             // Known device has been removed.
             _log.LogInformation("Deletion event received for id: {device}. Remove from SensorUsbDevices list.", sensorUsbDevice);
-            _ = _sensorUsbDevices.Remove(sensorUsbDevice);
+            lock (_sensorUsbDevices)
+                _ = _sensorUsbDevices.Remove(sensorUsbDevice);
 
             UsbDeviceRemoved?.Invoke(this, sensorUsbDevice);
         }
