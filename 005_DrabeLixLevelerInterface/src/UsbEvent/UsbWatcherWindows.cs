@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
@@ -21,7 +22,9 @@ namespace DrabeLix.LevelerInterface.UsbEvent
         ManagementEventWatcher _deviceCreationWatcher;
         ManagementEventWatcher _deviceDeletionWatcher;
         readonly ILogger<UsbWatcherWindows> _log;
-        Dictionary<string, UsbSerialDevice> _levelerUsbDevicesById;
+        // Concurrent, as the two watchers' event threads change it while callers read
+        // LevelerUsbDevices (a snapshot of the values).
+        ConcurrentDictionary<string, UsbSerialDevice> _levelerUsbDevicesById;
 
         public event EventHandler<UsbSerialDevice> UsbDeviceAdded;
         public event EventHandler<UsbSerialDevice> UsbDeviceRemoved;
@@ -30,7 +33,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
         public UsbWatcherWindows(ILogger<UsbWatcherWindows> log)
         {
             this._log = log;
-            this._levelerUsbDevicesById = new Dictionary<string, UsbSerialDevice>();
+            this._levelerUsbDevicesById = new ConcurrentDictionary<string, UsbSerialDevice>();
         }
 
         public Task Startup()
@@ -60,10 +63,10 @@ namespace DrabeLix.LevelerInterface.UsbEvent
         {
             _cancellationTokenSource.Cancel();
             _cancellationTokenSource.Dispose();
-            _deviceCreationWatcher.Stop();
-            _deviceCreationWatcher.Dispose();
-            _deviceDeletionWatcher.Stop();
-            _deviceDeletionWatcher.Dispose();
+            _deviceCreationWatcher?.Stop();
+            _deviceCreationWatcher?.Dispose();
+            _deviceDeletionWatcher?.Stop();
+            _deviceDeletionWatcher?.Dispose();
         }
 
         void DoInitialScan()
@@ -87,10 +90,10 @@ namespace DrabeLix.LevelerInterface.UsbEvent
                             continue;
                         }
 
-                        // The key is the composite ID returned by the lookup, not the hub's own
-                        // device ID.
-                        var (deviceID, device) = LoadUsbDeviceWMIInfos(vendorID.Value, productID.Value);
-                        _levelerUsbDevicesById.Add(deviceID, device);
+                        // The key is the composite ID returned by the lookup, which reads only
+                        // this hub's entries, so every leveler gets its own key.
+                        var (deviceID, device) = LoadUsbDeviceWMIInfos(vendorID.Value, productID.Value, deviceId);
+                        _levelerUsbDevicesById.TryAdd(deviceID, device);
                     }
                 }
             }
@@ -108,9 +111,17 @@ namespace DrabeLix.LevelerInterface.UsbEvent
                 return;
             }
 
-            // The lookup queries by VID/PID, so every sub-device event yields the same composite
-            // ID. The ContainsKey check below drops the repeats.
-            var (deviceID, device) = LoadUsbDeviceWMIInfos(vendorID.Value, productID.Value);
+            // A sub-device's parent is the composite device of the same VID/PID, while the
+            // composite's own parent is a hub; so every sub-device event of one leveler yields its
+            // composite ID. The ContainsKey check below drops the repeats.
+            using var target = new ManagementObject(((ManagementBaseObject)e.NewEvent["TargetInstance"])["Dependent"].ToString());
+            var parentId = GetParentDeviceId(target);
+            var compositeDeviceId = ExtractUsbVidPidWmiDeviceId(parentId) == (vendorID, productID) ? parentId : deviceId;
+            var (deviceID, device) = LoadUsbDeviceWMIInfos(vendorID.Value, productID.Value, compositeDeviceId);
+            // A leveler whose composite device or serial port is not enumerated yet is left to the
+            // event of a later sub-device, rather than stored without a key or COM port.
+            if (string.IsNullOrEmpty(deviceID) || string.IsNullOrEmpty(device.SerialPort))
+                return;
             if (_levelerUsbDevicesById.ContainsKey(deviceID))
             {
                 _log.LogDebug("Ignoring connected event for already connected device id: {deviceId}. This is not unusual - events are fired for sub-devices too.", deviceId);
@@ -118,7 +129,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
             }
 
             _log.LogInformation("Add event received for id: {deviceId}", deviceId);
-            _levelerUsbDevicesById.Add(deviceID, device);
+            _levelerUsbDevicesById.TryAdd(deviceID, device);
             UsbDeviceAdded?.Invoke(this, device);
         }
 
@@ -135,7 +146,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
 
             _log.LogInformation("Deletion event received for id: {DeviceID}. Remove from LevelerUsbDevices list.", deviceId);
             var device = _levelerUsbDevicesById[deviceId];
-            _levelerUsbDevicesById.Remove(deviceId);
+            _levelerUsbDevicesById.TryRemove(deviceId, out _);
             UsbDeviceRemoved?.Invoke(this, device);
         }
 
@@ -156,7 +167,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
             return deviceIdParts[1].Replace(@"\\", @"\");
         }
 
-        static (string DeviceID, UsbSerialDevice Device) LoadUsbDeviceWMIInfos(ushort vid, ushort pid)
+        static (string DeviceID, UsbSerialDevice Device) LoadUsbDeviceWMIInfos(ushort vid, ushort pid, string compositeDeviceId)
         {
             // Backslashes are doubled for the WQL LIKE literal. For example, 0x303A/0x83D1 gives
             // USB\\VID_303A&PID_83D1, padded uppercase hex.
@@ -172,6 +183,12 @@ namespace DrabeLix.LevelerInterface.UsbEvent
             // wins, while the product name comes from the first other entry.
             foreach (ManagementObject usb in searcher.Get())
             {
+                // The query matches every leveler by VID/PID; only the given composite device and
+                // its sub-devices belong to this one.
+                if (!string.Equals(usb["DeviceID"]?.ToString(), compositeDeviceId, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(GetParentDeviceId(usb), compositeDeviceId, StringComparison.OrdinalIgnoreCase))
+                    continue;
+
                 switch (usb["Service"] as string)
                 {
                     case "usbccgp":
@@ -202,6 +219,17 @@ namespace DrabeLix.LevelerInterface.UsbEvent
 
             // The ID stays empty when no usbccgp entry was found.
             return (deviceIdWithSN, device);
+        }
+
+        /// <summary>
+        /// GetDeviceProperties returns the requested DEVPKEY_Device_Parent in its out parameter,
+        /// args[1].
+        /// </summary>
+        static string GetParentDeviceId(ManagementObject pnpEntity)
+        {
+            object[] args = [new[] { "DEVPKEY_Device_Parent" }, null];
+            pnpEntity.InvokeMethod("GetDeviceProperties", args);
+            return (args[1] as ManagementBaseObject[])?.FirstOrDefault()?["Data"]?.ToString() ?? string.Empty;
         }
 
         /// <summary>

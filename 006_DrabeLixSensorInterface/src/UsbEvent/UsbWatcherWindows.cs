@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Management;
 using System.Text.RegularExpressions;
@@ -33,9 +34,10 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
   private readonly ILogger<UsbWatcherWindows> _log;
   /// <summary>
   /// Keyed by the composite parent's DeviceID (the usbccgp entry), which the deletion handler
-  /// relies on to match its event target.
+  /// relies on to match its event target. Concurrent, as the two watchers' event threads change it
+  /// while callers read SensorUsbDevices (a snapshot of the values).
   /// </summary>
-  private Dictionary<string, UsbSerialDevice> _sensorUsbDevicesById;
+  private ConcurrentDictionary<string, UsbSerialDevice> _sensorUsbDevicesById;
 
   public event EventHandler<UsbSerialDevice> UsbDeviceAdded;
   public event EventHandler<UsbSerialDevice> UsbDeviceRemoved;
@@ -48,7 +50,7 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
   public UsbWatcherWindows(ILogger<UsbWatcherWindows> log)
   {
     _log = log;
-    _sensorUsbDevicesById = [];
+    _sensorUsbDevicesById = new();
   }
 
   /// <summary>
@@ -80,10 +82,10 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     _cancellationTokenSource.Cancel();
     _cancellationTokenSource.Dispose();
 
-    _deviceCreationWatcher.Stop();
-    _deviceCreationWatcher.Dispose();
-    _deviceDeletionWatcher.Stop();
-    _deviceDeletionWatcher.Dispose();
+    _deviceCreationWatcher?.Stop();
+    _deviceCreationWatcher?.Dispose();
+    _deviceDeletionWatcher?.Stop();
+    _deviceDeletionWatcher?.Dispose();
   }
 
   private void DoInitialScan()
@@ -107,7 +109,7 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
 
       // check if S1 device -> add to list
       (ushort? vendorId, ushort? productId) = ExtractUsbVidPidWmiDeviceId(deviceId);
-      // Matching is on VID and PID only, so every plugged-in S1 takes this branch.
+      // Every plugged-in S1 takes this branch; the lookup below reads only this hub's entries.
       if (vendorId == SensorConstants.S1Vid && productId == SensorConstants.S1Pid)
       {
         if (status != "OK") // ignore if status not ok !?
@@ -116,10 +118,9 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
           continue;
         }
 
-        (string hubDeviceId, UsbSerialDevice usbDevice) = LoadUsbDeviceWMIInfos(vendorId.Value, productId.Value);
-        // Add throws on a duplicate key; two hubs that resolve to the same DeviceID would abort
-        // the scan.
-        _sensorUsbDevicesById.Add(hubDeviceId, usbDevice);
+        (string hubDeviceId, UsbSerialDevice usbDevice) = LoadUsbDeviceWMIInfos(vendorId.Value, productId.Value, deviceId);
+        // Each hub resolves to its own DeviceID, so every S1 gets its own key.
+        _sensorUsbDevicesById.TryAdd(hubDeviceId, usbDevice);
       }
     }
   }
@@ -139,7 +140,19 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
       return;
     }
 
-    (string hubDeviceId, UsbSerialDevice usbDevice) = LoadUsbDeviceWMIInfos(vendorId.Value, productId.Value);
+    // A subdevice's parent is the composite device of the same VID/PID, while the composite's own
+    // parent is a hub; so each event is traced to the S1 it belongs to.
+    using ManagementObject target = new(((ManagementBaseObject)e.NewEvent["TargetInstance"])["Dependent"].ToString());
+    string parentId = GetParentDeviceId(target);
+    string compositeDeviceId = ExtractUsbVidPidWmiDeviceId(parentId) == (vendorId, productId) ? parentId : deviceId;
+    (string hubDeviceId, UsbSerialDevice usbDevice) = LoadUsbDeviceWMIInfos(vendorId.Value, productId.Value, compositeDeviceId);
+    // An S1 whose composite parent or serial port is not enumerated yet is left to the event of a
+    // later subdevice, rather than stored without a key or COM port.
+    if (string.IsNullOrEmpty(hubDeviceId) || string.IsNullOrEmpty(usbDevice.SerialPort))
+    {
+      return;
+    }
+
     // The lookup always runs the WMI query first, even for subdevice events that turn out to be
     // duplicates.
     if (_sensorUsbDevicesById.ContainsKey(hubDeviceId))
@@ -149,9 +162,9 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     }
 
     _log.LogInformation("Add event received for id: {deviceId}", deviceId);
-    // Handlers run on the WMI event thread, and the dictionary has no lock against readers of
-    // SensorUsbDevices.
-    _sensorUsbDevicesById.Add(hubDeviceId, usbDevice);
+    // Handlers run on the WMI event thread; the concurrent dictionary keeps readers of
+    // SensorUsbDevices safe.
+    _sensorUsbDevicesById.TryAdd(hubDeviceId, usbDevice);
 
     UsbDeviceAdded?.Invoke(this, usbDevice);
   }
@@ -172,7 +185,7 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
 
     _log.LogInformation("Deletion event received for id: {DeviceID}. Remove from SensorUsbDevices list.", deviceId);
     UsbSerialDevice removedDevice = _sensorUsbDevicesById[deviceId];
-    _sensorUsbDevicesById.Remove(deviceId);
+    _sensorUsbDevicesById.TryRemove(deviceId, out _);
 
     UsbDeviceRemoved?.Invoke(this, removedDevice);
   }
@@ -193,7 +206,7 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     return dependentParts[1].Replace(@"\\", @"\");
   }
 
-  private static (string devideId, UsbSerialDevice) LoadUsbDeviceWMIInfos(ushort vid, ushort pid)
+  private static (string devideId, UsbSerialDevice) LoadUsbDeviceWMIInfos(ushort vid, ushort pid, string compositeDeviceId)
   {
     // Backslashes are doubled because WQL LIKE treats a backslash as an escape; 0x0483 and 0xA3C1
     // give "USB\\VID_0483&PID_A3C1".
@@ -210,6 +223,14 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     // that field unset.
     foreach (ManagementObject obj in pnpEntitySearcher.Get())
     {
+      // The query matches every S1 by VID/PID; only the given composite device and its
+      // subdevices belong to this one.
+      if (!string.Equals(obj["DeviceID"]?.ToString(), compositeDeviceId, StringComparison.OrdinalIgnoreCase)
+          && !string.Equals(GetParentDeviceId(obj), compositeDeviceId, StringComparison.OrdinalIgnoreCase))
+      {
+        continue;
+      }
+
       string service = obj["Service"] as string;
       switch (service)
       {
@@ -234,6 +255,15 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     }
 
     return (deviceId, newUsbDevice);
+  }
+
+  private static string GetParentDeviceId(ManagementObject pnpEntity)
+  {
+    // GetDeviceProperties returns the requested DEVPKEY_Device_Parent in its out parameter,
+    // args[1].
+    object[] args = [new[] { "DEVPKEY_Device_Parent" }, null];
+    pnpEntity.InvokeMethod("GetDeviceProperties", args);
+    return (args[1] as ManagementBaseObject[])?.FirstOrDefault()?["Data"]?.ToString() ?? string.Empty;
   }
 
   private static (ushort? vid, ushort? pid) ExtractUsbVidPidWmiDeviceId(string deviceId)
