@@ -574,9 +574,13 @@ namespace DrabeLix.LevelerInterface
             // with the start of a fresh response '*RESP;n' spliced in later, e.g. 'v6.2028*GAIN;OK'. Drop the
             // garbled part so the response still matches the pending request — assume the response start is intact.
             var responseIndex = line.IndexOf('*');
-            // Only a '*' after position 0 counts as splicing. With "v6.2028*GAIN;OK" the index is
-            // 7, so "v6.2028" is logged and "*GAIN;OK" is processed.
-            if (responseIndex > 0)
+            // Only a '*' after position 0 that starts a generic error or the awaited command's
+            // response counts as splicing. With "v6.2028*GAIN;OK" while GAIN is awaited the index is
+            // 7, so "v6.2028" is logged and "*GAIN;OK" is processed. Any other '*', such as one in
+            // the network name of a "#WIFISTATE;" line, leaves the line whole.
+            var awaitedCommand = _pendingRequestCommand;
+            if (responseIndex > 0 && (line.AsSpan(responseIndex).StartsWith("*ERR;")
+                || awaitedCommand != null && line.AsSpan(responseIndex).StartsWith("*" + awaitedCommand)))
             {
                 _log.LogWarning("Discarding truncated data spliced before a response: {Garbage}", line[..responseIndex]);
                 line = line[responseIndex..];
