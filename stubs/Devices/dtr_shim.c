@@ -1,7 +1,7 @@
 /*
  * Stand-in for the modem-control lines of a USB serial port, which a pty lacks: an LD_PRELOAD shim
  * that lets the DTR/RTS ioctls (TIOCMBIS, TIOCMBIC, TIOCMSET, TIOCMGET) succeed when the real call
- * fails with ENOTTY, so 005 LevelerConnection (DtrEnable = true) can open the stand-in leveler's pty.
+ * fails with ENOTTY, so DrabeLix.LevelerInterface LevelerConnection (DtrEnable = true) can open the stand-in leveler's pty.
  * Every other ioctl, and these on a real serial port, go to the real ioctl unchanged.
  *   gcc -shared -fPIC -O2 -o dtr_shim.so dtr_shim.c -ldl ; LD_PRELOAD=/abs/path/dtr_shim.so <program>
  */

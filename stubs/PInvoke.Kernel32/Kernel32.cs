@@ -1,5 +1,5 @@
 // Stand-in for the PInvoke.Kernel32 package (not served here): only SetThreadExecutionState and
-// EXECUTION_STATE, which 007 WindowsSleepPreventer calls. A plain DllImport of kernel32 (Windows only).
+// EXECUTION_STATE, which TorvaVia.Core WindowsSleepPreventer calls. A plain DllImport of kernel32 (Windows only).
 using System.Runtime.InteropServices;
 
 namespace PInvoke;

@@ -1,5 +1,5 @@
 // Stand-in for the PInvoke.User32 package (not served here): only ShowWindowAsync,
-// SetForegroundWindow and WindowShowStyle.SW_RESTORE, which 003 WindowsOsUtils calls.
+// SetForegroundWindow and WindowShowStyle.SW_RESTORE, which TorvaVia.App.Windows WindowsOsUtils calls.
 // Plain DllImports of user32 (Windows only).
 using System.Runtime.InteropServices;
 

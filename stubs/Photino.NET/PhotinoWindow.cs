@@ -1,5 +1,5 @@
 // Stand-in for the Photino.NET native window (PhotinoWindow and its dialog enums), used on
-// Linux where Photino's native library cannot load. Only the members the macOS host (012)
+// Linux where Photino's native library cannot load. Only the members the macOS host (TorvaVia.App.MacOS)
 // calls: there is no window; Load writes the address to stdout, WaitForClose blocks until
 // Close, ShowMessage writes to stdout, and the save dialog answers the path in the
 // PHOTINO_SAVE_FILE_PATH environment variable (unset or empty = cancelled).

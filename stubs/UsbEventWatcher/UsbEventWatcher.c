@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native USB event watcher library (UsbEventWatcher.Linux-<arch>.so and
- * LevelerUsbEventWatcher.Linux-<arch>.so) that the sensor (006) and leveler (005) USB watchers load.
+ * LevelerUsbEventWatcher.Linux-<arch>.so) that the sensor (DrabeLix.SensorInterface) and leveler (DrabeLix.LevelerInterface) USB watchers load.
  * Instead of watching udev it reports the devices named in the environment variable
  * USB_STANDIN_DEVICES as inserted, then blocks like the real watcher loop.
  *   USB_STANDIN_DEVICES="vid|pid|serial|product|port;vid|pid|serial|product|port"
@@ -11,7 +11,7 @@
 #include <string.h>
 #include <unistd.h>
 
-/* Same layout as NativeHelperUsbDeviceData in 005/006 UsbEvent/UsbWatcherLinux.cs (ANSI, sequential). */
+/* Same layout as NativeHelperUsbDeviceData in DrabeLix.LevelerInterface/DrabeLix.SensorInterface UsbEvent/UsbWatcherLinux.cs (ANSI, sequential). */
 typedef struct {
     char DeviceName[255];
     char DeviceSystemPath[511];

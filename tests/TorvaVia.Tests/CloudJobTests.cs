@@ -334,7 +334,7 @@ public class CloudJobTests : IAsyncLifetime
     }
 }
 
-/// <summary>Cloud registration through the web host's UI routes (002), against the cloud stand-in.</summary>
+/// <summary>Cloud registration through the web host's UI routes (TorvaVia.WebApi), against the cloud stand-in.</summary>
 [Collection(TestWebHost.Collection)]
 public class CloudRegistrationTests
 {

@@ -17,7 +17,7 @@ namespace TorvaVia.Tests;
 
 /// <summary>
 /// CSV export, .torvavia export/peek/import, the day report PDF and saving a file, through the UI API of the
-/// host as 012 builds it. Recorded data is stored through the program's store (a recording and minute intervals).
+/// host as TorvaVia.App.MacOS builds it. Recorded data is stored through the program's store (a recording and minute intervals).
 /// </summary>
 [Collection(TestWebHost.Collection)]
 public class ExportJobTests

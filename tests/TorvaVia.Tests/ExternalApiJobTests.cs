@@ -9,7 +9,7 @@ using TorvaVia.API;
 namespace TorvaVia.Tests;
 
 /// <summary>
-/// The external API as the desktop host starts it (its own server on the preferences port, 012 Program.Run),
+/// The external API as the desktop host starts it (its own server on the preferences port, TorvaVia.App.MacOS Program.Run),
 /// switched through the UI settings; the open-URL route and the SPA. Key checks are in WebApiTests.
 /// </summary>
 [Collection(TestWebHost.Collection)]

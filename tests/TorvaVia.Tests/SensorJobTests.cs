@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TorvaVia.Tests;
 
 /// <summary>
-/// Sensor info, weather-protection filter and calibration through the web host's UI routes (002) with the
+/// Sensor info, weather-protection filter and calibration through the web host's UI routes (TorvaVia.WebApi) with the
 /// shared stand-in sensor; calibration against the cloud stand-in's maintenance API and sign-in, reached
 /// through the program's MSAL interactive flow with the xdg-open shim (stubs/Cloud) as the browser and the
 /// program's own appsettings.json (copied beside the tests) for the sign-in settings.

@@ -128,7 +128,7 @@ public class StoreTests
     [Fact]
     public async Task An_exported_file_imports_from_its_path()
     {
-        // The path import is the one the Windows host (003) runs for a .torvavia file it is asked to open.
+        // The path import is the one the Windows host (TorvaVia.App.Windows) runs for a .torvavia file it is asked to open.
         var sp = await Store();
         var (meta, _) = await Record(sp);
         var store = sp.GetRequiredService<IMeasurementStore>();

@@ -16,7 +16,7 @@ using TorvaVia.WebApi;
 namespace TorvaVia.Tests;
 
 /// <summary>
-/// Builds and starts the web host the way the desktop host does (012 Program.Run), on a TestServer.
+/// Builds and starts the web host the way the desktop host does (TorvaVia.App.MacOS Program.Run), on a TestServer.
 /// Its data folder is the test run's TORVAVIA_DATA (set in StoreTests' module initializer) and is
 /// shared, so tests that start a host join <c>[Collection(TestWebHost.Collection)]</c> (run alone) and undo what
 /// they change. The process has one native USB watcher, owned by the device tests' shared discoveries, so the host

@@ -1,4 +1,4 @@
-// Stand-in for the leveler's REST API under /api/v1/ (what 005 LevelerHttpClient calls), served on
+// Stand-in for the leveler's REST API under /api/v1/ (what DrabeLix.LevelerInterface LevelerHttpClient calls), served on
 // 127.0.0.1 over HTTPS with the device's self-signed certificate and over plain HTTP, as its TLS mode
 // says, and for its mDNS/DNS-SD announcement (Makaretu.Dns.Multicast, loopback interface only).
 using System.Net;

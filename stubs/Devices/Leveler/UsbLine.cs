@@ -1,4 +1,4 @@
-// Stand-in for the leveler's USB serial line: the line protocol 005 LevelerConnection speaks, on a
+// Stand-in for the leveler's USB serial line: the line protocol DrabeLix.LevelerInterface LevelerConnection speaks, on a
 // pty that socat makes (socat PTY,link=<port> STDIO, with this program on socat's stdin/stdout).
 using System.Diagnostics;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the USB sound level sensor that 006 DrabeLix.SensorInterface (SensorConnection) drives.
+// Stand-in for the USB sound level sensor that DrabeLix.SensorInterface (SensorConnection) drives.
 // It speaks the sensor's line protocol on one end of a pty pair made by socat (the program opens the
 // other end) and computes everything it sends from a settable level, no recorded data:
 //   socat pty,raw,echo=0,link=/tmp/tv/sensor pty,raw,echo=0,link=/tmp/tv/sensor.dev &
