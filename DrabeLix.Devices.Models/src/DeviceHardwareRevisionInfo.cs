@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Net.Http;
-
 namespace DrabeLix.Devices.Models
 {
 	/// <summary>
