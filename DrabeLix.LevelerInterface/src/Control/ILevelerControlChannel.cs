@@ -1,5 +1,3 @@
-using DrabeLix.LevelerInterface.Network;
-
 namespace DrabeLix.LevelerInterface.Control;
 
 /// <summary>One leveler command. Only the fields set are applied.</summary>

@@ -1,7 +1,3 @@
-using System.Text.Json.Serialization;
-
-using DrabeLix.LevelerInterface;
-
 namespace DrabeLix.LevelerInterface.Network;
 
 /// <summary>

@@ -1,14 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using static DrabeLix.LevelerInterface.UsbEvent.UsbWatcherLinux;
 
 
 namespace DrabeLix.LevelerInterface.UsbEvent

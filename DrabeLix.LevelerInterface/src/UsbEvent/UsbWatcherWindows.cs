@@ -1,13 +1,9 @@
 using Microsoft.Extensions.Logging;
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace DrabeLix.LevelerInterface.UsbEvent
 {
