@@ -1,6 +1,5 @@
 using MelriNex.SenseGateway.Models;
 using PelroLix;
-using System.Collections.Generic;
 
 namespace MelriNex.SenseGateway.Client;
 
