@@ -1,5 +1,3 @@
-using System;
-
 namespace MelriNex.SenseGateway.Models;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 namespace MelriNex.SenseGateway.Models;
 /// <summary>
 /// Request model for synchronizing measurement data from a sensor.

@@ -1,4 +1,3 @@
-using System;
 using PelroLix;
 
 namespace MelriNex.SenseGateway.Models;

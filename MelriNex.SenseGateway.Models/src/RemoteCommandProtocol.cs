@@ -1,5 +1,3 @@
-using PelroLix;
-
 namespace MelriNex.SenseGateway.Models;
 
 public record RemoteCommandInitiator(
