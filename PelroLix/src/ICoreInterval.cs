@@ -1,5 +1,3 @@
-using System;
-
 namespace PelroLix;
 
 public interface ICoreInterval

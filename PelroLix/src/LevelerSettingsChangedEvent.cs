@@ -1,5 +1,3 @@
-using ObraTo;
-
 namespace PelroLix;
 
 /// <summary>

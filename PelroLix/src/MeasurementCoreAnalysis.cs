@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using PelroLix.Verification;
-using ObraTo;
 
 namespace PelroLix;
 

@@ -1,5 +1,3 @@
-using ObraTo;
-
 namespace PelroLix;
 
 public record ValueProfile(List<ValueWithLimit> Values)
