@@ -1,4 +1,3 @@
-using QuestPDF.Elements;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using ScottPlot;

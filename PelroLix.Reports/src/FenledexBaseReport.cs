@@ -1,6 +1,3 @@
-using System.IO;
-using Microsoft.Extensions.Localization;
-using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 namespace PelroLix.Reports;

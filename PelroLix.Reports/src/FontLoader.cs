@@ -1,7 +1,5 @@
-using System.IO;
 using System.Reflection;
 using QuestPDF.Drawing;
-using ScottPlot;
 
 namespace PelroLix.Reports;
 

@@ -1,6 +1,4 @@
-using System.Linq;
 using ScottPlot;
-using PelroLix;
 
 namespace PelroLix.Reports;
 

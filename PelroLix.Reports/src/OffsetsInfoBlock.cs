@@ -1,8 +1,6 @@
 using Microsoft.Extensions.Localization;
 using QuestPDF.Fluent;
-using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using PelroLix;
 namespace PelroLix.Reports;
 public class OffsetsInfoBlock(IStringLocalizer loc, ICoreMeasurement measurement, List<ICoreInterval> intervals, DateOnly dataDay) : IComponent
 {

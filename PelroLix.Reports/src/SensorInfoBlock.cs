@@ -2,7 +2,6 @@ using Microsoft.Extensions.Localization;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using PelroLix;
 namespace PelroLix.Reports;
 
 internal class SensorInfoBlock : IComponent

@@ -1,10 +1,7 @@
 using Microsoft.Extensions.Localization;
 using QuestPDF.Fluent;
-using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using ScottPlot;
-using System;
-using System.Linq;
 using static System.TimeSpan;
 
 namespace PelroLix.Reports;

@@ -1,9 +1,6 @@
 using Microsoft.Extensions.Localization;
 using QuestPDF.Fluent;
-using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace PelroLix.Reports;
 
