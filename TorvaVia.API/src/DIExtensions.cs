@@ -1,5 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-
 namespace TorvaVia.API;
 
 public static class DIExtensions

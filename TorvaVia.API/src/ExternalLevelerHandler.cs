@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Runtime.InteropServices.Marshalling;
 using TorvaVia.Core;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LevelerDevice;
