@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
-using TorvaVia.Core;
 using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Telemetry;
 using TorvaVia.Core.Update;
