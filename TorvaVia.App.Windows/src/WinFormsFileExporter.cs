@@ -1,6 +1,5 @@
 namespace TorvaVia.App.Windows;
 
-using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;

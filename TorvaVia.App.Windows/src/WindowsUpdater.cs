@@ -3,7 +3,6 @@ using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Update;
 using TorvaVia.Core.Telemetry;
 using Velopack;
-using Velopack.Locators;
 
 namespace TorvaVia.App.Windows;
 
