@@ -1,4 +1,3 @@
-using PelroLix;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.Meter;
 using TorvaVia.Core.Uplink;

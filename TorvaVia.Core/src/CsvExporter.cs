@@ -1,8 +1,5 @@
 using System.Globalization;
 using PelroLix;
-using TorvaVia.Core.Analysis;
-using Microsoft.Extensions.Logging;
-using System.IO.Compression;
 
 namespace TorvaVia.Core
 {

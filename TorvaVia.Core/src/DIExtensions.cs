@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
@@ -12,7 +11,6 @@ using TorvaVia.Core.OperatingSystem;
 using TorvaVia.Core.Telemetry;
 using TorvaVia.Core.Uplink;
 using TorvaVia.Core.Update;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace TorvaVia.Core
 {

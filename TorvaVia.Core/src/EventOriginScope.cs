@@ -1,5 +1,4 @@
 using PelroLix;
-using System.Threading;
 
 namespace TorvaVia.Core;
 

@@ -1,6 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using PelroLix;
-
 namespace TorvaVia.Core;
 
 public static class FileSystemPaths

@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using PelroLix;
 
 namespace TorvaVia.Core

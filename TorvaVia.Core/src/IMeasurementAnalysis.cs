@@ -1,5 +1,4 @@
 using PelroLix;
-using System.Threading.Tasks;
 using TorvaVia.Core.Analysis;
 
 namespace TorvaVia.Core

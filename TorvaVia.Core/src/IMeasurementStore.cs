@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using PelroLix;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using PelroLix;
-using TorvaVia.Core.Models;
 using TorvaVia.UI.Utils;
 
 namespace TorvaVia.Core.Analysis;

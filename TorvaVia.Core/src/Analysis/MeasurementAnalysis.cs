@@ -1,7 +1,5 @@
-using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PelroLix;
-using TorvaVia.Core.Models;
 using TorvaVia.UI.Utils;
 
 namespace TorvaVia.Core.Analysis;

@@ -1,6 +1,3 @@
-using System.Threading.Tasks;
-
-
 namespace TorvaVia.Core.Leveler;
 /// <summary>
 /// Automatic level limiter driven by line levels compared with the measured levels.

@@ -1,4 +1,3 @@
-using DrabeLix.LevelerInterface;
 using DrabeLix.LevelerInterface.Network;
 
 namespace TorvaVia.Core.LevelerDevice;

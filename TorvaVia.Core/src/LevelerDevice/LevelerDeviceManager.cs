@@ -1,6 +1,4 @@
-using System.Diagnostics.CodeAnalysis;
 using DrabeLix.LevelerInterface;
-using DrabeLix.LevelerInterface.Network;
 using Microsoft.Extensions.Logging;
 
 namespace TorvaVia.Core.LevelerDevice;

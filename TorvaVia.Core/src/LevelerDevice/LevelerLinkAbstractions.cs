@@ -1,5 +1,3 @@
-using DrabeLix.LevelerInterface;
-
 namespace TorvaVia.Core.LevelerDevice;
 
 /// <summary>

@@ -1,8 +1,4 @@
 using DrabeLix.SensorInterface;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TorvaVia.Core.Measurement;
 
 namespace TorvaVia.Core.Measurement
 {

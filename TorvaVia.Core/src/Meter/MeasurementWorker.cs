@@ -1,10 +1,8 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using PelroLix;
 using PelroLix.Verification;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
-using TorvaVia.Core.OperatingSystem;
 using DrabeLix.SensorInterface;
 using ObraTo;
 using System.Diagnostics;

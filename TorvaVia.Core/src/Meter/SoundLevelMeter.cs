@@ -1,13 +1,11 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
-using MelriNex.SenseGateway.Models;
 using PelroLix;
 using PelroLix.Verification;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
-using DrabeLix.LevelerInterface;
 using DrabeLix.SensorInterface;
 using ObraTo;
 

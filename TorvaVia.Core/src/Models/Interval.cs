@@ -1,6 +1,5 @@
 using System.Text;
 using PelroLix;
-using DrabeLix.SensorInterface;
 
 namespace TorvaVia.Core.Models;
 

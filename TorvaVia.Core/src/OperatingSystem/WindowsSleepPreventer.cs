@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using PInvoke;
 using static PInvoke.Kernel32;
 
 namespace TorvaVia.Core.OperatingSystem;

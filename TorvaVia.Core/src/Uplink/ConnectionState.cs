@@ -1,5 +1,3 @@
-using MelriNex.SenseGateway.Models;
-
 namespace TorvaVia.Core.Uplink;
 
 /// <summary>

@@ -3,7 +3,6 @@ using MelriNex.SenseGateway.Models;
 using PelroLix;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LevelerDevice;
-using TorvaVia.Core.Meter;
 using TorvaVia.Core.Models;
 using System.Text.Json;
 using TorvaVia.Core.Preferences;

@@ -5,8 +5,6 @@ using MelriNex.SenseGateway.Models;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
-using DrabeLix.LevelerInterface;
-using DrabeLix.SensorInterface;
 
 // ReSharper disable StructuredMessageTemplateProblem
 
