@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO.Abstractions;
-using System.Linq;
-using System.Threading.Tasks;
-using PelroLix;
 using TorvaVia.Core.LiveScreens;
 using TorvaVia.Core.Preferences;
 using TorvaVia.Core.ValueProfiles;

@@ -1,11 +1,9 @@
 using System.IO.Abstractions;
-using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using PelroLix;
 using ObraTo;
-using EventType = PelroLix.EventType;
 
 namespace TorvaVia.Core.Store.Events;
 

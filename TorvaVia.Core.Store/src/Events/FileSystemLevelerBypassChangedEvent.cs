@@ -1,5 +1,4 @@
 using PelroLix;
-using TorvaVia.Core.Store.Measurements;
 
 namespace TorvaVia.Core.Store.Events;
 

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using PelroLix;
 using TorvaVia.Core.Store.Measurements;
 

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using TorvaVia.Core.LiveScreens;
 
 namespace TorvaVia.Core.Store.LiveScreens;

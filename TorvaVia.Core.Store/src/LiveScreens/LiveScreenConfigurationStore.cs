@@ -1,6 +1,5 @@
 using System.IO.Abstractions;
 using Microsoft.Extensions.Logging;
-using System.Linq;
 using TorvaVia.Core.LiveScreens;
 
 namespace TorvaVia.Core.Store.LiveScreens;

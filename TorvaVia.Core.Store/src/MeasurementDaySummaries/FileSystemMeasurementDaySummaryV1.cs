@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using Newtonsoft.Json;
 using PelroLix;
 
 namespace TorvaVia.Core.Store.MeasurementDaySummaries;

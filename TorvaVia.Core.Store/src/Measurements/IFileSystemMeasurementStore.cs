@@ -1,11 +1,7 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Newtonsoft.Json;
 using PelroLix;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
-using TorvaVia.Core.Store.Events;
 
 namespace TorvaVia.Core.Store.Measurements;
 

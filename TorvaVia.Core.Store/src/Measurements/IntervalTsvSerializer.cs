@@ -1,10 +1,5 @@
-using PelroLix;
-using TorvaVia.Core.Models;
 using DrabeLix.SensorInterface;
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using Interval = TorvaVia.Core.Models.Interval;
 using SensorInterval = DrabeLix.SensorInterface.Interval;

@@ -1,9 +1,5 @@
 using PelroLix;
-using DrabeLix.LevelerInterface;
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace TorvaVia.Core.Store.Measurements

@@ -1,13 +1,10 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 using PelroLix;
 using TorvaVia.Core.Measurement;
 using TorvaVia.Core.Models;
 using TorvaVia.UI.Utils;
-using DrabeLix.SensorInterface;
 using ObraTo;
 using Interval = TorvaVia.Core.Models.Interval;
 

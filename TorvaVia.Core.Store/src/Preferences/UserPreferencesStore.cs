@@ -1,7 +1,4 @@
-using System;
-using System.IO;
 using System.IO.Abstractions;
-using System.Threading.Tasks;
 using TorvaVia.Core.Preferences;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using TorvaVia.Core.Uplink;
 
 namespace TorvaVia.Core.Store.Uplink;

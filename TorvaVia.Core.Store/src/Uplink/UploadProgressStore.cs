@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.IO.Abstractions;
-using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using TorvaVia.Core.Uplink;
 

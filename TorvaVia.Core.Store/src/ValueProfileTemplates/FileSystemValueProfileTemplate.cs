@@ -1,4 +1,3 @@
-using System;
 using TorvaVia.Core.Store.Measurements;
 using PelroLix;
 

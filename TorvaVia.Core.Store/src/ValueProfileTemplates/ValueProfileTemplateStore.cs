@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.IO.Abstractions;
-using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PelroLix;
-using TorvaVia.Core.Store;
-using TorvaVia.Core.Store.Measurements;
 using TorvaVia.Core.ValueProfiles;
 
 namespace TorvaVia.Core.Store.ValueProfileTemplates;
