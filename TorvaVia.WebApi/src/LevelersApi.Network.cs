@@ -1,9 +1,3 @@
-using System.Security.Cryptography;
-
-using MelriNex.SenseGateway.Client;
-
-using MelriNex.SenseGateway.Models;
-
 using DrabeLix.LevelerInterface;
 namespace TorvaVia.WebApi
 {

@@ -1,7 +1,4 @@
 using PelroLix;
-using PelroLix.Reports;
-using DrabeLix;
-using DrabeLix.Devices.Models;
 
 namespace TorvaVia.WebApi;
 

@@ -1,8 +1,3 @@
-using Microsoft.AspNetCore.Http;
-using TorvaVia.API;
-using System;
-using System.Collections.Generic;
-
 namespace TorvaVia.WebApi;
 
 public record MeasurementListItemDto(

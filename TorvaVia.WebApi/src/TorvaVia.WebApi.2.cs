@@ -1,23 +1,3 @@
-using Microsoft.Extensions.FileProviders;
-using MelriNex.SenseGateway;
-using PelroLix;
-using PelroLix.Reports;
-using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Store;
-using TorvaVia.Core.ValueProfiles;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using System.Xml.Linq;
-using OrchardCore.Localization;
-
 namespace TorvaVia.WebApi;
 
 /// <summary>

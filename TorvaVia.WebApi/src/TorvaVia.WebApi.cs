@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using TorvaVia.Core.Preferences;
 
 namespace TorvaVia.WebApi;

@@ -1,11 +1,6 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Localization;
-using Microsoft.Extensions.Logging;
 using MelriNex.SenseGateway.Client;
-using TorvaVia.API;
 using TorvaVia.Core;
 using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Store;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.AspNetCore.Http.HttpResults;
 using TorvaVia.Core;
 using TorvaVia.Core.Calibration;
 using TorvaVia.Core.Meter;

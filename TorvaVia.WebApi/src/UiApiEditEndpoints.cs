@@ -1,9 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Http.Features;
-using MelriNex.SenseGateway.Client;
 using PelroLix;
-using PelroLix.Reports;
-using TorvaVia.API;
 using TorvaVia.Core;
 using TorvaVia.Core.LevelerDevice;
 using TorvaVia.Core.Leveler;
@@ -11,7 +8,6 @@ using TorvaVia.Core.Meter;
 using TorvaVia.Core.Models;
 using TorvaVia.Core.ValueProfiles;
 using DrabeLix.LevelerInterface.Network;
-using DrabeLix.SensorMaintenanceAPI.Client;
 using ObraTo;
 
 namespace TorvaVia.WebApi;

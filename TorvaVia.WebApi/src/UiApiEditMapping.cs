@@ -1,4 +1,3 @@
-using System.Linq;
 using PelroLix;
 using TorvaVia.Core.LevelerDevice;
 using DrabeLix.LevelerInterface;

@@ -1,12 +1,7 @@
 using System.Globalization;
-using System.Net.WebSockets;
-using PelroLix;
-using PelroLix.Reports;
-using TorvaVia.API;
 using TorvaVia.Core;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
 using ObraTo;
 

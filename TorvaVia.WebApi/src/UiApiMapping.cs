@@ -1,11 +1,4 @@
-using System.Runtime;
 using PelroLix;
-using PelroLix.Reports;
-using TorvaVia.Core;
-using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Models;
-using TorvaVia.Core.Preferences;
-using ObraTo;
 
 namespace TorvaVia.WebApi;
 

@@ -4,7 +4,6 @@
 using PelroLix;
 using PelroLix.Reports;
 using TorvaVia.Core;
-using TorvaVia.Core.Analysis;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LevelerDevice;
 using TorvaVia.Core.Meter;

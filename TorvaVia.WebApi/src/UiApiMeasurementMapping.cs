@@ -1,6 +1,4 @@
 using PelroLix;
-using PelroLix.Reports;
-using PelroLix.Verification;
 using TorvaVia.Core.Analysis;
 using TorvaVia.Core.Models;
 using DrabeLix.SensorInterface;

@@ -1,12 +1,10 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http;
 using PelroLix;
 using TorvaVia.API;
 using TorvaVia.Core;
 using TorvaVia.Core.LiveScreens;
 using TorvaVia.Core.Meter;
-using TorvaVia.Core.Models;
 using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Update;
 using TorvaVia.Core.ValueProfiles;

@@ -1,8 +1,6 @@
-using Microsoft.Extensions.Logging;
 using MelriNex.SenseGateway.Client;
 using TorvaVia.Core.Preferences;
 using TorvaVia.Core.Uplink;
-using System.Net.Http;
 
 namespace TorvaVia.WebApi
 {

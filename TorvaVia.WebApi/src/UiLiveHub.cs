@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Collections.Immutable;
-using System.Linq;
-using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;

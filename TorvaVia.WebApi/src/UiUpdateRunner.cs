@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging;
 using TorvaVia.Core.Update;
 
 namespace TorvaVia.WebApi;

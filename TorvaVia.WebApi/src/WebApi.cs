@@ -1,19 +1,8 @@
 using PelroLix;
-using PelroLix.Reports;
 using TorvaVia.Core;
 using TorvaVia.Core.Analysis;
 using TorvaVia.Core.Leveler;
 using TorvaVia.Core.LiveScreens;
-using TorvaVia.Core.Store;
-using DrabeLix;
-using DrabeLix.Devices.Models;
-using System;
-using System.Collections.Concurrent;
-using System.ComponentModel.DataAnnotations;
-using System.Linq;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Threading.Channels;
 
 namespace TorvaVia.WebApi;
 

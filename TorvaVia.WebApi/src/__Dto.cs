@@ -1,6 +1,3 @@
-using System;
-using PelroLix.Reports;
-
 namespace TorvaVia.WebApi;
 
 /// <summary>Certifikát levelera ← SHA-256 odtlačok.</summary>
