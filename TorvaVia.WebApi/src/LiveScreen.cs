@@ -15,10 +15,10 @@ public record LiveScreenWidgetDto(
 	decimal? LimitThreshold,
 	bool ApplyThresholdsFromValueProfile,
 	bool ShowTrendGraph,
-	int? X = null, //设计器使用。 Widget's X in design screen
-	int? Y = null,  //设计器使用。 Widget's Y in design screen
-	int? Width = null,  //设计器使用。 Widget's Width in design screen
-	int? Height = null  //设计器使用。 Widget's Height in design screen
+	int? X = null, //Used by the designer. Widget's X in design screen
+	int? Y = null,  //Used by the designer. Widget's Y in design screen
+	int? Width = null,  //Used by the designer. Widget's Width in design screen
+	int? Height = null  //Used by the designer. Widget's Height in design screen
 );
 
 /// <summary>

@@ -40,12 +40,12 @@ internal static class UiApiEditMapping
                     ? c.CertificateSha256?.Replace(":", "").Trim().ToLowerInvariant() : null)
             : new LevelerConnectionSettings(c.Type);
 
-    /// <summary>Linka pre klienta ← <see cref="ILevelerLink" />.</summary>
+    /// <summary>Link for the client ← <see cref="ILevelerLink" />.</summary>
     public static LevelerLinkDto ToDto(this ILevelerLink link)
         => new(link.IsL1Active, link.Status.Type, link.Status.State, link.Status.IsProblem,
             link.Status.Detail, link.Status.Controller, link.Status.ControllerClient, link.Status.LastExchange);
 
-    /// <summary>Objavený leveler ← <see cref="NetworkLeveler" />.</summary>
+    /// <summary>Discovered leveler ← <see cref="NetworkLeveler" />.</summary>
     public static DiscoveredLevelerDto ToDto(this NetworkLeveler l)
     {
         var serial = l.Serial;

@@ -1,10 +1,10 @@
 namespace TorvaVia.WebApi;
 
-/// <summary>Certifikát levelera ← SHA-256 odtlačok.</summary>
+/// <summary>Leveler certificate ← SHA-256 fingerprint.</summary>
 public record CertificateDto(string CertificateSha256);
 
-/// <summary>Náhľad hladín Leq (A, C, Z) jedného merania.</summary>
+/// <summary>Preview of the Leq levels (A, C, Z) of one measurement.</summary>
 public record PreviewDto(decimal? LeqA, decimal? LeqC, decimal? LeqZ);
 
-/// <summary>Jedno meranie na import — identifikátor, názov, počet dní a či už existuje.</summary>
+/// <summary>One measurement to import — id, name, number of days and whether it exists already.</summary>
 public record ImportPeekDto(Guid Id, string Name, int DayCount, bool Exists);
