@@ -381,7 +381,7 @@ internal static class UiApiDeviceEndpoints
 		// absorbed so the remaining steps still run, and the result reports the group as not all
 		// saved. Any other failure stops the loop and becomes a 409 carrying the exception
 		// message, with earlier steps already applied.
-		bool refused = true;
+		bool persisted = true;
 
 		try
 		{
@@ -393,11 +393,11 @@ internal static class UiApiDeviceEndpoints
 				}
 				catch (MalformedResponseException ex) when (ex.Response?.EndsWith("ERR SAVE FAILED") ?? false)
 				{
-					refused = false;
+					persisted = false;
 				}
 			}
 
-			return Json(new LevelerSaveDto(refused));
+			return Json(new LevelerSaveDto(persisted));
 		}
 		catch (Exception ex)
 		{
