@@ -226,9 +226,9 @@ internal static class UiApiEditEndpoints
 			using MemoryStream body = await ReadBody(http);
 			try
 			{
-				(Guid id, string name, int fileVersion, bool exists) =
+				(Guid id, string name, int dayCount, bool exists) =
 					await store.Peek(body, leaveOpen: true);
-				return Json(new ImportPeekDto(id, name, fileVersion, exists));
+				return Json(new ImportPeekDto(id, name, dayCount, exists));
 			}
 			catch (Exception ex)
 			{
@@ -244,10 +244,10 @@ internal static class UiApiEditEndpoints
 			Guid id;
 			try
 			{
-				(Guid file, _, _, bool exists) = await store.Peek(body, leaveOpen: true);
+				(Guid fileId, _, _, bool exists) = await store.Peek(body, leaveOpen: true);
 				if (exists && overwrite is not true)
 					return Problem(StatusCodes.Status409Conflict, "measurement-exists", "The measurement exists already.");
-				id = file;
+				id = fileId;
 			}
 			catch (Exception ex)
 			{
