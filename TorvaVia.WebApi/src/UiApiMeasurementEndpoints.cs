@@ -101,8 +101,8 @@ internal static class UiApiMeasurementEndpoints
                 return Problem(409, "measurement-completed", "The measurement is closed.");
             // Only the meter's current measurement can be recording. While it is started or
             // interrupted, closing it is refused with 409.
-            if (slm.CurrentMeasurement?.Id == id && Running(slm) is { } doing)
-                return doing;
+            if (slm.CurrentMeasurement?.Id == id && Running(slm) is { } blocked)
+                return blocked;
             await commands.Complete(id);
             return Results.NoContent();
         });
