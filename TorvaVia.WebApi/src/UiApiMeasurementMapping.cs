@@ -176,7 +176,7 @@ internal static class UiApiMeasurementMapping
     Name: s.Name,
     SerialNumber: s.SerialNumber,
     FirmwareVersion: s.FirmwareVersion,
-    WeatherProtectionFilterEnabled: s.WeatherProtectionFilterMode != 0,
+    WeatherProtectionFilterEnabled: s.WeatherProtectionFilterMode != WPFilterModes.OFF,
     CalibrationValid: s.CalibrationValid,
     SensorCertExpiry: s.SensorCertExpiry,
     HardwareRevision: s.HardwareRevision,

@@ -334,9 +334,9 @@ internal static partial class UiApiSettingsEndpoints
             // fits and X = 9 with Width = 4 fails. Y and Height are only bounded by MaxRows each,
             // not as a sum, so Y = 40 with Height = 20 passes.
             if (placed == 4 &&
-                (w.X is < 0 or > 11 || w.Width is < 1 or > 12 || w.X + w.Width > 12
+                (w.X is < 0 or > 11 || w.Width is < 1 or > LiveScreenLayout.Columns || w.X + w.Width > LiveScreenLayout.Columns
                  || w.Y is < 0 or > MaxRows || w.Height is < 1 or > MaxRows))
-                return Invalid($"widgets[{i}]", $"Inside the grid of {12} columns and {MaxRows} rows.");
+                return Invalid($"widgets[{i}]", $"Inside the grid of {LiveScreenLayout.Columns} columns and {MaxRows} rows.");
         }
         return null;
     }

@@ -62,7 +62,7 @@ internal class UiUpdateRunner(IUpdater updater, IUpdateWorker updateWorker, UiLi
                     }
 
                     // Publishes outside the lock; State takes the lock itself.
-                    hub.Publish("update", State());
+                    hub.Publish(UiApiTopics.Update, State());
                 });
             }
             catch (Exception e)
@@ -74,7 +74,7 @@ internal class UiUpdateRunner(IUpdater updater, IUpdateWorker updateWorker, UiLi
                 // Runs on success and on failure alike, so a failed update still frees the runner
                 // for another Start.
                 lock (_lock) { _running = false; }
-                hub.Publish("update", State());
+                hub.Publish(UiApiTopics.Update, State());
             }
         });
         return true;
