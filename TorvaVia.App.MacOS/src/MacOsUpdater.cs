@@ -132,12 +132,10 @@ public class MacOsUpdater : IUpdater
 
         // Downgrade is allowed only when going back to stable from a prerelease build, so stable's
         // lower version can replace it; otherwise only newer versions install.
-        var manager = new Velopack.UpdateManager(AppInstallerUrl, new UpdateOptions()
+        return new Velopack.UpdateManager(AppInstallerUrl, new UpdateOptions()
         {
             ExplicitChannel = platform,
             AllowVersionDowngrade = isStable == true && isPrerelease,
         });
-
-        return manager;
     }
 }
