@@ -1,8 +1,8 @@
 namespace DrabeLix.LevelerInterface;
 
-/// <summary>ファームウェア更新の進捗。ステージと転送済みバイト数。</summary>
+/// <summary>Progress of a firmware update: the stage and the number of bytes transferred.</summary>
 public record FirmwareUpdateProgress(FirmwareUpdateStage Stage, long TransferredBytes, long TotalBytes)
 {
-    /// <summary>進捗率 (%)。<see cref="TotalBytes"/> が 0 以下のときは 0。</summary>
+    /// <summary>Progress in percent; 0 when <see cref="TotalBytes"/> is 0 or less.</summary>
     public double Percent => TotalBytes > 0 ? TransferredBytes * 100.0 / TotalBytes : 0.0;
 }

@@ -1,6 +1,6 @@
 namespace DrabeLix.LevelerInterface;
 
-/// <summary>デバイス側のファームウェア更新状態。</summary>
+/// <summary>Firmware update state on the device side.</summary>
 public record FirmwareUpdateStatus(
     FirmwareUpdateDeviceState State,
     long ReceivedBytes,

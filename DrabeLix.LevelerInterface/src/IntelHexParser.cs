@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace DrabeLix.LevelerInterface;
 
-/// <summary>Intel HEX を読み込んで連続したバイナリ配列に変換する。ギャップは 0xFF で埋める。</summary>
+/// <summary>Reads Intel HEX and converts it into one contiguous binary array. Gaps are filled with 0xFF.</summary>
 internal static class IntelHexParser
 {
     private const int MaxImageSize = 16 * 1024 * 1024;
