@@ -154,7 +154,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
 
                 // Only this vendor/product pair is treated as a leveler; every other device is
                 // ignored.
-                if (device.VendorID != 0x303A || device.ProductID != 0x83D1)
+                if (device.VendorID != LevelerConstants.LevelerVid || device.ProductID != LevelerConstants.LevelerPid)
                 {
                     _log.LogDebug("Ignoring connected event for device: {device}", device);
                     return;

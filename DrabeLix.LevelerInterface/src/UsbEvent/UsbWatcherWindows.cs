@@ -78,7 +78,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
 
                     // A VID or PID that failed to parse is null and never equals these values, so
                     // such hubs are skipped.
-                    if (vendorID == 0x303A && productID == 0x83D1)
+                    if (vendorID == LevelerConstants.LevelerVid && productID == LevelerConstants.LevelerPid)
                     {
                         if (status != "OK")
                         {
@@ -101,7 +101,7 @@ namespace DrabeLix.LevelerInterface.UsbEvent
             var (vendorID, productID) = ExtractUsbVidPidWmiDeviceId(deviceId);
 
             // Null VID or PID from an unparsable ID also lands here.
-            if (vendorID != 0x303A || productID != 0x83D1)
+            if (vendorID != LevelerConstants.LevelerVid || productID != LevelerConstants.LevelerPid)
             {
                 _log.LogDebug("Ignoring connected event for device id: {deviceId}", deviceId);
                 return;
