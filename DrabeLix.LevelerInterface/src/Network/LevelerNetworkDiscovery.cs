@@ -31,11 +31,10 @@ public class LevelerNetworkDiscovery : ILevelerNetworkDiscovery
     /// </summary>
     public async Task<IReadOnlyList<NetworkLeveler>> Browse(TimeSpan? timeout = null, CancellationToken cancellationToken = default)
     {
-        string type = ServiceType;
         var results = new List<NetworkLeveler>();
         // Cancellation is passed straight to the resolver, so a cancelled scan surfaces from this
         // await before any results are built.
-        var hosts = await ZeroconfResolver.ResolveAsync(type, scanTime: timeout ?? TimeSpan.FromSeconds(2),
+        var hosts = await ZeroconfResolver.ResolveAsync(ServiceType, scanTime: timeout ?? TimeSpan.FromSeconds(2),
             retries: 2, retryDelayMilliseconds: 2000, cancellationToken: cancellationToken);
         foreach (var host in hosts)
         {
