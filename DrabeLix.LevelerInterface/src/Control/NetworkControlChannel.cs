@@ -8,13 +8,13 @@ namespace DrabeLix.LevelerInterface.Control;
 public sealed class NetworkControlChannel : ILevelerControlChannel
 {
     /// <summary>How often the status is refetched before a command.</summary>
-    private static readonly TimeSpan PreferenceRefresh = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan StatusRefreshInterval = TimeSpan.FromMinutes(5);
 
     /// <summary>
     /// MinValue makes the first non-empty command always refetch the status, however recently the
     /// channel was created.
     /// </summary>
-    private DateTimeOffset _preferenceRefreshed = DateTimeOffset.MinValue;
+    private DateTimeOffset _statusRefreshed = DateTimeOffset.MinValue;
 
     public LevelerHttpClient Client { get; }
 
@@ -31,16 +31,16 @@ public sealed class NetworkControlChannel : ILevelerControlChannel
             // A status-only read reports Accepted as false, since nothing was applied, and still
             // counts as a refresh.
             var status = await Client.GetStatus(cancellationToken);
-            _preferenceRefreshed = DateTimeOffset.Now;
+            _statusRefreshed = DateTimeOffset.Now;
             return new(false, status.Leveling.Source, status.Leveling.Client, status.Levels);
         }
 
         // Refetch the status when it is due; a failed read does not stop the command.
-        if (DateTimeOffset.Now - _preferenceRefreshed > PreferenceRefresh)
+        if (DateTimeOffset.Now - _statusRefreshed > StatusRefreshInterval)
         {
             // Stamped before the fetch so a failing read is retried only once per interval, not on
             // every command.
-            _preferenceRefreshed = DateTimeOffset.Now;
+            _statusRefreshed = DateTimeOffset.Now;
             try
             {
                 await Client.GetStatus(cancellationToken);
