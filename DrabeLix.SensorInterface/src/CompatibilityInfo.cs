@@ -10,5 +10,5 @@ public static class CompatibilityInfo
     /// <c>weather protection compensation</c> feature. In previous versions,
     /// the sensor did not provide any filter modes for this mode.</returns>
     public static bool SupportsWeatherProtectionCompensationFilterModes(
-        this SysInfo info) => (int)info.ProtocolVersion >= 1;
+        this SysInfo info) => info.ProtocolVersion >= ProtocolVersions.ProtocolV1;
 }

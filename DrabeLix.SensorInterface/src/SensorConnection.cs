@@ -705,7 +705,7 @@ internal partial class SensorConnection : ISensorConnection
         {
             _measureValueTimeOut = TimeSpan.FromSeconds(65);
         }
-        else if (measureValues == 0)
+        else if (measureValues == EnabledMeasureValues.NONE)
         {
             _measureValueTimeOut = TimeSpan.MaxValue;
         }

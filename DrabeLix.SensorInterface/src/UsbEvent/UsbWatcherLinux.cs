@@ -101,7 +101,7 @@ internal class UsbWatcherLinux : IUsbWatcher, IDisposable
             var usbDevice = ConvertUsbDeviceFromNativeStruct(nativeDeviceData);
 
             // Ignore device if not matching sensor.
-            if (usbDevice.VendorID != 0x0483 || usbDevice.ProductID != 0xa3c1)
+            if (usbDevice.VendorID != SensorConstants.S1Vid || usbDevice.ProductID != SensorConstants.S1Pid)
             {
                 _log.LogDebug("Ignoring connected event for device: {device}", usbDevice);
                 return;
