@@ -663,7 +663,7 @@ internal partial class SensorConnection : ISensorConnection
     public async Task SyncClock()
     {
         // Delay until the sensor is at the next millisecond ~ start of the next second and send the time
-        await Task.Delay(TimeSpan.FromMilliseconds(RequestTimeoutMs - DateTime.Now.Millisecond));
+        await Task.Delay(TimeSpan.FromMilliseconds(1000 - DateTime.Now.Millisecond));
         // The extra millisecond tips a wake-up at x.999 into the next second. Only minute and
         // second are sent.
         var nextSecond = DateTime.Now.AddMilliseconds(1);
