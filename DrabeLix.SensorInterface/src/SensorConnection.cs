@@ -520,9 +520,9 @@ internal partial class SensorConnection : ISensorConnection
             _log.LogDebug("{request} set successful.", "*INFO!");
         }
 
-        // The value is base64 DER without PEM headers, despite the variable name.
-        var pemCert = Convert.ToBase64String(signingCert.Export(X509ContentType.Cert));
-        var setCertResponse = await SendRequest("*INFOCERT!;" + pemCert);
+        // The value is base64 DER without PEM headers.
+        var certBase64 = Convert.ToBase64String(signingCert.Export(X509ContentType.Cert));
+        var setCertResponse = await SendRequest("*INFOCERT!;" + certBase64);
         if (setCertResponse != "*INFOCERT;OK")
         {
             throw new InvalidOperationException("Invalid response from Sensor: " + setCertResponse);
@@ -648,8 +648,8 @@ internal partial class SensorConnection : ISensorConnection
             _log.LogDebug("{request} set successful.", "*LEVELCALI!");
         }
 
-        var pemCert = Convert.ToBase64String(signingCert.Export(X509ContentType.Cert));
-        var setCertResponse = await SendRequest("*LEVELCALICERT!;" + pemCert);
+        var certBase64 = Convert.ToBase64String(signingCert.Export(X509ContentType.Cert));
+        var setCertResponse = await SendRequest("*LEVELCALICERT!;" + certBase64);
         if (setCertResponse != "*LEVELCALICERT;OK")
         {
             throw new InvalidOperationException("Invalid response from Sensor: " + setCertResponse);
@@ -667,24 +667,24 @@ internal partial class SensorConnection : ISensorConnection
         // The extra millisecond tips a wake-up at x.999 into the next second. Only minute and
         // second are sent.
         var nextSecond = DateTime.Now.AddMilliseconds(1);
-        var channelRequest = $"*SYNCCLOCK!;{nextSecond.Minute};{nextSecond.Second}";
+        var syncRequest = $"*SYNCCLOCK!;{nextSecond.Minute};{nextSecond.Second}";
 
-        var channelResponse = await SendRequest(channelRequest);
-        if (channelResponse != "*SYNCCLOCK;OK")
+        var syncResponse = await SendRequest(syncRequest);
+        if (syncResponse != "*SYNCCLOCK;OK")
         {
-            throw new MalformedResponseException(channelRequest, channelResponse);
+            throw new MalformedResponseException(syncRequest, syncResponse);
         }
         _log.LogDebug("{request} successful executed.", "*SYNCCLOCK!");
     }
 
     public async Task<EnabledMeasureValues> GetEnabledMeasureValues()
     {
-        var rateResponse = await SendRequest("*VALS?");
+        var valuesResponse = await SendRequest("*VALS?");
 
         try
         {
-            var rateSplit = rateResponse.Split(';');
-            var checkRate = (EnabledMeasureValues)Enum.Parse(typeof(EnabledMeasureValues), rateSplit[1]);
+            var valuesSplit = valuesResponse.Split(';');
+            var checkRate = (EnabledMeasureValues)Enum.Parse(typeof(EnabledMeasureValues), valuesSplit[1]);
             return checkRate;
         }
         catch (TimeoutException)
@@ -695,7 +695,7 @@ internal partial class SensorConnection : ISensorConnection
         catch (Exception ex)
         {
             _log.LogError(ex, "{request} threw an exception.", "*VALS?");
-            throw new MalformedResponseException("*VALS?", rateResponse, ex);
+            throw new MalformedResponseException("*VALS?", valuesResponse, ex);
         }
     }
 
@@ -714,10 +714,10 @@ internal partial class SensorConnection : ISensorConnection
             // F/T modes transmit about once per second
             _measureValueTimeOut = TimeSpan.FromMilliseconds(1500);
         }
-        var setrateResponse = await SendRequest("*VALS!;" + measureValues);
-        if (setrateResponse != "*VALS;OK")
+        var setValuesResponse = await SendRequest("*VALS!;" + measureValues);
+        if (setValuesResponse != "*VALS;OK")
         {
-            throw new InvalidOperationException("Invalid response from Sensor: " + setrateResponse);
+            throw new InvalidOperationException("Invalid response from Sensor: " + setValuesResponse);
         }
         else
         {
@@ -740,10 +740,10 @@ internal partial class SensorConnection : ISensorConnection
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                MeasureValue? outQueue = null;
+                MeasureValue? measureValue = null;
 
                 // Poll every 100 ms instead of busy-waiting
-                while (!queue.TryDequeue(out outQueue))
+                while (!queue.TryDequeue(out measureValue))
                 {
                     if (cancellationToken.IsCancellationRequested) break;
                     try
@@ -756,9 +756,9 @@ internal partial class SensorConnection : ISensorConnection
                     }
                 }
 
-                if (outQueue is not null)
+                if (measureValue is not null)
                 {
-                    yield return outQueue;
+                    yield return measureValue;
                 }
             }
         }
@@ -817,7 +817,7 @@ internal partial class SensorConnection : ISensorConnection
 
         try
         {
-            var state = new Tick(
+            var tick = new Tick(
                 DateTimeOffset.Now,
                 (StateFlags)int.Parse(inParts[1]),
                 decimal.Parse(inParts[2], CultureInfo.InvariantCulture),
@@ -830,7 +830,7 @@ internal partial class SensorConnection : ISensorConnection
                 inParts[39..70].Select(p => decimal.Parse(p, CultureInfo.InvariantCulture)).ToArray()
             );
 
-            SendMeasureValue(state);
+            SendMeasureValue(tick);
         }
         catch (FormatException fex)
         {
@@ -859,7 +859,7 @@ internal partial class SensorConnection : ISensorConnection
             // realSigLength at 0, which produces an empty Signature array.
             Convert.TryFromBase64String(inParts[73], signatureBuffer, out var realSigLength);
 
-            var state = new Interval(
+            var interval = new Interval(
                 DateTimeOffset.Now,
                 int.Parse(inParts[1], CultureInfo.InvariantCulture),
                 (StateFlags)int.Parse(inParts[2]),
@@ -877,10 +877,10 @@ internal partial class SensorConnection : ISensorConnection
 
             if (realSigLength > 0)
             {
-                Array.Copy(signatureBuffer, state.Signature, realSigLength);
+                Array.Copy(signatureBuffer, interval.Signature, realSigLength);
             }
 
-            SendMeasureValue(state);
+            SendMeasureValue(interval);
         }
         catch (FormatException fex)
         {
@@ -1021,8 +1021,8 @@ internal partial class SensorConnection : ISensorConnection
     public async Task SetSensorCertificate(X509Certificate2 cert, string keyBase64)
     {
         // Set the certificate that contains the public key
-        var pemCert = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
-        var setCertResponse = await SendRequest("*SENSORCERT!;" + pemCert);
+        var certBase64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
+        var setCertResponse = await SendRequest("*SENSORCERT!;" + certBase64);
         if (setCertResponse != "*SENSORCERT;OK")
         {
             throw new InvalidOperationException("Invalid response from Sensor: " + setCertResponse);

@@ -206,7 +206,7 @@ internal class UsbWatcherWindows : IUsbWatcher, IDisposable
     return dependentParts[1].Replace(@"\\", @"\");
   }
 
-  private static (string devideId, UsbSerialDevice) LoadUsbDeviceWMIInfos(ushort vid, ushort pid, string compositeDeviceId)
+  private static (string deviceId, UsbSerialDevice) LoadUsbDeviceWMIInfos(ushort vid, ushort pid, string compositeDeviceId)
   {
     // Backslashes are doubled because WQL LIKE treats a backslash as an escape; 0x0483 and 0xA3C1
     // give "USB\\VID_0483&PID_A3C1".
