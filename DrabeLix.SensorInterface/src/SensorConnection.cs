@@ -684,8 +684,7 @@ internal partial class SensorConnection : ISensorConnection
         try
         {
             var valuesSplit = valuesResponse.Split(';');
-            var checkRate = (EnabledMeasureValues)Enum.Parse(typeof(EnabledMeasureValues), valuesSplit[1]);
-            return checkRate;
+            return (EnabledMeasureValues)Enum.Parse(typeof(EnabledMeasureValues), valuesSplit[1]);
         }
         catch (TimeoutException)
         {
@@ -1030,8 +1029,7 @@ internal partial class SensorConnection : ISensorConnection
         _log.LogDebug("{request} set successful.", "*SENSORCERT!");
 
         // Set the private key that corresponds to the set public key (see above function)
-        var pemKey = keyBase64;
-        var setKeyResponse = await SendRequest("*SENSORKEY!;" + pemKey);
+        var setKeyResponse = await SendRequest("*SENSORKEY!;" + keyBase64);
         if (setKeyResponse != "*SENSORKEY;OK")
         {
             throw new InvalidOperationException("Invalid response from Sensor: " + setKeyResponse);
@@ -1051,15 +1049,13 @@ internal partial class SensorConnection : ISensorConnection
         try
         {
             var stateSplit = stateResponse.Split(';');
-            var state = new SensorState(
+            return new SensorState(
                 TimeSpan.FromMinutes(int.Parse(stateSplit[1])),
                 int.Parse(stateSplit[2]),
                 int.Parse(stateSplit[3]) / 1000f,
                 int.Parse(stateSplit[4]) / 1000f,
                 int.Parse(stateSplit[5]),
                 int.Parse(stateSplit[6]));
-            
-            return state;
         }
         catch (Exception ex)
         {
