@@ -14,10 +14,10 @@ public abstract class MaintenanceApiClientBase
     public async Task<List<CertificateInfo>> GetMyLevelCalibrationCertificates()
     {
         // A JSON null body throws rather than returning an empty list.
-        var z = await GetClient().GetFromJsonAsync<List<CertificateInfo>>("api/devices/my-certificates") ?? throw new InvalidOperationException("Invalid response.");
+        var certificates = await GetClient().GetFromJsonAsync<List<CertificateInfo>>("api/devices/my-certificates") ?? throw new InvalidOperationException("Invalid response.");
         // Only certificates with LevelCalibrationPermission are returned, so the result can be
         // empty.
-        return z.Where(r => r.LevelCalibrationPermission).ToList();
+        return certificates.Where(r => r.LevelCalibrationPermission).ToList();
     }
 
     public async Task<SignLevelCalibrationResponseWithSensorCert> SignRegisterLevelCalibration(
@@ -31,8 +31,8 @@ public abstract class MaintenanceApiClientBase
     {
         // The record takes calibratorDevice before certificateNumber, unlike this method's
         // parameter order.
-        var r = new SignLevelCalibrationRequest(sensorSn, sensorMcuId, calibration, calibratorId, calibratorDevice, certificateNumber);
-        var response = await this.GetClient().PostAsJsonAsync("api/devices/sign-register-level-calibration", r);
+        var request = new SignLevelCalibrationRequest(sensorSn, sensorMcuId, calibration, calibratorId, calibratorDevice, certificateNumber);
+        var response = await this.GetClient().PostAsJsonAsync("api/devices/sign-register-level-calibration", request);
 
         if (response is null)
         {
@@ -42,13 +42,13 @@ public abstract class MaintenanceApiClientBase
         // A non-success status throws before the body is read, so an error body that is not JSON
         // cannot hide it.
         response.EnsureSuccessStatusCode();
-        var z = await response.Content.ReadFromJsonAsync<SignLevelCalibrationResponseWithSensorCert>();
+        var result = await response.Content.ReadFromJsonAsync<SignLevelCalibrationResponseWithSensorCert>();
 
-        if (z is null)
+        if (result is null)
         {
             throw new InvalidOperationException("Unable to parse response.");
         }
 
-        return z;
+        return result;
     }
 }
