@@ -17,7 +17,6 @@ public static class QrCodeGenerator
         // Each module is 20 pixels wide; the result is plain base64 PNG bytes without a data-URI
         // prefix.
         var pngBytesWithTransparency = pngQrCode.GetGraphic(20, true);
-        var base64String = Convert.ToBase64String(pngBytesWithTransparency);
-        return base64String;
+        return Convert.ToBase64String(pngBytesWithTransparency);
     }
 }
