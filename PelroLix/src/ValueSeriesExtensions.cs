@@ -63,24 +63,24 @@ public static class ValueSeriesExtensions
 
         // currently not above this threshold
 
-        var series2 = series.Values;
-        if (series.ValueSpec.GetWarningState(series2[^1].Value) < threshold)
+        var values = series.Values;
+        if (series.ValueSpec.GetWarningState(values[^1].Value) < threshold)
         {
             return null;
         }
         
         // find starting point of the series above this threshold, unless the entire series is above this threshold
 
-        var datetime = series2[^1].Dt;
+        var datetime = values[^1].Dt;
         // Walking backward from the end, stopping at the first reading below the threshold; if
         // none is below, the first reading's time is returned.
-        for (var i = series2.Count - 1; i >= 0; i--)
+        for (var i = values.Count - 1; i >= 0; i--)
         {
-            if (series.ValueSpec.GetWarningState(series2[i].Value) < threshold)
+            if (series.ValueSpec.GetWarningState(values[i].Value) < threshold)
             {
                 break;
             }
-            datetime = series2[i].Dt;
+            datetime = values[i].Dt;
         }
 
         return datetime;
