@@ -101,31 +101,31 @@ public class LevelingStatistics
     decimal? StatsMean(Func<LevelingStatisticsCircuit?, decimal?> selector, decimal? defaultValue)
     {
         decimal sum = 0;
-        int cu = 0;
+        int count = 0;
         if (StatsA is not null)
             if (selector(StatsA) is {})
             {
                 sum += selector(StatsA)!.Value;
-                cu ++;
+                count ++;
             }
 
         if (StatsC is not null)
             if (selector(StatsC) is {})
             {
                 sum += selector(StatsC)!.Value;
-                cu ++;
+                count ++;
             }
 
         if (StatsZ is not null)
             if (selector(StatsZ) is {})
             {
                 sum += selector(StatsZ)!.Value;
-                cu ++;
+                count ++;
             }
 
         // With no contributing circuit there is no division by zero; defaultValue is returned
         // instead.
-        return cu > 0 ? sum / cu : defaultValue;
+        return count > 0 ? sum / count : defaultValue;
     }
     #endregion
 }
