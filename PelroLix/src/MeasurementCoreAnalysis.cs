@@ -191,29 +191,29 @@ public static class MeasurementCoreAnalysis
     }
 
     public static List<CheckedBlock> VerifyMeasurementData(ICoreMeasurement measurementMeta,
-        IReadOnlyCollection<ICoreInterval> interval)
+        IReadOnlyCollection<ICoreInterval> intervals)
     {
         var results = new List<CheckedBlock>();
         // Each recording is checked only against intervals that end within its resolved bounds.
         foreach (var recordingWithBounds in measurementMeta.CoreRecordings.FixupRecordingBounds())
         {
-            var intervals = interval.FilterForRecording(recordingWithBounds);
-            if (intervals.Any())
+            var recordingIntervals = intervals.FilterForRecording(recordingWithBounds);
+            if (recordingIntervals.Any())
             {
                 var cert = recordingWithBounds.Recording.GetSensorCertificate();
                 // Without a sensor certificate the block is reported unsigned and not expired. Its
                 // start is the first interval's end minus its integration time.
                 if (cert is null)
                 {
-                    var first = intervals.First();
-                    var block = new CheckedBlock(intervals.Count,
+                    var first = recordingIntervals.First();
+                    var block = new CheckedBlock(recordingIntervals.Count,
                         first.IntervalTo.AddSeconds(-first.SecondsIntegrated),
-                        intervals.Max(i => i.IntervalTo), false, false);
+                        recordingIntervals.Max(i => i.IntervalTo), false, false);
                     results.Add(block);
                     continue;
                 }
 
-                var verificationResult = IntervalSignatureChecker.VerifyIntervals(cert, intervals);
+                var verificationResult = IntervalSignatureChecker.VerifyIntervals(cert, recordingIntervals);
                 results.AddRange(verificationResult.CheckedBlocks);
             }
         }
