@@ -139,7 +139,7 @@ public class IntervalSignatureChecker
         {
             // True only for the final interval, which has no successor to close its block, so the
             // block is closed here.
-            var is30SecIntervalBoundary = idx == ordered.Length - 1;
+            var isLastInterval = idx == ordered.Length - 1;
             var interval = ordered[idx];
             var previousInterval = idx > 0 ? ordered[idx - 1] : null;
             var hasPreviousInterval = previousInterval != null;
@@ -147,9 +147,9 @@ public class IntervalSignatureChecker
             var isStartOfTheNextBlock = hasPreviousInterval
                 && previousInterval!.SignatureBlockNumber < interval.SignatureBlockNumber;
 
-            if (is30SecIntervalBoundary || isStartOfTheNextBlock)
+            if (isLastInterval || isStartOfTheNextBlock)
             {
-                if (!is30SecIntervalBoundary && isStartOfTheNextBlock)
+                if (!isLastInterval && isStartOfTheNextBlock)
                 {
                     // Closing the previous block must come before writing the new interval, since
                     // closing clears the buffer.
@@ -157,7 +157,7 @@ public class IntervalSignatureChecker
                     startNewBlock(interval, verifyBuffer, openBlockIntervals);
                 }
 
-                if (is30SecIntervalBoundary && isStartOfTheNextBlock)
+                if (isLastInterval && isStartOfTheNextBlock)
                 {
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
                     startNewBlock(interval, verifyBuffer, openBlockIntervals);
@@ -166,7 +166,7 @@ public class IntervalSignatureChecker
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
                 }
 
-                if (is30SecIntervalBoundary && !isStartOfTheNextBlock)
+                if (isLastInterval && !isStartOfTheNextBlock)
                 {
                     // The final interval is written into the open block first so that it takes
                     // part in that block's check.
