@@ -154,13 +154,13 @@ public class IntervalSignatureChecker
                     // Closing the previous block must come before writing the new interval, since
                     // closing clears the buffer.
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                 }
 
                 if (isLastInterval && isStartOfTheNextBlock)
                 {
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                     // The last interval alone forms a new block, which is closed straight away so
                     // it is also reported.
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
@@ -170,13 +170,13 @@ public class IntervalSignatureChecker
                 {
                     // The final interval is written into the open block first so that it takes
                     // part in that block's check.
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
                 }
             }
             else
             {
-                startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
             }
         }
 
@@ -227,7 +227,7 @@ public class IntervalSignatureChecker
         openBlockIntervals.Clear();
     }
 
-    private static void startNewBlock(ICoreInterval interval, Span<byte> verifyBuffer, List<ICoreInterval> openBlockIntervals)
+    private static void addIntervalToBlock(ICoreInterval interval, Span<byte> verifyBuffer, List<ICoreInterval> openBlockIntervals)
     {
         openBlockIntervals.Add(interval);
 
