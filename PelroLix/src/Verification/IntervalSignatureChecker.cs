@@ -128,9 +128,7 @@ public class IntervalSignatureChecker
         var ordered = intervals.OrderBy(i => i.IntervalTo).ToArray();
 
         // Allocate a buffer with room for an entire, signed block.
-        const int signedBytesBlockLength =
-            IntervalV1DefaultSignedBytesBlockLength;
-        var verifyBuffer = new byte[signedBytesBlockLength].AsSpan();
+        var verifyBuffer = new byte[IntervalV1DefaultSignedBytesBlockLength].AsSpan();
 
         var checkedBlocks = new List<CheckedBlock>();
         var openBlockIntervals = new List<ICoreInterval>();
