@@ -21,7 +21,7 @@ public static class LeqCalcExtensions
         // Offsets are taken from the earliest timestamp so the window runs on relative
         // milliseconds.
         var baseDt = data.Min(d => dt(d));
-        var caseInput = data.Select(t => new InputPair(
+        var inputPairs = data.Select(t => new InputPair(
             OriginalDt: dt(t),
             DtMillis: dt(t).Subtract(baseDt).TotalMilliseconds,
             DurationMillis: (int)duration(t).TotalMilliseconds,
@@ -29,15 +29,15 @@ public static class LeqCalcExtensions
             Leq1Linear: Math.Pow(10, leq1(t) / 10)))
             .OrderBy(t => t.DtMillis).ToList();
         var result = new List<LeqSeriesResult>();
-        if (!caseInput.Any())
+        if (!inputPairs.Any())
         {
             return result;
         }
 
         // Two cursors over the same sorted list: e1 is the window end, e2 its start; e2 never
         // passes e1.
-        using var e1 = caseInput.GetEnumerator();
-        using var e2 = caseInput.GetEnumerator();
+        using var e1 = inputPairs.GetEnumerator();
+        using var e2 = inputPairs.GetEnumerator();
         e2.MoveNext();
         var dsum = 0.0;
         var durSum = 0L;
