@@ -24,7 +24,7 @@ public record ValueWithLimit(
     return (time, weighting, duration);
   }
 
-  public (string TimeAndDuration, string Frequency) GetTimeAndWeighting()
+  public (string TimeConstant, string Frequency) GetTimeAndWeighting()
   {
     var parts = ValueSpec.Split('_');
     if (parts.Length != 3)
