@@ -7,7 +7,7 @@ namespace TorvaVia.Core.Store.LiveScreens;
 /// </summary>
 internal record FileSystemLiveScreenConfiguration : FileSystemItem
 {
-    public override int Version { get; init; } = 1;
+    public override int Version { get; init; } = Constants.CurrentLiveScreenConfigsVersion;
 
     /// <summary>
     /// A new Id is drawn only when the record is created without one; FromDomain always copies the

@@ -17,7 +17,7 @@ internal record FileSystemMeasurementDaySummary(
     /// <summary>
     /// Marks the stored format as version 2; older files carry a different value.
     /// </summary>
-    public override int Version { get; init; } = 2;
+    public override int Version { get; init; } = Constants.CurrentMeasurementDaySummaryVersion;
 
     public static FileSystemMeasurementDaySummary FromDomain(MeasurementDaySummary domain)
     {

@@ -94,7 +94,7 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
                     .ToList();
             }
         }
-        else if (versionInfo.First().Version == 2)
+        else if (versionInfo.First().Version == Constants.CurrentMeasurementDaySummaryVersion)
         {
             var versionedResult = JsonSerializer
                 .Deserialize<List<FileSystemMeasurementDaySummary>>(

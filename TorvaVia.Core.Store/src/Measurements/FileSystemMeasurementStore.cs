@@ -87,7 +87,7 @@ internal class FileSystemMeasurementStore(IFileSystem fileSystem, ILoggerFactory
         // Migration builds v2 metadata from those files and saves it with UpsertMeasurement. Only
         // then are the per-recording files deleted, so a failure before the save leaves the legacy
         // files in place for the next read.
-        if (measurementMetadataDto.Version == 1)
+        if (measurementMetadataDto.Version == Constants.LegacyRecordingMeasurementMetaVersion)
         {
             _log.LogWarning("Measurement {Id}: Legacy recording format detected, migrate to v2", measurementId);
             

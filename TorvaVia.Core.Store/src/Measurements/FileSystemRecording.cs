@@ -34,7 +34,7 @@ internal record FileSystemRecording : FileSystemItem
     /// <summary>
     /// Format version of the stored record.
     /// </summary>
-    public override int Version { get; init; } = 1;
+    public override int Version { get; init; } = Constants.CurrentRecordingVersion;
 
     internal static FileSystemRecording FromDomain(Models.Recording recording)
     {

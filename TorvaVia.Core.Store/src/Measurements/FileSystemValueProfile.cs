@@ -4,7 +4,7 @@ namespace TorvaVia.Core.Store.Measurements;
 
 internal record FileSystemValueProfile : FileSystemItem
 {
-    public override int Version { get; init; } = 1;
+    public override int Version { get; init; } = Constants.CurrentValueProfileVersion;
 
     /// <summary>
     /// Defaults to an empty list, so a profile stored without values loads as an empty profile.

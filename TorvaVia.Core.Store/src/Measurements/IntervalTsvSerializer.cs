@@ -63,7 +63,7 @@ namespace TorvaVia.Core.Store.Measurements
                 "SignatureBlockNumber",
                 "IntegrationsInSignature",
                 "Signature",
-                "v" + 1.ToString(CultureInfo.InvariantCulture)
+                "v" + Constants.CurrentIntervalTsvVersion.ToString(CultureInfo.InvariantCulture)
                 ];
             return string.Join('\t', header);
         }

@@ -47,7 +47,7 @@ namespace TorvaVia.Core.Store.Measurements
                     .. GetCircuitStatsHeaderCells("A"),
                     .. GetCircuitStatsHeaderCells("C"),
                     .. GetCircuitStatsHeaderCells("Z"),
-                    "v" + 1.ToString(CultureInfo.InvariantCulture)
+                    "v" + Constants.CurrentLevelingStatisticsTsvVersion.ToString(CultureInfo.InvariantCulture)
                 ];
             return string.Join('\t', header);
         }

@@ -10,7 +10,7 @@ internal record FileSystemUserPreferences : FileSystemItem {
     /// <summary>
     /// Defaults to 1 so a record built in code carries a version even when none is set.
     /// </summary>
-    private readonly int _version = 1;
+    private readonly int _version = Constants.CurrentUserPreferencesVersion;
 
     public override int Version { get => _version; init => _version = value; }
     public string AppLocale { get; init; }

@@ -12,7 +12,7 @@ internal record FileSystemValueProfileTemplate
     /// <summary>
     /// Defaults to 1 when a stored item carries no version.
     /// </summary>
-    public override int Version { get; init; } = 1;
+    public override int Version { get; init; } = Constants.CurrentValueProfileTemplateVersion;
 
     public ValueProfileTemplate ToDomain()
     {
