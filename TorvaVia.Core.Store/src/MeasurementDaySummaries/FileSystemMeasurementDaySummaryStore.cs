@@ -159,12 +159,12 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
 
     public async Task UpdateDayOverviews(
         Guid measurementId,
-        List<MeasurementDaySummary> measurementDaySummarîes
+        List<MeasurementDaySummary> measurementDaySummaries
     )
     {
         // Summaries are always written in the current format sorted by day, so reading a version 1
         // file and writing it back upgrades it.
-        var items = measurementDaySummarîes
+        var items = measurementDaySummaries
             .Select(FileSystemMeasurementDaySummary.FromDomain)
             .OrderBy(summary => summary.Day);
         var json = JsonSerializer
