@@ -38,13 +38,13 @@ internal record FileSystemValueWithLimit(
     decimal? UpperWarning,
     decimal? UpperNotification)
 {
-    public static FileSystemValueWithLimit FromDomain(ValueWithLimit fileSystemLimitValue)
+    public static FileSystemValueWithLimit FromDomain(ValueWithLimit domain)
     {
         return new FileSystemValueWithLimit(
-            fileSystemLimitValue.ValueSpec,
-            fileSystemLimitValue.UpperLimit,
-            fileSystemLimitValue.UpperWarning,
-            fileSystemLimitValue.UpperNotification);
+            domain.ValueSpec,
+            domain.UpperLimit,
+            domain.UpperWarning,
+            domain.UpperNotification);
     }
 
     public ValueWithLimit ToDomain()
