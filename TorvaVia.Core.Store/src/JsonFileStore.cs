@@ -225,8 +225,7 @@ internal abstract class JsonFileStore<TDomain, TFileSystem>
             return new List<TDomain>();
         }
 
-        var domainItems = fileSystemItems.Select(ToDomain).ToList();
-        return domainItems;
+        return fileSystemItems.Select(ToDomain).ToList();
     }
 
     private async Task EnsureFile()

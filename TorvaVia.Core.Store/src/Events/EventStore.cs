@@ -113,14 +113,12 @@ internal class EventStore : FileSystemStoreBase, IEventStore
             .ToDictionary(x => x.fse, x => x.i, ReferenceEqualityComparer.Instance);
         
         // Restore missing event ids for old legacy events, then order by Timestamp and Id
-        var events = fileSystemEvents
+        return fileSystemEvents
             .Select(fse => (fse, Id: fse.Id ?? legacyIds[fse]))
             .OrderBy(x => x.fse.Timestamp)
             .ThenBy(x => x.Id)
             .Select(x => ToDomain(x.fse, x.Id))
             .ToList();
-
-        return events;
     }
 
     static Event ToDomain(FileSystemEvent fileSystemEvent, int i) =>

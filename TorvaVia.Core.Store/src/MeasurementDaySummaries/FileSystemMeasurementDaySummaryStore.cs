@@ -58,10 +58,9 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
         var jsonContent = await FileSystem
             .AccessFileSystem(async fs =>
             {
-                var json = await fs.File.ReadAllTextAsync(
+                return await fs.File.ReadAllTextAsync(
                     filePath
                 );
-                return json;
             });
         // First pass reads only the version field, so the full parse can pick the matching record
         // type.
