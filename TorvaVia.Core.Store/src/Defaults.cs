@@ -16,8 +16,8 @@ internal static class Defaults
         int vnissg100_max = 100;
         int vnissg100_target = 99;
         int vnissg100_critical = 98;
-        // Name and value differ: this peak limit is 125, shared by all three VNISSG templates.
-        int max130 = 125;
+        // This peak limit is 125, shared by all three VNISSG templates.
+        int max125 = 125;
 
         int vnissg96_max = 96;
         int vnissg96_target = 95;
@@ -26,8 +26,8 @@ internal static class Defaults
         int vnissg93_max = 93;
         int vnissg93_target = 92;
         int vnissg93_critical = 91;
-        // Name and value differ: this peak limit is 135, used only by the DIN template.
-        int max140_z = 135;
+        // This peak limit is 135, used only by the DIN template.
+        int max135_c = 135;
 
         // Guids are fixed so stored data can refer to a built-in template across restarts;
         // changing one orphans those references.
@@ -55,7 +55,7 @@ internal static class Defaults
                     {
                         new("Leq_A_60", vnissg100_max, vnissg100_target, vnissg100_critical),
                         new("Leq_A_5", vnissg100_max, vnissg100_target, null),
-                        new("MaxF_A_1", max130, null, null),
+                        new("MaxF_A_1", max125, null, null),
                     }
                 )
             ),
@@ -68,7 +68,7 @@ internal static class Defaults
                     {
                         new("Leq_A_60", vnissg96_max, vnissg96_target, vnissg96_critical),
                         new("Leq_A_5", vnissg96_max, vnissg96_target, null),
-                        new("MaxF_A_1", max130, null, null),
+                        new("MaxF_A_1", max125, null, null),
                     }
                 )
             ),
@@ -81,7 +81,7 @@ internal static class Defaults
                     {
                         new("Leq_A_60", vnissg93_max, vnissg93_target, vnissg93_critical),
                         new("Leq_A_5", vnissg93_max, vnissg93_target, null),
-                        new("MaxF_A_1", max130, null, null),
+                        new("MaxF_A_1", max125, null, null),
                     }
                 )
             ),
@@ -94,7 +94,7 @@ internal static class Defaults
                     {
                         new("Leq_A_30", vnissg100_target, vnissg96_target, null),
                         new("Leq_A_5", vnissg100_target, vnissg96_target, null),
-                        new("MaxF_C_1", max140_z, null, null),
+                        new("MaxF_C_1", max135_c, null, null),
                     }
                 )
             )
