@@ -20,7 +20,7 @@ internal record FileSystemValueWithLimitAndResult(
         );
 
     /// <summary>
-    /// The clipped flag is not stored, so every loaded reading comes back with IsClipped false.
+    /// The all-excluded flag is not stored, so every loaded reading comes back with AllExcluded false.
     /// </summary>
     public ValueWithLimitAndResult ToDomain() =>
         new (
