@@ -128,9 +128,7 @@ public class IntervalSignatureChecker
         var ordered = intervals.OrderBy(i => i.IntervalTo).ToArray();
 
         // Allocate a buffer with room for an entire, signed block.
-        const int signedBytesBlockLength =
-            IntervalV1DefaultSignedBytesBlockLength;
-        var verifyBuffer = new byte[signedBytesBlockLength].AsSpan();
+        var verifyBuffer = new byte[IntervalV1DefaultSignedBytesBlockLength].AsSpan();
 
         var checkedBlocks = new List<CheckedBlock>();
         var openBlockIntervals = new List<ICoreInterval>();
@@ -139,7 +137,7 @@ public class IntervalSignatureChecker
         {
             // True only for the final interval, which has no successor to close its block, so the
             // block is closed here.
-            var is30SecIntervalBoundary = idx == ordered.Length - 1;
+            var isLastInterval = idx == ordered.Length - 1;
             var interval = ordered[idx];
             var previousInterval = idx > 0 ? ordered[idx - 1] : null;
             var hasPreviousInterval = previousInterval != null;
@@ -147,36 +145,36 @@ public class IntervalSignatureChecker
             var isStartOfTheNextBlock = hasPreviousInterval
                 && previousInterval!.SignatureBlockNumber < interval.SignatureBlockNumber;
 
-            if (is30SecIntervalBoundary || isStartOfTheNextBlock)
+            if (isLastInterval || isStartOfTheNextBlock)
             {
-                if (!is30SecIntervalBoundary && isStartOfTheNextBlock)
+                if (!isLastInterval && isStartOfTheNextBlock)
                 {
                     // Closing the previous block must come before writing the new interval, since
                     // closing clears the buffer.
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                 }
 
-                if (is30SecIntervalBoundary && isStartOfTheNextBlock)
+                if (isLastInterval && isStartOfTheNextBlock)
                 {
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                     // The last interval alone forms a new block, which is closed straight away so
                     // it is also reported.
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
                 }
 
-                if (is30SecIntervalBoundary && !isStartOfTheNextBlock)
+                if (isLastInterval && !isStartOfTheNextBlock)
                 {
                     // The final interval is written into the open block first so that it takes
                     // part in that block's check.
-                    startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                    addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
                     verifyFinishedBlock(verifyBuffer, rsa, openBlockIntervals, sensorCertificate, checkedBlocks);
                 }
             }
             else
             {
-                startNewBlock(interval, verifyBuffer, openBlockIntervals);
+                addIntervalToBlock(interval, verifyBuffer, openBlockIntervals);
             }
         }
 
@@ -227,7 +225,7 @@ public class IntervalSignatureChecker
         openBlockIntervals.Clear();
     }
 
-    private static void startNewBlock(ICoreInterval interval, Span<byte> verifyBuffer, List<ICoreInterval> openBlockIntervals)
+    private static void addIntervalToBlock(ICoreInterval interval, Span<byte> verifyBuffer, List<ICoreInterval> openBlockIntervals)
     {
         openBlockIntervals.Add(interval);
 

@@ -58,10 +58,9 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
         var jsonContent = await FileSystem
             .AccessFileSystem(async fs =>
             {
-                var json = await fs.File.ReadAllTextAsync(
+                return await fs.File.ReadAllTextAsync(
                     filePath
                 );
-                return json;
             });
         // First pass reads only the version field, so the full parse can pick the matching record
         // type.
@@ -94,7 +93,7 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
                     .ToList();
             }
         }
-        else if (versionInfo.First().Version == 2)
+        else if (versionInfo.First().Version == Constants.CurrentMeasurementDaySummaryVersion)
         {
             var versionedResult = JsonSerializer
                 .Deserialize<List<FileSystemMeasurementDaySummary>>(
@@ -159,12 +158,12 @@ internal class FileSystemMeasurementDaySummaryStore : FileSystemStoreBase,
 
     public async Task UpdateDayOverviews(
         Guid measurementId,
-        List<MeasurementDaySummary> measurementDaySummarîes
+        List<MeasurementDaySummary> measurementDaySummaries
     )
     {
         // Summaries are always written in the current format sorted by day, so reading a version 1
         // file and writing it back upgrades it.
-        var items = measurementDaySummarîes
+        var items = measurementDaySummaries
             .Select(FileSystemMeasurementDaySummary.FromDomain)
             .OrderBy(summary => summary.Day);
         var json = JsonSerializer

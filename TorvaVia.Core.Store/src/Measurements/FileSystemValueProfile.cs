@@ -4,7 +4,7 @@ namespace TorvaVia.Core.Store.Measurements;
 
 internal record FileSystemValueProfile : FileSystemItem
 {
-    public override int Version { get; init; } = 1;
+    public override int Version { get; init; } = Constants.CurrentValueProfileVersion;
 
     /// <summary>
     /// Defaults to an empty list, so a profile stored without values loads as an empty profile.
@@ -38,13 +38,13 @@ internal record FileSystemValueWithLimit(
     decimal? UpperWarning,
     decimal? UpperNotification)
 {
-    public static FileSystemValueWithLimit FromDomain(ValueWithLimit fileSystemLimitValue)
+    public static FileSystemValueWithLimit FromDomain(ValueWithLimit domain)
     {
         return new FileSystemValueWithLimit(
-            fileSystemLimitValue.ValueSpec,
-            fileSystemLimitValue.UpperLimit,
-            fileSystemLimitValue.UpperWarning,
-            fileSystemLimitValue.UpperNotification);
+            domain.ValueSpec,
+            domain.UpperLimit,
+            domain.UpperWarning,
+            domain.UpperNotification);
     }
 
     public ValueWithLimit ToDomain()
