@@ -10,37 +10,37 @@ namespace PelroLix.Reports;
 /// </summary>
 public static class FontLoader
 {
-    // Definiert den einheitlichen Schriftnamen für die Anwendung
+    // Defines the uniform font name for the application
     public const string FontInter = "Inter";
 
     internal static void LoadFonts()
     {
-        // Registrierung bei QuestPDF (für PDF-Berichte)
+        // Registration with QuestPDF (for PDF reports)
         FontManager.RegisterFont(new MemoryStream(InterRegularData, false));
         FontManager.RegisterFont(new MemoryStream(InterBoldData, false));
 
-        // Registrierung bei ScottPlot (für Grafiken im Bericht)
-        // Da ScottPlot Dateipfade benötigt, schreiben wir die Daten temporär auf die Festplatte.
+        // Registration with ScottPlot (for charts in the report)
+        // Since ScottPlot needs file paths, we write the data temporarily to disk.
         RegisterScottPlotFonts();
     }
 
     /// <summary>
-    /// Legt die Inter-Dateien im System-Temp ab und meldet sie bei ScottPlot an, wobei Inter als
-    /// Standard gesetzt wird.
+    /// Puts the Inter files in the system temp folder and registers them with ScottPlot, setting Inter
+    /// as the default.
     /// </summary>
     private static void RegisterScottPlotFonts()
     {
-        // Inter (Regular und Bold) bei ScottPlot anmelden.
+        // Register Inter (Regular and Bold) with ScottPlot.
         ScottPlot.Fonts.AddFontFile(FontInter, WriteTempFont("Inter-Regular.ttf", InterRegularData));
         // Both files are registered under one family name so ScottPlot picks the bold file when
         // bold text is requested.
         ScottPlot.Fonts.AddFontFile(FontInter, WriteTempFont("Inter-Bold.ttf", InterBoldData), bold: true);
 
-        // Setzt Inter als Standard-Familie für alle folgenden ScottPlot-Objekte
+        // Sets Inter as the default family for all subsequent ScottPlot objects
         ScottPlot.Fonts.Default = FontInter;
     }
 
-    // Hilfsmethode zum Schreiben der Embedded Resources als temporäre Dateien
+    // Helper method that writes the embedded resources as temporary files
     private static string WriteTempFont(string fileName, byte[] data)
     {
         // The fixed name in the temp folder means every run overwrites the same file, so repeated

@@ -23,8 +23,8 @@ internal static class MeasurementCharts {
         // A span under 12 minutes is widened equally on both sides, e.g. 4 min of data gets 4 min
         // added before and after.
         if (turn < MinTimeRange) {
-            // Wenn die Messwerte weniger als 12 min umfassen, 
-            // wird das Diagramm so erweitert, dass es 12 min umfasst.
+            // If the readings span less than 12 min,
+            // the chart is widened so that it spans 12 min.
             TimeSpan extent = (MinTimeRange - turn) / 2;
             min = min.Add(-extent);
             max = max.Add(extent);
@@ -33,7 +33,7 @@ internal static class MeasurementCharts {
         // The minimum spans all series so the fill reaches below every line, e.g. 43.7 gives floor
         // 40 and a bottom of 30.
         decimal minValue = valueSeries.Min(vs => vs.Values.Min(vv => vv.Value));
-        // Untergrenze der Fläche: 10 unter dem auf Zehner abgerundeten Minimum.
+        // Bottom of the area: 10 below the minimum rounded down to a multiple of ten.
         double areaBottom = (double)Math.Floor(minValue / 10) * 10 - 10;
 
         bool firstFilled = true;
@@ -49,7 +49,7 @@ internal static class MeasurementCharts {
             // Only the first series marked as filled gets an area; later filled series are drawn
             // as plain lines so areas never overlap.
             if (firstFilled && isFilled) {
-                // Nur die erste gefüllte Reihe bekommt eine Fläche.
+                // Only the first filled series gets an area.
                 firstFilled = false;
                 double[] bottom = yPositions.Select(y => double.IsNaN(y) ? double.NaN : areaBottom).ToArray();
                 // The area bottom copies the NaN of gap points, and one area is added per stretch
@@ -63,7 +63,7 @@ internal static class MeasurementCharts {
                 }
                 fillY.LegendText = displayName + " " + valueSpecName;
 
-                // Die Linie der gefüllten Reihe wird zusätzlich voll deckend gezeichnet.
+                // The line of the filled series is also drawn fully opaque.
                 ScottPlot.Plottables.Scatter lineCover = plot.Add.Scatter(xPositions, yPositions);
                 lineCover.Color = color;
                 lineCover.LineWidth = 1;
@@ -77,7 +77,7 @@ internal static class MeasurementCharts {
             }
         }
 
-        // Nicht gewertete Bereiche als aufgehellte Bänder über das Diagramm legen
+        // Lay the not-counted ranges over the chart as lightened bands
         foreach (ExcludedRange range in excludedRanges ?? []) {
             // Range bounds are converted to the offset of the first series so their OA dates line
             // up with the x values, which use DateTime in the data's own offset.
@@ -104,26 +104,26 @@ internal static class MeasurementCharts {
     public static void RenderViolationChart(Plot plot, List<ValuePoint> valuePoints, decimal limitValue) {
         double limitValueDouble = (double)limitValue;
 
-        // 1. Datenpunkte mit Sensor-Lücken hinzufügen
+        // 1. Add the data points with sensor gaps
         (double[] xPositions, double[] yPositions) = GetDataPointsWithGaps(valuePoints);
         ScottPlot.Plottables.Scatter scatter = plot.Add.Scatter(xPositions, yPositions);
         scatter.Color = ReportColors.ChartDefaultColors[0];
         scatter.LineWidth = 1;
         scatter.MarkerSize = 0;
 
-        // 2. x-Achsenlimits festlegen (= Messwertbereich)
+        // 2. Set the x-axis limits (= range of the readings)
         DateTimeOffset min = valuePoints.Min(i => i.Dt);
         DateTimeOffset max = valuePoints.Max(i => i.Dt);
         TimeOnlyBottomAxis(plot);
         plot.Axes.SetLimitsX(min.DateTime.ToOADate(), max.DateTime.ToOADate());
 
-        // 3. y-Achsenlimits festlegen, Schwellenwert einschließen
+        // 3. Set the y-axis limits, including the threshold
         double yMin = (double)valuePoints.Min(v => v.Value);
         double yMax = (double)valuePoints.Max(v => v.Value);
         // The y range always includes the limit line, even when every value lies far from it.
         double yLimitMin = Math.Min(yMin, limitValueDouble);
         double yLimitMax = Math.Max(yMax, limitValueDouble);
-        // Mindestbreite von 3dB (1.5 oben und unten vom Mittelwert)
+        // Minimum width of 3dB (1.5 above and below the mean)
         if (yLimitMax - yLimitMin < 3) {
             // A narrow range is centred on its midpoint, e.g. 60 to 61 becomes 59 to 62, before
             // 0.5 of padding is added on each side.
@@ -133,12 +133,12 @@ internal static class MeasurementCharts {
         }
         plot.Axes.SetLimitsY(yLimitMin - 0.5, yLimitMax + 0.5);
 
-        // 4. Grenzwertlinie hinzufügen
+        // 4. Add the limit line
         ScottPlot.Plottables.HorizontalLine limitLine = plot.Add.HorizontalLine(limitValueDouble, 2, null);
         limitLine.Color = Colors.Red;
         limitLine.LineWidth = 1;
 
-        // 5. Design-Elemente Hinzufügen
+        // 5. Add the design elements
         ApplyCommonStyle(plot);
     }
 

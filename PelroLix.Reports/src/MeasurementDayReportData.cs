@@ -1,10 +1,10 @@
 namespace PelroLix.Reports;
 
 /// <summary>
-/// Daten für einen einzelnen Messtag-Bericht
+/// Data for a single measurement day report
 /// 
-/// Fasst Messung, Tag, Auftragsname, Messwertreihen, Intervalle, Ereignisse und optional das
-/// Logo der Organisation zusammen.
+/// Combines measurement, day, job name, value series, intervals, events and optionally the
+/// organization's logo.
 /// </summary>
 public record MeasurementDayReportData(ICoreMeasurement Measurement, DateOnly Day, string JobName, List<ValueSeries> Values, List<ICoreInterval> Intervals, List<Event> Events, byte[] OrganizationLogo = null)
 {
