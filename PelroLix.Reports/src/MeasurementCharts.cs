@@ -19,13 +19,13 @@ internal static class MeasurementCharts {
         // axis limits.
         DateTimeOffset min = valueSeries.First().Values.Min(i => i.Dt);
         DateTimeOffset max = valueSeries.First().Values.Max(i => i.Dt);
-        TimeSpan turn = max - min;
+        TimeSpan timeRange = max - min;
         // A span under 12 minutes is widened equally on both sides, e.g. 4 min of data gets 4 min
         // added before and after.
-        if (turn < MinTimeRange) {
+        if (timeRange < MinTimeRange) {
             // If the readings span less than 12 min,
             // the chart is widened so that it spans 12 min.
-            TimeSpan extent = (MinTimeRange - turn) / 2;
+            TimeSpan extent = (MinTimeRange - timeRange) / 2;
             min = min.Add(-extent);
             max = max.Add(extent);
         }
@@ -39,7 +39,7 @@ internal static class MeasurementCharts {
         bool firstFilled = true;
         int colorIndex = 0;
         foreach (ValueSeries serie in valueSeries) {
-            (string valueSpecName, string displayName, bool isFilled) = serie.ValueSpec.GetDisplayValues();
+            (string valueSpecName, string weighting, bool isFilled) = serie.ValueSpec.GetDisplayValues();
             // Colours repeat once there are more series than palette entries.
             Color color = ReportColors.ChartDefaultColors[colorIndex % ReportColors.ChartDefaultColors.Length];
             colorIndex++;
@@ -61,7 +61,7 @@ internal static class MeasurementCharts {
                     fillY.FillColor = color.WithAlpha(180);
                     fillY.LineWidth = 0;
                 }
-                fillY.LegendText = displayName + " " + valueSpecName;
+                fillY.LegendText = weighting + " " + valueSpecName;
 
                 // The line of the filled series is also drawn fully opaque.
                 ScottPlot.Plottables.Scatter lineCover = plot.Add.Scatter(xPositions, yPositions);
@@ -69,11 +69,11 @@ internal static class MeasurementCharts {
                 lineCover.LineWidth = 1;
                 lineCover.MarkerSize = 0;
             } else {
-                ScottPlot.Plottables.Scatter lineNoMax = plot.Add.Scatter(xPositions, yPositions);
-                lineNoMax.Color = color;
-                lineNoMax.LineWidth = 1;
-                lineNoMax.MarkerSize = 0;
-                lineNoMax.LegendText = displayName + " " + valueSpecName;
+                ScottPlot.Plottables.Scatter plainLine = plot.Add.Scatter(xPositions, yPositions);
+                plainLine.Color = color;
+                plainLine.LineWidth = 1;
+                plainLine.MarkerSize = 0;
+                plainLine.LegendText = weighting + " " + valueSpecName;
             }
         }
 
