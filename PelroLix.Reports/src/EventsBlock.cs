@@ -147,8 +147,8 @@ public class EventsBlock : IComponent
     private void ComposeValueLimits(IContainer container, ValueWithLimit limitValue)
     {
         container.Column(col =>
-        {var (amount, unit, hold) = limitValue.ParseValueSpec();
-            col.Item().Text($"{amount} {hold}'").Style(TextStyles.H3Style);
+        {var (timeConstant, weighting, duration) = limitValue.ParseValueSpec();
+            col.Item().Text($"{timeConstant} {duration}'").Style(TextStyles.H3Style);
 
             // HasLimit decides between the threshold lines and the "No Limits" text. If it is true
             // while all three thresholds are null, nothing is printed under the value.
@@ -157,13 +157,13 @@ public class EventsBlock : IComponent
                 // Thresholds are listed from error to warning to notification. Each is shown only
                 // when set and is colored by its severity.
                 if (limitValue.UpperLimit.HasValue)
-                    col.Item().Text($"> {limitValue.UpperLimit} dB{unit}").FontColor(ReportColors.StateError);
+                    col.Item().Text($"> {limitValue.UpperLimit} dB{weighting}").FontColor(ReportColors.StateError);
 
                 if (limitValue.UpperWarning.HasValue)
-                    col.Item().Text($"> {limitValue.UpperWarning} dB{unit}").FontColor(ReportColors.StateWarning);
+                    col.Item().Text($"> {limitValue.UpperWarning} dB{weighting}").FontColor(ReportColors.StateWarning);
 
                 if (limitValue.UpperNotification.HasValue)
-                    col.Item().Text($"> {limitValue.UpperNotification} dB{unit}").FontColor(ReportColors.StateNotification);
+                    col.Item().Text($"> {limitValue.UpperNotification} dB{weighting}").FontColor(ReportColors.StateNotification);
             }
             else
             {
