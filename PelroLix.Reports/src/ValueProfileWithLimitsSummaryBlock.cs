@@ -43,7 +43,7 @@ public class ValueProfileWithLimitsSummaryBlock(
                 {
                     foreach (var p in _measurement.ValueProfile.Values)
                     {
-                        var (caption, unit, alarmsActive) = p.GetDisplayValues();
+                        var (caption, unit, italic) = p.GetDisplayValues();
                         // Each profile value fills exactly five cells, with empty cells for unset
                         // thresholds, so the rows stay aligned with the five columns.
                         CommonElements.SimpleTableCell(table.Cell(), unit + " " + caption);
