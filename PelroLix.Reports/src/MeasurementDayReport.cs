@@ -88,9 +88,9 @@ namespace PelroLix.Reports
                                 // Single throws when no value series, or more than one, matches a
                                 // profile predicate, so every predicate must have exactly one
                                 // series in the data.
-                                var profile = _data.Values.Single(v => v.ValueSpec.ValueSpec == predicate.ValueSpec);
+                                var series = _data.Values.Single(v => v.ValueSpec.ValueSpec == predicate.ValueSpec);
 
-                                col.Item().Component(new ValueDeviationsBlock(_loc, predicate, profile, _data.Day, _data.Measurement.DayBoundary));
+                                col.Item().Component(new ValueDeviationsBlock(_loc, predicate, series, _data.Day, _data.Measurement.DayBoundary));
                             }
 
                         });
