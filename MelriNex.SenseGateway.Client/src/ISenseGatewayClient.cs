@@ -28,5 +28,5 @@ public interface ISenseGatewayClient
     /// <summary>
     /// Sends one chunk per call; splitting large statistics into chunks is the caller's job.
     /// </summary>
-    Task UploadLevelingStats(string apiKey, LevelingStatistics[] statsChunk, Guid uploadProgressMeasurementId);
+    Task UploadLevelingStats(string apiKey, LevelingStatistics[] statsChunk, Guid measurementId);
 }
