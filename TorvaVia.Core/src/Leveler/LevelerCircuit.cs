@@ -37,7 +37,7 @@ public class LevelerCircuit
     public float ReductionProportional { get; private set; } // proportional component of the control deviation
 
     /// <summary>
-    /// Si true, le régulateur est en mode panique (écart au-dessus de la limite supérieur ou égal au seuil de panique, mode panique activé).
+    /// If true, the controller is in panic mode (deviation above the limit greater than or equal to the panic threshold, panic mode enabled).
     /// </summary>
     public bool InPanic { get; private set; }
 
@@ -66,10 +66,10 @@ public class LevelerCircuit
         }
     }
 
-    #region Statistik
+    #region Statistics
 
     /// <summary>
-    /// Anzahl der bisher ausgeführten Regler-Zyklen (für die Mittelung der Statistik).
+    /// Number of controller cycles run so far (for averaging the statistics).
     /// </summary>
     private int _levelingCycles = 0;
 
@@ -99,7 +99,7 @@ public class LevelerCircuit
 
     private int _lineFenledexCorrelationCycles = 0;
 
-    #endregion Statistik
+    #endregion Statistics
 
     public LevelerCircuit()
     {
@@ -274,7 +274,7 @@ public class LevelerCircuit
     }
 
     /// <summary>
-    /// Setzt die Statistik-Akkumulatoren zurück.
+    /// Resets the statistics accumulators.
     /// </summary>
     public void ResetStatistics()
     {
@@ -295,8 +295,8 @@ public class LevelerCircuit
     }
 
     /// <summary>
-    /// Liest die Statistik-Akkumulatoren aus (KEIN Reset — dafür
-    /// <see cref="ResetStatistics"/>).
+    /// Reads out the statistics accumulators (NO reset — use
+    /// <see cref="ResetStatistics"/> for that).
     /// </summary>
     public LevelingStatisticsCircuit GetStatistics()
     {

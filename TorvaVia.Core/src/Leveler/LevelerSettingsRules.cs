@@ -3,8 +3,8 @@ using PelroLix;
 namespace TorvaVia.Core.Leveler;
 
 /// <summary>
-/// Source unique des bornes acceptées pour les seuils de l'ajusteur : limites 40–140 dB,
-/// décalages de ligne 0–200 dB.
+/// Single source of the accepted bounds for the leveler thresholds: limits 40–140 dB,
+/// line offsets 0–200 dB.
 /// </summary>
 public static class LevelerSettingsRules
 {
@@ -14,8 +14,8 @@ public static class LevelerSettingsRules
     public const decimal MaxLineOffset = 200m;
 
     /// <summary>
-    /// Premier seuil hors bornes, ou <c>null</c> si tous les seuils tiennent dans la plage. La
-    /// clé permet d'afficher le message sous le bon champ.
+    /// The first threshold out of bounds, or <c>null</c> if all thresholds lie within the range. The
+    /// key lets the message be shown under the right field.
     /// </summary>
     public static (string Key, string Message)? Validate(LevelerSettings settings)
     {

@@ -3,7 +3,7 @@ using DrabeLix.LevelerInterface;
 namespace TorvaVia.Core.LevelerDevice;
 
 /// <summary>
-/// État d'un lien Leveler pour l'indicateur du bandeau de l'UI et la sortie <c>status</c>/<c>show</c> du CLI (V2.0).
+/// State of a leveler link for the UI banner indicator and the <c>status</c>/<c>show</c> output of the CLI (V2.0).
 /// </summary>
 public record LevelerLinkStatus(
     LevelerConnectionType Type,
@@ -13,7 +13,7 @@ public record LevelerLinkStatus(
     string? ControllerClient = null,
     DateTimeOffset? LastExchange = null)
 {
-    /// <summary>Vrai pour les états qui relèvent le bandeau en alerte et l'indicateur CLI.</summary>
+    /// <summary>True for the states that put the banner and the CLI indicator into alert.</summary>
     public bool IsProblem => State is LevelerLinkState.NoDevice
         or LevelerLinkState.Unreachable
         or LevelerLinkState.Unauthorized

@@ -3,7 +3,7 @@ using DrabeLix.LevelerInterface;
 namespace TorvaVia.Core.LevelerDevice;
 
 /// <summary>
-/// Réglages réseau/API du Leveler.
+/// Network/API settings of the leveler.
 /// </summary>
 public record LevelerNetworkApiConfig(
     HostnameConfig Hostname,

@@ -762,7 +762,7 @@ internal class UplinkWorker : BackgroundService
         else
         {
             uploadProgress.MeasurementMetaSyncPending = true;
-            //Zurücksetzen, da man benutzerseitig den Fehler korrigiert haben könnte
+            //Reset, since the user may have corrected the error
             uploadProgress.Refused = null;
         }
         await _uploadProgressStore.UpsertUploadProgress(uploadProgress);
