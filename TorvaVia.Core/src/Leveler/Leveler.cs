@@ -302,38 +302,38 @@ internal partial class Leveler : ILeveler, IDisposable
             return;
         }
         
-        var userOverride = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation;
-        // UserOverride also implies advising on exceedance.
-        var adviseOnExceedance = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation ||_settings.Mode == LevelerModes.WithPanic;
+        var audienceCompensation = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation;
+        // Audience compensation also implies panic mode.
+        var panicMode = _settings.Mode == LevelerModes.WithPanicAndAudienceCompensation ||_settings.Mode == LevelerModes.WithPanic;
         
-            // In UserOverride mode a weighting needs both a limit and a line offset; otherwise a
+            // With audience compensation a weighting needs both a limit and a line offset; otherwise a
             // limit alone is enough.
-            if (_settings.LimitValueDbA != null && (!userOverride || _settings.LineOffsetDbA != null))
+            if (_settings.LimitValueDbA != null && (!audienceCompensation || _settings.LineOffsetDbA != null))
         {
             // An existing circuit is updated in place rather than replaced, keeping its running
             // state across setting changes.
             _circuitA ??= new LevelerCircuit();
-            _circuitA.Update(_settings.LimitValueDbA.Value, _settings.LineOffsetDbA, userOverride, adviseOnExceedance);
+            _circuitA.Update(_settings.LimitValueDbA.Value, _settings.LineOffsetDbA, audienceCompensation, panicMode);
         }
         else
         {
             _circuitA = null;
         }
         
-        if (_settings.LimitValueDbC != null && (!userOverride || _settings.LineOffsetDbC != null))
+        if (_settings.LimitValueDbC != null && (!audienceCompensation || _settings.LineOffsetDbC != null))
         {
             _circuitC ??= new LevelerCircuit();
-            _circuitC.Update(_settings.LimitValueDbC.Value, _settings.LineOffsetDbC, userOverride, adviseOnExceedance);
+            _circuitC.Update(_settings.LimitValueDbC.Value, _settings.LineOffsetDbC, audienceCompensation, panicMode);
         }
         else
         {
             _circuitC = null;    
         }
         
-        if (_settings.LimitValueDbZ != null && (!userOverride || _settings.LineOffsetDbZ != null)  )
+        if (_settings.LimitValueDbZ != null && (!audienceCompensation || _settings.LineOffsetDbZ != null)  )
         {
             _circuitZ ??= new LevelerCircuit();
-            _circuitZ.Update(_settings.LimitValueDbZ.Value,_settings.LineOffsetDbZ, userOverride, adviseOnExceedance);    
+            _circuitZ.Update(_settings.LimitValueDbZ.Value,_settings.LineOffsetDbZ, audienceCompensation, panicMode);    
         }
         else
         {
