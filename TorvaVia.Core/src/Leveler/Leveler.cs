@@ -146,36 +146,36 @@ internal partial class Leveler : ILeveler, IDisposable
         // Leq A
         if (lineLevels.Any(l => l.LevelA != null) && _circuitA != null)
         {
-             var d = (float) lineLevels
+             var lineLevel = lineLevels
                  .Where(l => l.LevelA != null)
                  .SumLeq(l => (float)l.LevelA!.Value);
              _circuitA.Level(
                  leqA,
-                 d);
+                 lineLevel);
         }
 
 
         // Leq C
         if (lineLevels.Any(l => l.LevelC != null) && _circuitC != null)
         {
-            var d = (float) lineLevels
+            var lineLevel = lineLevels
                 .Where(l => l.LevelC != null)
                 .SumLeq(l => (float)l.LevelC!.Value);
             _circuitC.Level(
                 leqC,
-                d);
+                lineLevel);
         }
 
 
         // Leq Z
         if (lineLevels.Any(l => l.LevelZ != null) && _circuitZ != null)
         {
-            var d = (float) lineLevels
+            var lineLevel = lineLevels
                 .Where(l => l.LevelZ != null)
                 .SumLeq(l => (float)l.LevelZ!.Value);
             _circuitZ.Level(
                 leqZ,
-                d);
+                lineLevel);
         }
 
 
