@@ -348,7 +348,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         ActiveSensorChanged?.Invoke(this, ActiveSensor);
     }
 
-    private async void DiscoveryOnSensorDisconnected(object? a, DiscoveredSensor sensor)
+    private async void DiscoveryOnSensorDisconnected(object? sender, DiscoveredSensor sensor)
     {
         try
         {
@@ -381,7 +381,7 @@ internal class SoundLevelMeter : ISoundLevelMeter, IDisposable, IAsyncDisposable
         }
     }
 
-    private async void DiscoveryOnSensorConnected(object? a, DiscoveredSensor sensor)
+    private async void DiscoveryOnSensorConnected(object? sender, DiscoveredSensor sensor)
     {
         try
         {
