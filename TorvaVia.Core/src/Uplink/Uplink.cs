@@ -142,18 +142,18 @@ internal class Uplink : IUplink
 
             // Add levels data Json - this part should take 10 - 50 uS
             var streamedIntegrations = new Dictionary<int, StreamedLiveValueIntegration>();
-            foreach (var extInfo in value.Integrations)
+            foreach (var integration in value.Integrations)
             {
-                streamedIntegrations.Add(extInfo.Key, new StreamedLiveValueIntegration
+                streamedIntegrations.Add(integration.Key, new StreamedLiveValueIntegration
                 (
-                    extInfo.Value.IntegrationSecondsTarget,
-                    extInfo.Value.IntegrationSecondsReal,
-                    extInfo.Value.LeqA,
-                    extInfo.Value.LeqC,
-                    extInfo.Value.LeqZ,
-                    extInfo.Value.MaxFA,
-                    extInfo.Value.MaxFC,
-                    extInfo.Value.MaxFZ
+                    integration.Value.IntegrationSecondsTarget,
+                    integration.Value.IntegrationSecondsReal,
+                    integration.Value.LeqA,
+                    integration.Value.LeqC,
+                    integration.Value.LeqZ,
+                    integration.Value.MaxFA,
+                    integration.Value.MaxFC,
+                    integration.Value.MaxFZ
                 ));
             }
 
