@@ -664,9 +664,9 @@ internal class UplinkWorker : BackgroundService
         ArgumentException.ThrowIfNullOrWhiteSpace(ApiKey, nameof(ApiKey));
 
         _logger.LogInformation("Full Sync for measurement {Id} pending - do full sync", uploadProgress.MeasurementId);
-        var metaFromInterval = CreateSenseMeasurementCloudRelevantMetadata(measurement, measurement.Recordings);
+        var measurementMetadata = CreateSenseMeasurementCloudRelevantMetadata(measurement, measurement.Recordings);
 
-        var syncResult = await _senseGatewayClient.SyncMeasurementMeta(ApiKey, metaFromInterval);
+        var syncResult = await _senseGatewayClient.SyncMeasurementMeta(ApiKey, measurementMetadata);
         // The cloud reports what it already holds, and the local upload position moves to that
         // point. Data uploads then resume from the cloud's state, not from the station's last
         // record.
@@ -690,9 +690,9 @@ internal class UplinkWorker : BackgroundService
         // Single throws if the recording id is not in the measurement. The resulting exception
         // reaches the generic catch in DoConnectedUploadCycle, which deletes the progress entry.
         var recording = measurement.Recordings.Single(r => r.Id == recordingId);
-        var modelFormSingleRecording = CreateSenseMeasurementCloudRelevantMetadata(measurement, [recording]);
+        var singleRecordingMetadata = CreateSenseMeasurementCloudRelevantMetadata(measurement, [recording]);
         var syncResult = await _senseGatewayClient.SyncMeasurementMeta(ApiKey,
-            modelFormSingleRecording);
+            singleRecordingMetadata);
         var latestIntervalMeta = syncResult.LatestCloudIntervalTo;
         await OverwriteLastTransmittedForMeasurement(measurement.Id, syncResult.LatestCloudIntervalTo, syncResult.LatestCloudLevelingStatsTo, syncResult.LatestCloudMeasurementEventId);
         uploadProgress.LastIntervalUploaded = syncResult.LatestCloudIntervalTo;
