@@ -693,7 +693,6 @@ internal class UplinkWorker : BackgroundService
         var singleRecordingMetadata = CreateSenseMeasurementCloudRelevantMetadata(measurement, [recording]);
         var syncResult = await _senseGatewayClient.SyncMeasurementMeta(ApiKey,
             singleRecordingMetadata);
-        var latestIntervalMeta = syncResult.LatestCloudIntervalTo;
         await OverwriteLastTransmittedForMeasurement(measurement.Id, syncResult.LatestCloudIntervalTo, syncResult.LatestCloudLevelingStatsTo, syncResult.LatestCloudMeasurementEventId);
         uploadProgress.LastIntervalUploaded = syncResult.LatestCloudIntervalTo;
         uploadProgress.LastLevelingStatsUploaded = syncResult.LatestCloudLevelingStatsTo;
