@@ -88,9 +88,7 @@ namespace TorvaVia.Core
 
         private static string HumanizeValueSpec(ValueWithLimit valueSpec)
         {
-            var displayValues = valueSpec.GetDisplayValues();
-
-            var (title, unit, _) = displayValues;
+            var (title, unit, _) = valueSpec.GetDisplayValues();
 
             return $"{title} {unit}";
         }
