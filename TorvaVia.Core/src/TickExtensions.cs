@@ -9,7 +9,7 @@ namespace TorvaVia.Core;
 internal static class TickExtensions
 {
     /// <summary>
-    /// Returns a copy of the <see cref="Tick"/> with all level values offset by the <see cref="TickOffsets"/>
+    /// Returns a copy of the <see cref="Tick"/> with all level values offset by the <see cref="Recording.Offsets"/>
     /// defined in the <see cref="Recording"/> that was produced for the <paramref name="tick"/>.
     /// </summary>
     public static Tick AddOffsets(this Tick tick, Recording recording) => tick with
