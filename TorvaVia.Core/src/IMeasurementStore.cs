@@ -43,11 +43,11 @@ namespace TorvaVia.Core
         Task DeleteMeasurement(Guid id);
         Task<Stream> ExportMeasurement(Guid measurementId);
         /// <summary>
-        /// Reads id, name, day count and completion state from an export stream without importing
-        /// it.
+        /// Reads id, name, day count and whether the id is already in use from an export stream
+        /// without importing it.
         /// </summary>
-        Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement);
-        Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement, bool leaveOpen);
+        Task<(Guid id, string name, int days, bool idInUse)> Peek(Stream measurement);
+        Task<(Guid id, string name, int days, bool idInUse)> Peek(Stream measurement, bool leaveOpen);
 
         Task ImportMeasurement(Guid measurementId, Stream measurement);
         /// <summary>

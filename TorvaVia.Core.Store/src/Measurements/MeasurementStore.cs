@@ -212,12 +212,12 @@ public class MeasurementStore : IMeasurementStore
         return await _fileSystemStore.ExportMeasurement(measurementId);
     }
 
-    public Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement)
+    public Task<(Guid id, string name, int days, bool idInUse)> Peek(Stream measurement)
     {
         return Peek(measurement, false);
     }
 
-    public async Task<(Guid id, string name, int days, bool isCompleted)> Peek(Stream measurement, bool leaveOpen)
+    public async Task<(Guid id, string name, int days, bool idInUse)> Peek(Stream measurement, bool leaveOpen)
     {
         return await _fileSystemStore.Peek(measurement, leaveOpen);
     }
