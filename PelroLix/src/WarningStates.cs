@@ -11,17 +11,17 @@ public enum WarningStates
     Ok = 0,
 
     /// <summary>
-    /// Any level of the current interval is below the 'notification' level.
+    /// The highest level of the current interval is above the 'notification' level and not above the 'warning' level.
     /// </summary>
     Notification = 1,
 
     /// <summary>
-    /// Any level of the current interval is equal or above the 'notification' level and below the 'limit' level.
+    /// The highest level of the current interval is above the 'warning' level and not above the 'limit' level.
     /// </summary>
     Warning = 2,
 
     /// <summary>
-    /// Any level of the current interval is equal or above the 'limit' level.
+    /// The highest level of the current interval is above the 'limit' level.
     /// </summary>
     Limit = 3,
 }
