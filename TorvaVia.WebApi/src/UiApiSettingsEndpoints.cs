@@ -95,7 +95,7 @@ internal static partial class UiApiSettingsEndpoints
 
             var preferences = await prefs.GetUserPreferences();
             preferences.AutonomousMode = mode;
-            // The id is stored even when the mode is None, so switching the mode off keeps
+            // The id is stored even when the mode is Off, so switching the mode off keeps
             // whatever id the body sent.
             preferences.AutonomousModeMeasurementId = measurementId;
             await prefs.SaveUserPreferences(preferences);
